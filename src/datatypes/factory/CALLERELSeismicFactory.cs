@@ -6,17 +6,12 @@ using callerel.datatypes.horizons;
 using callerel.datatypes.faults;
 using callerel.datatypes.seismic2D;
 using callerel.datatypes.seismic3D;
-using callerel.datatypes.well;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
-using callerel.datatypes.seisUtils;
 
 using callerel.datatypes.seismicApi;
 using callerel.CALLERELSeismicApi;
 using callerel.generics.intervals;
-using callerel.datatypes.tables;
-using callerel.generics.linalg;
-using callerel.datatypes.parameters;
 
 namespace callerel.datatypes.factory
 {

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Runtime.InteropServices;
 
 using callerel.datatypes.geometry;
-using callerel.generics.streams;
 
 namespace callerel.datatypes.horizons
 {

@@ -97,7 +97,7 @@ namespace callerel.datatypes.horizons
 				int js1 = br.ReadInt32();
 				int is2 = br.ReadInt32();
 				int js2 = br.ReadInt32();
-				m_range = new IndexRect(is1, is2, js1, js2);
+				m_range = new IndexRect(is1, js1, is2, js2);
 				m_multiplier = br.ReadInt32();
 				m_rowTileDimension = br.ReadInt32();
 				m_columnTileDimension = br.ReadInt32();

@@ -1,7 +1,5 @@
 using callerel.datatypes.surveys;
-using callerel.attributes.lines;
 using callerel.cstring;
-using callerel.gpbase.file;
 
 namespace callerel.datatypes.horizons
 {

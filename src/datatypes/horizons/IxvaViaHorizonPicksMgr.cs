@@ -8,7 +8,6 @@ using Wintellect.PowerCollections;
 using callerel.datatypes.geometry;
 using callerel.datatypes.exceptions;
 
-using callerel.util;
 
 namespace callerel.datatypes.horizons
 {

@@ -1,6 +1,5 @@
 using callerel.datatypes.surveys;
 using callerel.datatypes.geometry;
-using callerel.datatypes.horizon;
 
 namespace callerel.datatypes.horizons
 {

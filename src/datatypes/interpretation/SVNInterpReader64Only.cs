@@ -55,8 +55,8 @@ namespace callerel.datatypes.interpretation
 
                     interpInfo.ProjectName = mtdata.ReadString();
                     interpInfo.IsDOW = mtdata.ReadBoolean();
-                    interpInfo.LengthUnits = mtdata.ReadByte() == 0 ? StockLengthUnit.StockLenUnits.Meters :
-                        StockLengthUnit.StockLenUnits.Feet;
+                    interpInfo.LengthUnits = mtdata.ReadByte() == 0 ? StockLengthUnit.StockLenUnits.Feet :
+                        StockLengthUnit.StockLenUnits.Meters;
                     interpInfo.MainDomain =
                         mtdata.ReadByte() == 0 ? SeismicZUnit.ZUnit.TWT : SeismicZUnit.ZUnit.TVD;
 

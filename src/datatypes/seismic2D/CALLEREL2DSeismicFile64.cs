@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 
 using callerel.datatypes.geometry;
-using callerel.generics.contracts;
+using callerel.generics.intervals;
 
 using callerel.datatypes.exceptions;
-using callerel.datatypes.survtransform;
-using callerel.datatypes.operations;
 
 using callerel.datatypes.seismicApi;
 using callerel.datatypes.seismic3D;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using callerel.coordinateTransformation;
 using callerel.datatypes.coordsys;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
@@ -123,6 +122,53 @@ namespace callerel.datatypes.seismic2D
             // total bytes to look at from the beginning of the data
             long pos = (numBytesPerBand * whichBand) + skipBytes + GetSamplesStartOffset();
             return pos;
+        }
+
+        /// <summary>
+        /// Reads samples firstSampleIndex.. of traces firstTraceIndex.. into traces[t][s], one
+        /// sample band at a time. m_achBuf mirrors one band of every trace, and each band's part
+        /// of the window is loaded into it at its place in the band. Stored values are turned into
+        /// amplitudes with the trace's m_maxAbsAmp gain, scaled as SeisTrace scales the format:
+        /// bytes and floats by 1/127, shorts by 1/32512.
+        /// </summary>
+        public bool RetrieveTraces(float[][] traces, int numTraces, int firstTraceIndex, int numSamples, int firstSampleIndex)
+        {
+            // GetSampleSize throws for a format without a fixed sample size (compressed).
+            SeismicEnums.SampleFormatType format = m_header.m_sampleFormat;
+            int sampleSize = GetSampleSize();
+            int bandBytes = NumTraces() * SamplesPerBand() * sampleSize;
+            if (m_achBuf == null || m_achBuf.Length != bandBytes)
+                m_achBuf = new byte[bandBytes];
+
+            int curSample = firstSampleIndex;
+            int lastSample = firstSampleIndex + numSamples;
+            while (curSample < lastSample)
+            {
+                int toRead = CalcSamplesToNextBlock(curSample, lastSample);
+                int nBlock;
+                if (!LoadDataBlock(firstTraceIndex, numTraces, curSample, out nBlock))
+                    return false;
+
+                for (int t = 0; t < numTraces; t++)
+                {
+                    float gain = (float)m_traceHeaders[firstTraceIndex + t].m_maxAbsAmp;
+                    int pos = GetTraceBand(firstTraceIndex + t, curSample % SamplesPerBand());
+                    float[] trace = traces[t];
+                    for (int s = 0; s < toRead; s++, pos += sampleSize)
+                    {
+                        float value;
+                        if (format == SeismicEnums.SampleFormatType.kFormatUnscaled)
+                            value = gain * (sbyte)m_achBuf[pos] * SeisTrace.kftTraceDiv;
+                        else if (format == SeismicEnums.SampleFormatType.kFormatInt)
+                            value = gain * BitConverter.ToInt16(m_achBuf, pos) * SeisTrace.kftIntDiv;
+                        else
+                            value = gain * BitConverter.ToSingle(m_achBuf, pos) * SeisTrace.kftTraceDiv;
+                        trace[curSample - firstSampleIndex + s] = value;
+                    }
+                }
+                curSample += toRead;
+            }
+            return true;
         }
 
         public static Guid k64BitMetadata = new Guid("822093CF-8B53-4145-BDA9-ACA23A68C2D5");

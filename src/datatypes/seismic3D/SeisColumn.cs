@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 using callerel.datatypes.geometry;
-using callerel.datatypes.seismic.SeismicEnums;
+using static callerel.datatypes.seismic.SeismicEnums;
 using callerel.generics.intervals;
 
 namespace callerel.datatypes.seismic3D
@@ -21,7 +21,9 @@ namespace callerel.datatypes.seismic3D
             mtColHit,
             mtColDisk,
             mtColAppend,
-            mtColErr
+            mtColErr,
+            mtOK = 0,
+            mtOutOfRange = 2
         }
 
         [DllImport("Kernel32.dll", EntryPoint = "RtlMoveMemory")]

@@ -4,7 +4,6 @@ using callerel.datatypes.coordsys;
 using callerel.datatypes.exceptions;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
-using callerel.datatypes.seismic.mapped;
 using System.IO;
 using System.Runtime.InteropServices;
 using callerel.datatypes.seismic3D;
@@ -252,9 +251,8 @@ namespace callerel.datatypes.seismic3D
 		{
 			if ( !m_fileOpen )
 			{
-				// A file not yet open is opened read-only here, even though trace output later
-				// writes through m_column.
-				Open( true, m_native64Bit );
+				// A file not yet open is opened read-only for input, read-write for output or append.
+				Open( movetype == MovetracesType.movetracesInput, m_native64Bit );
 				if ( !m_fileOpen )
 					return false;
 			}

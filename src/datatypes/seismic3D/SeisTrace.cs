@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using callerel.generics.streams;
 
 using callerel.generics.arrays;
 
@@ -194,9 +193,8 @@ namespace callerel.datatypes.seismic3D {
 		}
 
 		/// <summary>
-		/// The start is shifted by the brick's scaled start sample. incr decimates the range, using
-		/// Convert.ToInt32 banker's rounding. Example: kStart 0, kEnd 100, incr 2 gives 101/2 =
-		/// 50.5, which rounds to 50 samples.
+		/// The start is shifted by the brick's scaled start sample. incr decimates the range, rounding
+		/// the count up. Example: kStart 0, kEnd 100, incr 2 gives 101/2 = 50.5, so 51 samples.
 		/// </summary>
 		static public SeisTrace	HatchTrace(SeisFile file,
 											int kStart,
@@ -232,7 +230,7 @@ namespace callerel.datatypes.seismic3D {
 
 			int thisStart = kStart + scaledStart;
 			int numSamples = (kEnd - kStart + 1);
-			numSamples = Convert.ToInt32((double)numSamples / (double)incr);
+			numSamples = (int)Math.Ceiling((double)numSamples / (double)incr);
 			hatchedTrace.SetLength(numSamples, thisStart);
 
 			return hatchedTrace;

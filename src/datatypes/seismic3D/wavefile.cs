@@ -4,9 +4,7 @@ using callerel;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
 using callerel.datatypes.seismic3D;
-using callerel.datatypes.math;
 using MPD;
-using SEGYFile;
 
 namespace callerel.datatypes.seismic3D {
 /// <summary>

@@ -1,4 +1,3 @@
-using callerel.coordinateTransformation;
 using callerel.datatypes;
 using callerel.datatypes.coordsys;
 using callerel.datatypes.geometry;

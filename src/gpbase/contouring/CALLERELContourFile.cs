@@ -208,7 +208,7 @@ namespace callerel.gpbase.contouring
                         double xInterval = archive.ReadDouble();
                         double yInterval = archive.ReadDouble();
                         double angle = archive.ReadDouble();
-                        m_geom = new GridGeometry(numJ, numI, jStart, iStart, x, y, xInterval, yInterval, angle, 0.0, null, null);
+                        m_geom = new GridGeometry(numI, numJ, iStart, jStart, x, y, xInterval, yInterval, angle, 0.0, null, null);
                     }
 
                     m_gridProps = new GridProperties();

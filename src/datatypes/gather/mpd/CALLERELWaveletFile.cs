@@ -261,10 +261,8 @@ namespace callerel.datatypes.gather.mpd
             {
                 if (areFreqSections)
                 {
-                    float startDepth = (float)(volSectionStart + (i * volSectionStep));
-                    // Turns the depth back into an index: it equals i, so Frequencies is read from
-                    // index 0 upward, not from the range start.
-                    int k = (Convert.ToInt32((double)(startDepth - volSectionStart) / volSectionStep));
+                    // Frequency index of section i: from the range start, stepping by its increment.
+                    int k = range.Start[Wavelet3DFile.kFreq] + i * range.Incr[Wavelet3DFile.kFreq];
                     freq[i] = m_file.Frequencies[k];
                 }
             }

@@ -1,0 +1,9 @@
+namespace callerel.datatypes.horizons
+{
+    /// <summary>
+    /// A horizon's surface on a mapping grid.
+    /// </summary>
+    public interface IMappingGridSurface
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+using callerel.datatypes.seismic;
+
+namespace callerel.datatypes.seismic2D
+{
+    /// <summary>
+    /// A 2D seismic line file that carries the extended header of the product.
+    /// </summary>
+    public interface IGGXSeismic2D
+    {
+        CALLERELSeismicHeaderEx CALLERELHeaderEx { get; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+using callerel.datatypes.geometry;
+
+namespace callerel.datatypes.seismic3D
+{
+    /// <summary>
+    /// A stored 3D attribute surface: its header, grid geometry and node values, read from a
+    /// file whole or headers only.
+    /// </summary>
+    public interface I3DSeismicAttributeFile
+    {
+        AttributeHeader3D AttrHeader { get; set; }
+        GridGeometry GridGeom { get; set; }
+        float[][] Values { get; set; }
+
+        void LoadAll(string fullFileName);
+        void LoadHeaders(string fullFileName);
+        void Close();
+    }
+}

@@ -1,0 +1,199 @@
+// STAND-IN: not the product's seismic service program. It is a small program written for this
+// project from the library's callers: it hosts the library's own CALLERELSeismicApiAccess and a
+// plain GA layer stand-in (GALayerStandIn.cs) over WCF, the way CALLERELSeismicApiFor64 and
+// GALayerProxy expect to find them (name and endpoints from ServiceConfig, localhost, NetTcpBinding).
+using System;
+using System.Collections.ObjectModel;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.Threading;
+
+using callerel.CALLERELSeismicApi;
+using callerel.datatypes.seismicApi;
+
+namespace callerel.SeismicService
+{
+	/// <summary>
+	/// The service program. It serves until no request has come for a while, then exits by itself.
+	/// Clients find it only by process name, which Mono does not show, so they may start a second
+	/// copy while one is serving: that copy finds the ports taken, makes one call to the running
+	/// copy (which keeps it serving for the client that started it) and exits quietly.
+	/// </summary>
+	public static class SeismicServiceProgram
+	{
+		/// <summary>
+		/// Seconds without a request before the service exits; the first argument overrides it.
+		/// </summary>
+		private const int kDefaultIdleSeconds = 60;
+		/// <summary>
+		/// Attempts to open the endpoints while a running copy may be closing its own.
+		/// </summary>
+		private const int kOpenAttempts = 5;
+
+		public static int Main(string[] args)
+		{
+			int idleSeconds = kDefaultIdleSeconds;
+			if (args.Length > 0 && (!int.TryParse(args[0], out idleSeconds) || idleSeconds <= 0))
+			{
+				Console.Error.WriteLine("usage: {0} [idle seconds]", ServiceConfig._serviceExeName);
+				return 2;
+			}
+
+			ActivityMonitor activity = new ActivityMonitor();
+			for (int attempt = 0; attempt < kOpenAttempts; attempt++)
+			{
+				ServiceHost apiHost = null, layerHost = null;
+				try
+				{
+					apiHost = CreateHost(typeof(CALLERELSeismicApiAccess), typeof(IGGXSeismicApiAccess),
+						ServiceConfig.GetBinding(), ServiceConfig._address, activity);
+					layerHost = CreateHost(typeof(GALayerStandIn), typeof(IGALayer),
+						ServiceConfig.GetBindingForMaxMsgSize(), ServiceConfig._addressGALayer, activity);
+					apiHost.Open();
+					layerHost.Open();
+				}
+				catch (Exception e) when (e is CommunicationException || e is SocketException)
+				{
+					// A port in use: AddressAlreadyInUseException, or under Mono the socket's own.
+					CloseHost(apiHost);
+					CloseHost(layerHost);
+					// Another copy is serving: keep it awake for our client and leave it the work.
+					if (PingRunningService())
+						return 0;
+					Console.Error.WriteLine("{0}: {1}", ServiceConfig._serviceExeName, e.Message);
+					Thread.Sleep(500);
+					continue;
+				}
+				activity.WaitUntilIdle(TimeSpan.FromSeconds(idleSeconds));
+				CloseHost(layerHost);
+				CloseHost(apiHost);
+				return 0;
+			}
+			return 1;
+		}
+
+		private static ServiceHost CreateHost(Type serviceType, Type contract, Binding binding, string address, ActivityMonitor activity)
+		{
+			ServiceHost host = new ServiceHost(serviceType);
+			host.AddServiceEndpoint(contract, binding, address);
+			// Exceptions of the service reach the client with their message.
+			ServiceDebugBehavior debug = host.Description.Behaviors.Find<ServiceDebugBehavior>();
+			if (debug == null)
+			{
+				debug = new ServiceDebugBehavior();
+				host.Description.Behaviors.Add(debug);
+			}
+			debug.IncludeExceptionDetailInFaults = true;
+			host.Description.Behaviors.Add(activity);
+			return host;
+		}
+
+		private static void CloseHost(ServiceHost host)
+		{
+			if (host == null)
+				return;
+			if (host.State == CommunicationState.Opened)
+				host.Close();
+			else
+				host.Abort();
+		}
+
+		/// <summary>
+		/// One cheap call to the copy that holds the endpoints; true when it answered.
+		/// </summary>
+		private static bool PingRunningService()
+		{
+			ChannelFactory<IGALayer> factory = new ChannelFactory<IGALayer>(ServiceConfig.GetBindingForMaxMsgSize(),
+				new EndpointAddress(ServiceConfig._addressGALayer));
+			try
+			{
+				IGALayer layer = factory.CreateChannel();
+				int example = layer.Example;
+				((IClientChannel)layer).Close();
+				factory.Close();
+				return true;
+			}
+			catch (Exception)
+			{
+				factory.Abort();
+				return false;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Counts requests of every endpoint it is added to: the time of the last one and how many
+	/// are being served.
+	/// </summary>
+	internal class ActivityMonitor : IServiceBehavior, IDispatchMessageInspector
+	{
+		private readonly object m_lock = new object();
+		private DateTime m_lastActivity = DateTime.UtcNow;
+		private int m_inFlight;
+		private static readonly TimeSpan kLongestRequest = TimeSpan.FromMinutes(15);
+
+		/// <summary>
+		/// Returns once no request has been served or started for idleTime.
+		/// </summary>
+		public void WaitUntilIdle(TimeSpan idleTime)
+		{
+			while (true)
+			{
+				TimeSpan wait;
+				lock (m_lock)
+				{
+					// A request counts as served once the binding's timeouts are long past, even if
+					// its reply was never sent.
+					bool serving = m_inFlight > 0 && DateTime.UtcNow - m_lastActivity < kLongestRequest;
+					wait = serving ? idleTime : m_lastActivity + idleTime - DateTime.UtcNow;
+				}
+				if (wait <= TimeSpan.Zero)
+					return;
+				Thread.Sleep(wait < TimeSpan.FromSeconds(1) ? wait : TimeSpan.FromSeconds(1));
+			}
+		}
+
+		public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+		{
+			lock (m_lock)
+			{
+				m_inFlight++;
+				m_lastActivity = DateTime.UtcNow;
+			}
+			return null;
+		}
+
+		public void BeforeSendReply(ref Message reply, object correlationState)
+		{
+			lock (m_lock)
+			{
+				m_inFlight--;
+				m_lastActivity = DateTime.UtcNow;
+			}
+		}
+
+		public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+		{
+			foreach (ChannelDispatcherBase channelDispatcher in serviceHostBase.ChannelDispatchers)
+			{
+				ChannelDispatcher dispatcher = channelDispatcher as ChannelDispatcher;
+				if (dispatcher == null)
+					continue;
+				foreach (EndpointDispatcher endpoint in dispatcher.Endpoints)
+					endpoint.DispatchRuntime.MessageInspectors.Add(this);
+			}
+		}
+
+		public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase,
+			Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+		{
+		}
+
+		public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+		{
+		}
+	}
+}
