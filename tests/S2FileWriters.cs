@@ -13,10 +13,7 @@ namespace callerel.tests
     {
         public const int SamplesPerBand = 50;
 
-        /// <summary>
-        /// raw[trace][sample] stored as sbyte (1), short (2) or float (4) bytes per sample; the
-        /// last band is padded to a full band.
-        /// </summary>
+        /// <summary>raw[trace][sample] as sbyte, short or float; the last band is padded.</summary>
         public static void WriteLineData(string path, double[][] raw, int bytesPerSample)
         {
             int numK = raw[0].Length;
@@ -69,9 +66,7 @@ namespace callerel.tests
             return bw;
         }
 
-        /// <summary>
-        /// One line record of a .2dg file. numTraces below 0 writes the length of dist.
-        /// </summary>
+        /// <summary>One line record of a .2dg file; numTraces below 0 writes dist's length.</summary>
         public static void Write2dgLine(BinaryWriter bw, double[] xs, double[] ys, double[] traceIdx,
             float[] dist, uint[] ord, int[] trno, float[] z, int numTraces = -1)
         {

@@ -326,11 +326,11 @@ namespace callerel.tests
             string path = WriteVolume(m_dir, SeismicEnums.SampleFormatType.Float, 0);
             CALLERELSeismic3DFile64 vol = new CALLERELSeismic3DFile64();
             vol.OpenVolume(path);
-            // (103.25, 205.5): all four live; (109.7, 206.2): (110,206) is dead and nearest;
-            // (109.2, 206.2): (109,206) live and nearest
+            // (103.25, 205.5): all four live; (109.7, 208.8): (110,209) is dead and nearest;
+            // (109.2, 208.8): (109,209) live and nearest
             Assert.True(Live(103, 205) && Live(104, 205) && Live(103, 206) && Live(104, 206));
-            Assert.False(Live(110, 206));
-            List<IndexD2> pts = new List<IndexD2> { new IndexD2(103.25, 205.5), new IndexD2(109.7, 206.2), new IndexD2(109.2, 206.2) };
+            Assert.False(Live(110, 209));
+            List<IndexD2> pts = new List<IndexD2> { new IndexD2(103.25, 205.5), new IndexD2(109.7, 208.8), new IndexD2(109.2, 208.8) };
             float[][] traces = new float[3][];
             for (int t = 0; t < 3; t++) traces[t] = new float[11];
             vol.GetArbitraryTraces(pts, 5, 15, traces);
@@ -339,7 +339,7 @@ namespace callerel.tests
                 float expected = 0.375f * Value(103, 205, k) + 0.125f * Value(104, 205, k) + 0.375f * Value(103, 206, k) + 0.125f * Value(104, 206, k);
                 Assert.Equal(expected, traces[0][k - 5], 3);
                 Assert.True(float.IsNaN(traces[1][k - 5]));
-                Assert.Equal(vol.GetSample(109, 206, k), traces[2][k - 5], 4);
+                Assert.Equal(vol.GetSample(109, 209, k), traces[2][k - 5], 4);
             }
             vol.Close();
         }

@@ -301,24 +301,6 @@ namespace callerel.tests
             finally { f.Close(); }
         }
 
-
-        [Fact]
-        public void ZZProbe()
-        {
-            CALLERELWaveletFile f = new CALLERELWaveletFile();
-            f.OpenGathers(WriteFile(false));
-            float[][][] zs = Alloc3(1, 3, 4);
-            f.GetSliceGather(Range4(10, 12, 20, 23, 7, 7, 1, 1, 1, 1), zs);
-            Console.Error.WriteLine("PROBE create-path (12,23)=" + zs[0][2][3] + " (10,21)=" + zs[0][0][1]);
-            f.Close();
-            f = OpenGathers();
-            float[][][] sec = Alloc3(1, 4, 3);
-            for (int t = 0; t < 4; t++) for (int z = 0; z < 3; z++) sec[0][t][z] = -7;
-            f.GetSectionGather(Range4(10, 10, 20, 23, 0, 2, 1, 1, 1, 1), true, sec);
-            Console.Error.WriteLine("PROBE section dead (10,21)=" + sec[0][1][0] + " live=" + sec[0][0][0]);
-            f.Close();
-        }
-
         static IndexRange Range4(int i0, int i1, int j0, int j1, int k0, int k1, int kInc, int m0, int m1, int mInc)
         {
             return new IndexRange(new Index(new[] { i0, j0, k0, m0 }), new Index(new[] { i1, j1, k1, m1 }), new Index(new[] { 1, 1, kInc, mInc }));

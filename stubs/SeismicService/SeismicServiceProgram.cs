@@ -32,6 +32,12 @@ namespace callerel.SeismicService
 		/// Attempts to open the endpoints while a running copy may be closing its own.
 		/// </summary>
 		private const int kOpenAttempts = 5;
+		/// <summary>
+		/// Clients keep their sessions open for as long as their process runs (the library never
+		/// closes the proxies it hands out), so far more than WCF's default of 10 are let in. Under
+		/// Mono each open session also holds a pool thread, so as many are started up front.
+		/// </summary>
+		private const int kMaxSessions = 200;
 
 		public static int Main(string[] args)
 		{
@@ -42,6 +48,9 @@ namespace callerel.SeismicService
 				return 2;
 			}
 
+			int workers, ports;
+			ThreadPool.GetMinThreads(out workers, out ports);
+			ThreadPool.SetMinThreads(Math.Max(workers, kMaxSessions), Math.Max(ports, kMaxSessions));
 			ActivityMonitor activity = new ActivityMonitor();
 			for (int attempt = 0; attempt < kOpenAttempts; attempt++)
 			{
@@ -88,6 +97,11 @@ namespace callerel.SeismicService
 			}
 			debug.IncludeExceptionDetailInFaults = true;
 			host.Description.Behaviors.Add(activity);
+			ServiceThrottlingBehavior throttle = new ServiceThrottlingBehavior();
+			throttle.MaxConcurrentSessions = kMaxSessions;
+			throttle.MaxConcurrentInstances = kMaxSessions;
+			throttle.MaxConcurrentCalls = kMaxSessions;
+			host.Description.Behaviors.Add(throttle);
 			return host;
 		}
 

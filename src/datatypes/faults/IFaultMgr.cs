@@ -10,6 +10,5 @@ namespace callerel.datatypes.faults
         List<IFault> Faults { get; }
         List<IFault> DisplayFaults { get; }
         void AddFault(IFault flt);
-        void AddFaults(IList<IFault> faults);
     }
 }

@@ -12,7 +12,6 @@ namespace callerel.datatypes.horizons
         List<IHorizon> Horizons { get; }
         List<IHorizon> DisplayHorizons { get; }
         void AddGroup(HorizonGroup group);
-        void AddHorizon(IHorizon hrz);
         void AddHorizons(IList<IHorizon> horizons);
     }
 }

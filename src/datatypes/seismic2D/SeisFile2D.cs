@@ -268,6 +268,7 @@ namespace callerel.datatypes.seismic2D
                 {
                     TraceHeader2D trace = traceHeaders[i];
                     bw.Write(trace.CMP);
+                    bw.Write(trace.DeviationDistance);
                     bw.Write(trace.DatumElev);
                     bw.Write(trace.m_maxAbsAmp);
                     bw.Write(trace.m_RMSAmp);

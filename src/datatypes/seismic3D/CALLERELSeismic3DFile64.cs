@@ -344,7 +344,7 @@ namespace callerel.datatypes.seismic3D
                 throw new SeismicFileNotOpenedException();
             }
             float sample;
-            int returnStatus =  m_pFile.RetrieveSample(iline, xline, k, out sample);
+            int returnStatus =  m_pFile.RetrieveSample(iline, xline, SampleSDKToSV(k), out sample);
 
             // Status codes: 0 is a valid sample, 1 is a dead trace returned as NaN, 2 is out of
             // range and 3 is a read failure.
@@ -377,8 +377,8 @@ namespace callerel.datatypes.seismic3D
                 throw new System.ArgumentNullException("trace");
             }
             int numSamples = kLast - kFirst + 1;
-            // The offset is added to the array length in this size check.
-            if (trace.Length + traceIndexOffset < numSamples)
+            // The samples go from traceIndexOffset on, so they must fit after it.
+            if (trace.Length - traceIndexOffset < numSamples)
             {
                 throw new System.ArgumentOutOfRangeException("Trace", "Trace array length not long enough");
             }
@@ -391,7 +391,7 @@ namespace callerel.datatypes.seismic3D
                 {
                     throw new TraceRead3DException();
                 }
-                pTrace.GetFloatVector(trace);
+                pTrace.GetFloatVector(trace, traceIndexOffset, numSamples);
             }
             else
             {
@@ -738,9 +738,9 @@ namespace callerel.datatypes.seismic3D
                 for (int tileIndexJ = tileStartJ; tileIndexJ <= tileEndJ; ++tileIndexJ)
                 {
                     IndexRect tile = m_pFile.GetTileRect(SeisFile.SeisAspectType.timesliceAspect, tileIndexI, tileIndexJ);
-                    int inlineStartIndex = tile.StartI;
-                    int xlineStartIndex = tile.StartJ;
                     IndexRect intersect = IndexRect.Intersect(rect, tile);
+                    int inlineStartIndex = intersect.StartI;
+                    int xlineStartIndex = intersect.StartJ;
 
                     if (m_pFile.AnyLiveTracesInTile(tileIndexI, tileIndexJ))
                     {
@@ -775,8 +775,8 @@ namespace callerel.datatypes.seismic3D
                                     {
                                         // Offsets within a tile are counted row by row across
                                         // crosslines. For example, with a row length of 64, offset
-                                        // 130 is row 2 and column 2, added to the tile's first
-                                        // inline and crossline.
+                                        // 130 is row 2 and column 2, added to the first inline
+                                        // and crossline of the tile's part of the request.
                                         int traceI = (startOffset + tt) / tileRowLen + inlineStartIndex;
                                         int traceJ = (startOffset + tt) % tileRowLen + xlineStartIndex;
                                         // The tile is addressed in file sample terms, so

@@ -223,7 +223,10 @@ namespace callerel.datatypes.seismic3D
 			{
 				if (!m_readOnly)
 				{
-					// Read-write files write their trace headers back before closing.
+					// Read-write files write the column being written and their trace headers back
+					// before closing.
+					if (m_column != null)
+						m_column.Flush();
 					Flush();
 				}
 				m_file.Close();

@@ -41,12 +41,18 @@ namespace callerel.datatypes.seismic3D
 
 		/// <summary>
 		/// Makes the block for the number of surfaces: none, one, or two (from the first surface
-		/// to the second; dualSurfTraceLen is then the trace length).
+		/// to the second; dualSurfTraceLen is then the trace length). Each surface view must match
+		/// the grid or the requested range.
 		/// </summary>
 		public static TraceBlockBase HatchTraceBlock(IndexedBlockMath blockMath, List<GeoRefSurfaceView> surfaces,
 			float staticShift, float traceWndOffset, int dualSurfTraceLen)
 		{
 			int numSurfaces = surfaces == null ? 0 : surfaces.Count;
+			for (int n = 0; n < numSurfaces; n++)
+			{
+				if (surfaces[n].ViewType == GridSurfView.View_NONE)
+					throw new ArgumentException("A surface must be sized like the survey grid or like the requested range", "surfaces");
+			}
 			switch (numSurfaces)
 			{
 				case 0:

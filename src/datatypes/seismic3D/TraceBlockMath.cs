@@ -165,8 +165,11 @@ namespace callerel.datatypes.seismic3D
 			if (m_math.OverlapWnd == null)
 				return expanded;
 			int shared = m_math.OverlapWnd.KernelSize() - 1;
-			bool fromAbove = BlockRow > 0 && m_math.XLineNumBlocks > 1;
-			bool fromLeft = BlockColumn > 0 && m_math.ILineNumBlocks > 1;
+			// A band is not skipped when that would leave nothing of the survey to read along
+			// that axis: the traces past the survey are copied from its edge, read here.
+			GridGeometry grid = m_math.SeisFile.VolumeGeom.GridGeom;
+			bool fromAbove = BlockRow > 0 && m_math.XLineNumBlocks > 1 && expanded.StartI + shared <= grid.IEnd;
+			bool fromLeft = BlockColumn > 0 && m_math.ILineNumBlocks > 1 && expanded.StartJ + shared <= grid.JEnd;
 			return new IndexRect(expanded.StartI + (fromAbove ? shared : 0),
 				expanded.StartJ + (fromLeft ? shared : 0), expanded.EndI, expanded.EndJ);
 		}

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace callerel.datatypes.surveys
@@ -13,15 +12,10 @@ namespace callerel.datatypes.surveys
         void AddVintage(Vintage2D vintage);
         void AddSeismic2D(IList<ISeismicSurvey2D> surveys);
         void AddMappingGrids(IList<IMappingGrid> grids);
-        void AddGeoObjects(IList<IGeoObj> objs);
-        void RemoveGeoObjects(IList<IGeoObj> objs);
 
         IGeoObjLayer GetLayer(GeoObjEnum type);
         Seismic3DLayer GetSeismic3DLayer();
         Seismic2DLayer GetSeismic2DLayer();
         MappingGridLayer GetMappingGridLayer();
-
-        event EventHandler<GeoObjLayerEventArgs> LayerUpdate;
-        event EventHandler<GeoObjectEventArgs> StorageUpdate;
     }
 }

@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.ServiceModel;
+using Xunit;
+
+using callerel.CALLERELSeismicApi;
+using callerel.datatypes.coordsys;
+using callerel.datatypes.exceptions;
+using callerel.datatypes.geometry;
+using callerel.datatypes.seismic;
+using callerel.datatypes.seismic2D;
+using callerel.datatypes.seismic3D;
+using callerel.datatypes.seismicApi;
+
+namespace callerel.tests
+{
+    /// <summary>
+    /// J16 (the seismic API reached through the service program a 64-bit process starts) and J17
+    /// (the GA layer service over the wire).
+    /// </summary>
+    public class SeismicApiTests : IDisposable
+    {
+        // A 5 x 7 x 20 volume in tiles of 4 x 4 traces by 8 samples: 2 x 2 x 3 tiles.
+        private const int NumI = 5, NumJ = 7, NumK = 20, IStart = 101, JStart = 2001;
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "api_" + Guid.NewGuid().ToString("N"));
+
+        public SeismicApiTests()
+        {
+            Directory.CreateDirectory(m_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        private static VolumeGeometry Geom()
+        {
+            var grid = new GridGeometry(NumI, NumJ, IStart, JStart, 5000.0, 7000.0, 12.5, 25.0, 30.0, 50.0,
+                new CTCoordSysStrings("proj", "geog", "xform"), new StockLengthUnit(StockLengthUnit.StockLenUnits.Meters));
+            return new VolumeGeometry(grid, NumK, 200.0, 4.0, new SeismicZUnit(SeismicZUnit.ZUnit.TWT,
+                new StockLengthUnit(StockLengthUnit.StockLenUnits.Feet), new SeismicTimeUnit(SeismicTimeUnit.TimeUnit.milliseconds)));
+        }
+
+        private static SeismicHeader Header(SeismicEnums.SampleFormatType format)
+        {
+            return new SeismicHeader
+            {
+                m_datasetMaxValue = 9.5, m_datasetMinValue = -8.5, m_datasetName = "vol A", m_datasetRMSValue = 2.25,
+                m_procDescription = "migrated", m_sampleFormat = format, m_version = "3.0"
+            };
+        }
+
+        private static CALLERELSeismic3DBrickInfo Brick(int xy, int z)
+        {
+            var brick = new CALLERELSeismic3DBrickInfo();
+            brick.m_brickDims.m_xyTileSize = xy;
+            brick.m_brickDims.m_zTileSize = z;
+            brick.m_svStartSample = 3;
+            return brick;
+        }
+
+        private static CALLERELSeismicHeaderEx HeaderEx(int version)
+        {
+            return new CALLERELSeismicHeaderEx
+            {
+                m_version = version, m_customerName = "cust", m_customerID = 42, m_locationName = "loc", m_ownerName = "own"
+            };
+        }
+
+        /// <summary>The metadata offset that the file's 24-byte footer holds.</summary>
+        private static long MetadataOffset(string path)
+        {
+            using (var br = new BinaryReader(File.OpenRead(path)))
+            {
+                br.BaseStream.Seek(-24, SeekOrigin.End);
+                long offset = br.ReadInt64();
+                Assert.Equal(new Guid("19D3192C-FEB5-4860-98C2-53CB479006CA"), new Guid(br.ReadBytes(16)));
+                return offset;
+            }
+        }
+
+        [Fact]
+        public void GetSeismicApiAccess_In64BitProcess_CreatesAndChecksFilesThroughTheService()
+        {
+            Assert.True(Environment.Is64BitProcess);
+            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            Assert.IsType<CALLERELSeismicApiProxy>(api);
+
+            string path = Path.Combine(m_dir, "new.3dv");
+            Assert.True(api.Create3DSeismicFile(path, Geom(), Header(SeismicEnums.SampleFormatType.Short), Brick(4, 8), HeaderEx(19)));
+            // info 3000 + 12 tiles of 4*4*8 shorts (3072) + 35 live bits in 2 uints (8) + 35 float maxima (140)
+            Assert.Equal(6220L, MetadataOffset(path));
+
+            var vol = new CALLERELSeismic3DFile64();
+            vol.OpenVolume(path);
+            try
+            {
+                GridGeometry g = vol.VolumeGeom.GridGeom;
+                Assert.Equal(new object[] { NumI, NumJ, IStart, JStart, 5000.0, 7000.0, 12.5, 25.0, 30.0, 50.0, NumK, 200.0, 4.0 },
+                    new object[] { g.NumI, g.NumJ, g.IStart, g.JStart, g.X, g.Y, g.XInterval, g.YInterval, g.Angle, g.Datum,
+                        vol.VolumeGeom.NumK, vol.VolumeGeom.GeoZStart, vol.VolumeGeom.ZInterval });
+                string s1 = null, s2 = null, s3 = null;
+                g.CoordSys.CTransJrInitStrings(ref s1, ref s2, ref s3);
+                Assert.Equal(new[] { "proj", "geog", "xform" }, new[] { s1, s2, s3 });
+                SeismicHeader h = vol.CommonHeader;
+                Assert.Equal(new object[] { 9.5, "vol A", "migrated", SeismicEnums.SampleFormatType.Short, "3.0" },
+                    new object[] { h.m_datasetMaxValue, h.m_datasetName, h.m_procDescription, h.m_sampleFormat, h.m_version });
+                CALLERELSeismic3DBrickInfo b = vol.CALLEREL3DBrickInfo;
+                Assert.Equal(new[] { 4, 8, 3 }, new[] { b.m_brickDims.m_xyTileSize, b.m_brickDims.m_zTileSize, b.m_svStartSample });
+                CALLERELSeismicHeaderEx hx = vol.CALLERELHeader;
+                Assert.Equal(new object[] { 19, "cust", 42, "loc", "own" },
+                    new object[] { hx.m_version, hx.m_customerName, hx.m_customerID, hx.m_locationName, hx.m_ownerName });
+                // A new volume holds no live trace.
+                Assert.False(vol.IsTraceLive(IStart + 2, JStart + 3));
+                Assert.True(float.IsNaN(vol.GetSample(IStart + 2, JStart + 3, 5)));
+            }
+            finally
+            {
+                vol.Close();
+            }
+
+            // The file already carries the 64-bit metadata; as a 2D line it does not.
+            Assert.True(api.ConvertSeismic3D(path));
+            Assert.False(api.ConvertSeismic2D(path));
+        }
+
+        /// <summary>
+        /// The created layout must hold the traces SeisFile writes, padded tiles included, without
+        /// the header blocks running into the metadata: the info area follows the version, the data
+        /// area the sample size.
+        /// </summary>
+        [Theory]
+        [InlineData(19, SeismicEnums.SampleFormatType.Float, 3000 + 6144 + 8 + 140)]
+        [InlineData(18, SeismicEnums.SampleFormatType.Short, 1000 + 3072 + 8 + 140)]
+        [InlineData(13, SeismicEnums.SampleFormatType.Byte, 1000 + 1536 + 8 + 140)]
+        public void Create3DSeismicFile_LayoutTakesTracesAndKeepsMetadata(int version, SeismicEnums.SampleFormatType format, long offset)
+        {
+            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            string path = Path.Combine(m_dir, "v" + version + ".3dv");
+            Assert.True(api.Create3DSeismicFile(path, Geom(), Header(format), Brick(4, 8), HeaderEx(version)));
+            Assert.Equal(offset, MetadataOffset(path));
+
+            // The far corner lies in the padded tiles; the origin trace is written last.
+            var far = new float[NumK];
+            var near = new float[NumK];
+            for (int k = 0; k < NumK; k++)
+            {
+                far[k] = (k % 7) - 3;
+                near[k] = 1.5f;
+            }
+            var vol = new CALLERELSeismic3DFile64();
+            vol.OpenVolumeForWrite(path);
+            vol.SetTrace(IStart + NumI - 1, JStart + NumJ - 1, 0, NumK - 1, true, (float[])far.Clone());
+            vol.SetTrace(IStart, JStart, 0, NumK - 1, true, (float[])near.Clone());
+            vol.Close();
+            Assert.Equal(offset, MetadataOffset(path));
+
+            vol = new CALLERELSeismic3DFile64();
+            vol.OpenVolume(path);
+            try
+            {
+                Assert.Equal(version, vol.CALLERELHeader.m_version);
+                Assert.True(vol.IsTraceLive(IStart + NumI - 1, JStart + NumJ - 1));
+                Assert.True(vol.IsTraceLive(IStart, JStart));
+                double max = 0;
+                vol.GetTraceMax(IStart + NumI - 1, JStart + NumJ - 1, ref max);
+                Assert.Equal(3.0, max, 3);
+                var read = new float[NumK];
+                vol.GetTrace(IStart + NumI - 1, JStart + NumJ - 1, 0, NumK - 1, read, 0);
+                // Bytes keep 1/127 of the trace maximum.
+                for (int k = 0; k < NumK; k++)
+                    Assert.Equal(far[k], read[k], format == SeismicEnums.SampleFormatType.Byte ? 1 : 3);
+            }
+            finally
+            {
+                vol.Close();
+            }
+        }
+
+        [Fact]
+        public void Create3DSeismicFile_BadBrickDimensions_FaultNamesThemAndNoFileIsMade()
+        {
+            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            string path = Path.Combine(m_dir, "bad.3dv");
+            var e = Assert.ThrowsAny<FaultException>(() =>
+                api.Create3DSeismicFile(path, Geom(), Header(SeismicEnums.SampleFormatType.Float), Brick(0, 8), HeaderEx(19)));
+            Assert.Contains("brick", e.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.False(File.Exists(path));
+        }
+
+        /// <summary>
+        /// Only files that already carry their own footer count as converted; a footerless 3D file
+        /// then fails to open with Meta64ConversionException.
+        /// </summary>
+        [Fact]
+        public void Convert_OnlyFilesWithTheirFooterCount()
+        {
+            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            string legacy = Path.Combine(m_dir, "legacy.3dv");
+            File.WriteAllBytes(legacy, new byte[4000]);
+            Assert.False(api.ConvertSeismic3D(legacy));
+            Assert.False(api.ConvertSeismic3D(Path.Combine(m_dir, "missing.3dv")));
+            Assert.Throws<Meta64ConversionException>(() => new CALLERELSeismic3DFile64().OpenVolume(legacy));
+
+            string line = Path.Combine(m_dir, "line.2ds");
+            File.WriteAllBytes(line, new byte[400]);
+            Assert.False(api.ConvertSeismic2D(line));
+            var pts = new GeoPoint[2];
+            pts[1].X = 25.0;
+            var path2D = new Path2DGeometry(pts, 0.0, new CTCoordSysStrings("p", "g", "x"),
+                new StockLengthUnit(StockLengthUnit.StockLenUnits.Meters));
+            var geom = new Section2DGeometry(path2D, 10, 0.0, 4.0, Geom().zUnit);
+            var traceHeaders = new List<TraceHeader2D>
+            {
+                new TraceHeader2D(0.0, 1, 1, 0.0, 1.0, 0.5, 1), new TraceHeader2D(25.0, 2, 2, 0.0, 1.0, 0.5, 2)
+            };
+            CALLEREL2DSeismicFile64.Append64BitMetadata(line, geom, Header(SeismicEnums.SampleFormatType.Byte), traceHeaders, "", HeaderEx(19));
+            Assert.True(api.ConvertSeismic2D(line));
+            Assert.False(api.ConvertSeismic3D(line));
+        }
+
+        [Fact]
+        public void GALayerProxy_AnswersOverTheWire()
+        {
+            // Starts the service program if it is not running.
+            CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            using (var layer = new GALayerProxy())
+            {
+                Assert.True(layer.InitMapControl());
+                layer.Example = 17;
+                Assert.Equal(17, layer.Example);
+                layer.SetLayers(new[] { "faults", "horizon A", "wells" });
+                Assert.Equal(new[] { "faults", "horizon A", "wells" }, layer.GetLayers());
+                layer.SelectLayers();
+                layer.SetMapExtents(1000.0, 2000.0, 1500.0, 2400.0);
+
+                using (Bitmap bmp = layer.DrawLayers(10, 20, 74, 68))
+                {
+                    Assert.Equal(new[] { 64, 48 }, new[] { bmp.Width, bmp.Height });
+                    Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(63, 47).ToArgb());
+                }
+                using (MemoryStream png = layer.DrawLayersAsStream(0, 0, 32, 16))
+                using (var bmp = new Bitmap(png))
+                    Assert.Equal(new[] { 32, 16 }, new[] { bmp.Width, bmp.Height });
+
+                // More than the default 64 KB message size.
+                byte[] raw = layer.TestRawBytes(200000).ToArray();
+                Assert.Equal(200000, raw.Length);
+                Assert.Equal((byte)(199999 % 256), raw[199999]);
+                Assert.Equal(200000, layer.SendRawBytes(new MemoryStream(raw)));
+            }
+        }
+    }
+}
