@@ -1,5 +1,3 @@
-using System;
-
 namespace callerel.datatypes.gather
 {
 	/// <summary>
@@ -7,8 +5,5 @@ namespace callerel.datatypes.gather
 	/// </summary>
 	public interface I4dTo3dProjection
 	{
-		void GetProjection(out int dim, out float value);
-
-		void SetProjection(int dim, float value);
 	}
 }

@@ -1,7 +1,3 @@
-using System;
-
-using callerel.datatypes.seismic;
-
 namespace callerel.datatypes.seismic2D
 {
     /// <summary>
@@ -9,6 +5,5 @@ namespace callerel.datatypes.seismic2D
     /// </summary>
     public interface IGGXSeismic2D
     {
-        CALLERELSeismicHeaderEx CALLERELHeaderEx { get; }
     }
 }

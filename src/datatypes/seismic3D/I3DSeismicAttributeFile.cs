@@ -1,7 +1,3 @@
-using System;
-
-using callerel.datatypes.geometry;
-
 namespace callerel.datatypes.seismic3D
 {
     /// <summary>
@@ -10,12 +6,5 @@ namespace callerel.datatypes.seismic3D
     /// </summary>
     public interface I3DSeismicAttributeFile
     {
-        AttributeHeader3D AttrHeader { get; set; }
-        GridGeometry GridGeom { get; set; }
-        float[][] Values { get; set; }
-
-        void LoadAll(string fullFileName);
-        void LoadHeaders(string fullFileName);
-        void Close();
     }
 }
