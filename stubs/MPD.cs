@@ -11,7 +11,8 @@
 //   bytes 2-3  scale code c (uint16): Gaussian scale s = c / 64 samples; c = 0 is an empty slot
 //   bytes 4-5  frequency code f (uint16): angular frequency xi = f * pi / 65535, radians per sample
 //   bytes 6-9  amplitude a (IEEE 754 float32)
-//   byte  10   only when the phase is stored: phase code q (int8), phase = q * pi / 128
+//   byte  10   only when the phase is stored: phase code q (int8), phase = q * pi / 128 (the energy
+//              below does not depend on it, so decoding skips it)
 // So an atom takes 10 bytes, 11 with phase.
 //
 // Energy: the unit-energy Gabor atom g(t) = s^-1/2 * 2^1/4 * exp(-pi ((t-u)/s)^2) * exp(i (xi t + phase))
@@ -47,10 +48,6 @@ namespace MPD
 		public bool m_storePhase;
 		/// <summary>Kind of atoms.</summary>
 		public Atom.AtomType m_type = Atom.AtomType.Gabor;
-
-		public MPParams()
-		{
-		}
 	}
 
 	/// <summary>
@@ -67,23 +64,12 @@ namespace MPD
 		}
 
 		private double m_amplitude;
-		private double m_phase;
-
-		/// <summary>Kind of this atom.</summary>
-		public abstract AtomType Type { get; }
 
 		/// <summary>Coefficient of the atom in the trace.</summary>
 		public double Amplitude
 		{
 			get { return m_amplitude; }
 			set { m_amplitude = value; }
-		}
-
-		/// <summary>Phase in radians (0 when the file does not store it).</summary>
-		public double Phase
-		{
-			get { return m_phase; }
-			set { m_phase = value; }
 		}
 
 		/// <summary>
@@ -94,50 +80,23 @@ namespace MPD
 		/// <summary>
 		/// Reads this atom from encoded[offset..] (layout at the top of the file).
 		/// </summary>
-		public abstract void Decode(sbyte[] encoded, int offset, bool storePhase, int numSamples);
+		public abstract void Decode(sbyte[] encoded, int offset, int numSamples);
 	}
 
 	/// <summary>
-	/// Gabor atom: a Gaussian window of scale Scale centred on Position, modulated at AngularFrequency.
+	/// Gabor atom: a Gaussian window of scale m_scale centred on m_position, modulated at m_angularFrequency.
 	/// </summary>
 	public class GaborAtom : Atom
 	{
 		/// <summary>Bytes of one atom without its phase byte.</summary>
 		internal const int kBaseBytes = 10;
 
-		private double m_position;
-		private double m_scale;
-		private double m_angularFrequency;
-
-		public GaborAtom()
-		{
-		}
-
-		public override AtomType Type
-		{
-			get { return AtomType.Gabor; }
-		}
-
 		/// <summary>Centre of the window, in samples.</summary>
-		public double Position
-		{
-			get { return m_position; }
-			set { m_position = value; }
-		}
-
+		private double m_position;
 		/// <summary>Scale of the Gaussian window, in samples; 0 for an empty slot.</summary>
-		public double Scale
-		{
-			get { return m_scale; }
-			set { m_scale = value; }
-		}
-
+		private double m_scale;
 		/// <summary>Modulating angular frequency, radians per sample.</summary>
-		public double AngularFrequency
-		{
-			get { return m_angularFrequency; }
-			set { m_angularFrequency = value; }
-		}
+		private double m_angularFrequency;
 
 		public override double Wigner(double t, double w)
 		{
@@ -148,22 +107,16 @@ namespace MPD
 			return 2.0 * Math.Exp(-2.0 * Math.PI * dt * dt) * Math.Exp(-m_scale * m_scale * dw * dw / (2.0 * Math.PI));
 		}
 
-		public override void Decode(sbyte[] encoded, int offset, bool storePhase, int numSamples)
+		public override void Decode(sbyte[] encoded, int offset, int numSamples)
 		{
-			int p = U16(encoded, offset);
-			int c = U16(encoded, offset + 2);
-			int f = U16(encoded, offset + 4);
 			byte[] amp = new byte[4];
 			for (int i = 0; i < 4; i++)
 				amp[i] = unchecked((byte)encoded[offset + 6 + i]);
-			if (!BitConverter.IsLittleEndian)
-				Array.Reverse(amp);
 
-			m_position = (double)p * numSamples / 65536.0;
-			m_scale = c / 64.0;
-			m_angularFrequency = f * Math.PI / 65535.0;
+			m_position = (double)U16(encoded, offset) * numSamples / 65536.0;
+			m_scale = U16(encoded, offset + 2) / 64.0;
+			m_angularFrequency = U16(encoded, offset + 4) * Math.PI / 65535.0;
 			Amplitude = BitConverter.ToSingle(amp, 0);
-			Phase = storePhase ? encoded[offset + kBaseBytes] * Math.PI / 128.0 : 0.0;
 		}
 
 		private static int U16(sbyte[] b, int offset)
@@ -178,9 +131,6 @@ namespace MPD
 	public abstract class AtomBook
 	{
 		private List<Atom> m_atoms = new List<Atom>();
-
-		/// <summary>Kind of atoms this book holds.</summary>
-		public abstract Atom.AtomType Type { get; }
 
 		/// <summary>Atoms of the trace decoded last.</summary>
 		public List<Atom> Atoms
@@ -203,45 +153,29 @@ namespace MPD
 		/// </summary>
 		public static void Decode(sbyte[] encoded, bool storePhase, int numSamples, List<Atom> atoms)
 		{
-			if (encoded == null)
-				throw new ArgumentNullException("encoded");
-			if (atoms == null)
-				throw new ArgumentNullException("atoms");
 			int atomLen = EncodeLength(1, storePhase);
-			if (encoded.Length < atoms.Count * atomLen)
-				throw new ArgumentException("Encoded trace holds fewer than " + atoms.Count + " atoms");
 			for (int i = 0; i < atoms.Count; i++)
-				atoms[i].Decode(encoded, i * atomLen, storePhase, numSamples);
+				atoms[i].Decode(encoded, i * atomLen, numSamples);
 		}
 
 		/// <summary>
 		/// Energy of the book at sample t and angular frequency w: sum of amplitude^2 * Wigner.
 		/// </summary>
-		public double Energy(double t, double w)
+		private double Energy(double t, double w)
 		{
 			double sum = 0;
 			foreach (Atom atom in m_atoms)
-			{
-				if (atom.Amplitude != 0)
-					sum += atom.Amplitude * atom.Amplitude * atom.Wigner(t, w);
-			}
+				sum += atom.Amplitude * atom.Amplitude * atom.Wigner(t, w);
 			return sum;
 		}
 
 		/// <summary>
 		/// amp[k][f] = energy at sample startSample + k and angularFreqs[f], for numSamples samples.
-		/// amp is allocated when null or smaller than that.
 		/// </summary>
 		public void WignerTimeFreqGather(int startSample, int numSamples, float[] angularFreqs, ref float[][] amp)
 		{
-			if (angularFreqs == null)
-				throw new ArgumentNullException("angularFreqs");
-			if (amp == null || amp.Length < numSamples)
-				amp = new float[numSamples][];
 			for (int k = 0; k < numSamples; k++)
 			{
-				if (amp[k] == null || amp[k].Length < angularFreqs.Length)
-					amp[k] = new float[angularFreqs.Length];
 				for (int f = 0; f < angularFreqs.Length; f++)
 					amp[k][f] = (float)Energy(startSample + k, angularFreqs[f]);
 			}
@@ -252,7 +186,6 @@ namespace MPD
 		/// </summary>
 		public void WignerTimeGather(float fixedSample, float[] angularFreqs, float[] output)
 		{
-			CheckOutput(angularFreqs, output);
 			for (int f = 0; f < angularFreqs.Length; f++)
 				output[f] = (float)Energy(fixedSample, angularFreqs[f]);
 		}
@@ -262,19 +195,8 @@ namespace MPD
 		/// </summary>
 		public void WignerFreqGather(float fixedAngularFreq, float[] sampleIndices, float[] output)
 		{
-			CheckOutput(sampleIndices, output);
 			for (int i = 0; i < sampleIndices.Length; i++)
 				output[i] = (float)Energy(sampleIndices[i], fixedAngularFreq);
-		}
-
-		private static void CheckOutput(float[] free, float[] output)
-		{
-			if (free == null)
-				throw new ArgumentNullException("free values");
-			if (output == null)
-				throw new ArgumentNullException("output");
-			if (output.Length < free.Length)
-				throw new ArgumentException("Output holds " + output.Length + " values, " + free.Length + " asked");
 		}
 	}
 
@@ -283,13 +205,5 @@ namespace MPD
 	/// </summary>
 	public class GaborBook : AtomBook
 	{
-		public GaborBook()
-		{
-		}
-
-		public override Atom.AtomType Type
-		{
-			get { return Atom.AtomType.Gabor; }
-		}
 	}
 }

@@ -26,35 +26,20 @@ namespace nsStructStorage
 	public class StructStorage
 	{
 		/// <summary>STGM access bits.</summary>
-		public const uint STGM_ACCESS_MASK = 0x3;
-		public const uint STGM_WRITE = 0x1;
-		public const uint STGM_READWRITE = 0x2;
-		public const uint STGM_TRANSACTED = 0x10000;
+		private const uint STGM_ACCESS_MASK = 0x3;
+		private const uint STGM_WRITE = 0x1;
+		private const uint STGM_READWRITE = 0x2;
+		private const uint STGM_TRANSACTED = 0x10000;
 
 		/// <summary>HRESULTs returned by OpenStorageEx, as OLE32 returns them.</summary>
-		public const uint S_OK = 0;
-		public const uint STG_E_FILENOTFOUND = 0x80030002;
-		public const uint STG_E_PATHNOTFOUND = 0x80030003;
-		public const uint STG_E_ACCESSDENIED = 0x80030005;
-		public const uint STG_E_INVALIDPARAMETER = 0x80030057;
-		public const uint STG_E_FILEALREADYEXISTS = 0x80030050;
-		public const uint STG_E_SHAREVIOLATION = 0x80030020;
+		private const uint S_OK = 0;
+		private const uint STG_E_FILENOTFOUND = 0x80030002;
+		private const uint STG_E_ACCESSDENIED = 0x80030005;
+		private const uint STG_E_FILEALREADYEXISTS = 0x80030050;
+		private const uint STG_E_SHAREVIOLATION = 0x80030020;
 
 		private RootStorage m_root;
-		private bool m_writable;
 		private bool m_transacted;
-
-		public StructStorage()
-		{
-		}
-
-		/// <summary>
-		/// True while a compound file is open.
-		/// </summary>
-		public bool IsOpen
-		{
-			get { return m_root != null; }
-		}
 
 		/// <summary>
 		/// Opens an existing compound file, like StgOpenStorageEx. Returns 0 on success or the STG_E code of
@@ -64,21 +49,16 @@ namespace nsStructStorage
 		public uint OpenStorageEx(string path, uint grfMode, uint stgfmt, uint grfAttrs, IntPtr options)
 		{
 			Close();
-			if (string.IsNullOrEmpty(path))
-				return STG_E_INVALIDPARAMETER;
 			if (!File.Exists(path))
-				return Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path))) ? STG_E_FILENOTFOUND : STG_E_PATHNOTFOUND;
+				return STG_E_FILENOTFOUND;
 
 			uint access = grfMode & STGM_ACCESS_MASK;
-			m_writable = access == STGM_WRITE || access == STGM_READWRITE;
-			m_transacted = (grfMode & STGM_TRANSACTED) != 0;
-			StorageModeFlags flags = m_transacted ? StorageModeFlags.Transacted : StorageModeFlags.None;
+			bool writable = access == STGM_WRITE || access == STGM_READWRITE;
+			m_transacted = writable && (grfMode & STGM_TRANSACTED) != 0;
 			try
 			{
-				if (m_writable)
-					m_root = RootStorage.Open(path, FileMode.Open, FileAccess.ReadWrite, flags);
-				else
-					m_root = RootStorage.Open(path, FileMode.Open, FileAccess.Read, StorageModeFlags.None);
+				m_root = RootStorage.Open(path, FileMode.Open, writable ? FileAccess.ReadWrite : FileAccess.Read,
+					m_transacted ? StorageModeFlags.Transacted : StorageModeFlags.None);
 			}
 			catch (UnauthorizedAccessException)
 			{
@@ -96,34 +76,16 @@ namespace nsStructStorage
 		}
 
 		/// <summary>
-		/// Opens the named stream of the root storage as a COM IStream. False when no storage is open, the
-		/// stream is absent, or write access is asked of a read-only storage. Only the access bits of
-		/// grfMode count (OLE32 opens child streams share-exclusive whatever the caller's sharing bits).
+		/// Opens the named stream of the root storage as a COM IStream; false when the stream is absent.
+		/// grfMode is accepted for the call's shape: the stream is writable when the storage is.
 		/// </summary>
 		public bool OpenStream(out IStream stream, string name, uint grfMode)
 		{
 			stream = null;
-			if (m_root == null || string.IsNullOrEmpty(name))
-				return false;
-
-			uint access = grfMode & STGM_ACCESS_MASK;
-			bool wantWrite = access == STGM_WRITE || access == STGM_READWRITE;
-			if (wantWrite && !m_writable)
-				return false;
-
 			CfbStream cfb;
-			try
-			{
-				if (!m_root.TryOpenStream(name, out cfb))
-					return false;
-			}
-			catch (IOException)
-			{
+			if (!m_root.TryOpenStream(name, out cfb))
 				return false;
-			}
-
-			ManagedCfbStream managed = new ManagedCfbStream(this, cfb, name, wantWrite);
-			stream = WrapAsComObject(managed);
+			stream = WrapAsComObject(new ManagedCfbStream(this, cfb, name));
 			return true;
 		}
 
@@ -134,7 +96,7 @@ namespace nsStructStorage
 		{
 			if (m_root != null)
 			{
-				if (m_transacted && m_writable)
+				if (m_transacted)
 					m_root.Revert();
 				m_root.Dispose();
 				m_root = null;
@@ -146,8 +108,6 @@ namespace nsStructStorage
 		/// </summary>
 		internal void CommitRoot()
 		{
-			if (m_root == null || !m_writable)
-				return;
 			if (m_transacted)
 				m_root.Commit();
 			else
@@ -159,7 +119,7 @@ namespace nsStructStorage
 		/// </summary>
 		internal void RevertRoot()
 		{
-			if (m_root != null && m_transacted && m_writable)
+			if (m_transacted)
 				m_root.Revert();
 		}
 
@@ -199,27 +159,21 @@ namespace nsStructStorage
 	public class ManagedCfbStream : IStream
 	{
 		private const int STG_E_INVALIDFUNCTION = unchecked((int)0x80030001);
-		private const int STG_E_ACCESSDENIED = unchecked((int)0x80030005);
-		private const int STG_E_INVALIDPOINTER = unchecked((int)0x80030009);
 
 		private readonly StructStorage m_owner;
 		private readonly CfbStream m_stream;
 		private readonly string m_name;
-		private readonly bool m_writable;
 		private long m_position;
 
-		internal ManagedCfbStream(StructStorage owner, CfbStream stream, string name, bool writable)
+		internal ManagedCfbStream(StructStorage owner, CfbStream stream, string name)
 		{
 			m_owner = owner;
 			m_stream = stream;
 			m_name = name;
-			m_writable = writable;
 		}
 
 		public void Read(byte[] pv, int cb, IntPtr pcbRead)
 		{
-			if (pv == null)
-				throw new COMException("Read buffer is null", STG_E_INVALIDPOINTER);
 			int count = Math.Min(cb, pv.Length);
 			int total = 0;
 			m_stream.Seek(m_position, SeekOrigin.Begin);
@@ -237,10 +191,6 @@ namespace nsStructStorage
 
 		public void Write(byte[] pv, int cb, IntPtr pcbWritten)
 		{
-			if (!m_writable)
-				throw new COMException("Stream " + m_name + " is open read-only", STG_E_ACCESSDENIED);
-			if (pv == null)
-				throw new COMException("Write buffer is null", STG_E_INVALIDPOINTER);
 			int count = Math.Min(cb, pv.Length);
 			m_stream.Seek(m_position, SeekOrigin.Begin);
 			m_stream.Write(pv, 0, count);
@@ -251,26 +201,15 @@ namespace nsStructStorage
 
 		public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
 		{
-			long basePos;
-			switch (dwOrigin)
-			{
-				case 0: basePos = 0; break;                 // STREAM_SEEK_SET
-				case 1: basePos = m_position; break;        // STREAM_SEEK_CUR
-				case 2: basePos = m_stream.Length; break;   // STREAM_SEEK_END
-				default: throw new COMException("Bad seek origin", STG_E_INVALIDFUNCTION);
-			}
-			long newPos = basePos + dlibMove;
-			if (newPos < 0)
-				throw new COMException("Seek before the start of the stream", STG_E_INVALIDFUNCTION);
-			m_position = newPos;
+			// dwOrigin: 0 STREAM_SEEK_SET, 1 STREAM_SEEK_CUR, 2 STREAM_SEEK_END.
+			long basePos = dwOrigin == 0 ? 0 : dwOrigin == 1 ? m_position : m_stream.Length;
+			m_position = basePos + dlibMove;
 			if (plibNewPosition != IntPtr.Zero)
-				Marshal.WriteInt64(plibNewPosition, newPos);
+				Marshal.WriteInt64(plibNewPosition, m_position);
 		}
 
 		public void SetSize(long libNewSize)
 		{
-			if (!m_writable)
-				throw new COMException("Stream " + m_name + " is open read-only", STG_E_ACCESSDENIED);
 			m_stream.SetLength(libNewSize);
 		}
 
@@ -307,8 +246,6 @@ namespace nsStructStorage
 		/// </summary>
 		public void Commit(int grfCommitFlags)
 		{
-			if (!m_writable)
-				return;
 			m_stream.Flush();
 			m_owner.CommitRoot();
 		}
@@ -337,11 +274,9 @@ namespace nsStructStorage
 		public void Stat(out STATSTG pstatstg, int grfStatFlag)
 		{
 			pstatstg = new STATSTG();
-			// STATFLAG_NONAME (1) leaves the name out.
-			pstatstg.pwcsName = (grfStatFlag & 1) != 0 ? null : m_name;
+			pstatstg.pwcsName = m_name;
 			pstatstg.type = 2; // STGTY_STREAM
 			pstatstg.cbSize = m_stream.Length;
-			pstatstg.grfMode = m_writable ? (int)StructStorage.STGM_READWRITE : 0;
 		}
 
 		/// <summary>
@@ -349,7 +284,7 @@ namespace nsStructStorage
 		/// </summary>
 		public void Clone(out IStream ppstm)
 		{
-			ManagedCfbStream copy = new ManagedCfbStream(m_owner, m_stream, m_name, m_writable);
+			ManagedCfbStream copy = new ManagedCfbStream(m_owner, m_stream, m_name);
 			copy.m_position = m_position;
 			ppstm = StructStorage.WrapAsComObject(copy);
 		}

@@ -52,10 +52,10 @@ namespace callerel.tests
             return ms.ToArray();
         }
 
-        private void Write(byte[] svHeader, double[] nodes = null, bool[] flagged = null, string path = null)
+        private void Write(byte[] svHeader, bool[] flagged = null, string path = null)
         {
             byte[] header = S2FileWriters.AttributeHeaderStream(100.0, 300.0, 200.0, 250.0, 15.0, NumI, NumJ, 1, 2);
-            S2FileWriters.WriteAttributeFile(path ?? m_path, header, svHeader, nodes ?? Nodes, flagged ?? Flagged);
+            S2FileWriters.WriteAttributeFile(path ?? m_path, header, svHeader, Nodes, flagged ?? Flagged);
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace callerel.tests
                 // A rectangle across all nine tiles, read against GetPick.
                 IndexRect rect = new IndexRect(103, 205, 117, 224);
                 float[][] picks = NewArray(rect.NumI, rect.NumJ, 0f);
-                BitSurface autoMask = new BitSurface(rect.NumI, rect.NumJ);
+                BitSurface autoMask = new BitSurface(0, 0, rect.NumI, rect.NumJ);
                 pf.GetPicks(new IndexRange(rect), picks, autoMask);
                 foreach (Index2 p in rect)
                 {
@@ -112,7 +112,7 @@ namespace callerel.tests
             List<PropertyChangedEventArgs> events = new List<PropertyChangedEventArgs>();
             IndexRect rect = new IndexRect(104, 207, 113, 221);
             float[][] picks = NewArray(rect.NumI, rect.NumJ, 0f);
-            BitSurface autoMask = new BitSurface(rect.NumI, rect.NumJ);
+            BitSurface autoMask = new BitSurface(0, 0, rect.NumI, rect.NumJ);
             foreach (Index2 p in rect)
             {
                 picks[p.i - 104][p.j - 207] = p.i * 0.5f - p.j * 0.125f;

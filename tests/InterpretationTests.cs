@@ -155,7 +155,7 @@ namespace callerel.tests
 
             var st = (GeoObjStorage)si.Storages;
             Assert.Equal(new[] { 3, 7 }, st.GetSeismic3DLayer().Select(s => s.ID));
-            var north = (SeismicSurvey3D)st.GetSeismic3DLayer()[1];
+            var north = (SeismicSurvey3D)st.GetSeismic3DLayer().ElementAt(1);
             Assert.Equal("North3D", north.Name);
             Assert.Equal(100f, north.Datum);
             Assert.Equal(new[] { 0.5f, 90f, 2f }, new[] { north.MatchParams.StaticShift, north.MatchParams.Phase, north.MatchParams.Gain });
@@ -166,7 +166,7 @@ namespace callerel.tests
             Assert.Equal(new[] { "t1.cmp", "t2.cmp" }, north.TimesliceVersions.Select(v => v.FileName));
             Assert.Equal(version >= 2 ? "TH2" : null, north.TimesliceVersions[1].HsfID);
             Assert.Equal(1, north.ActiveVersion);
-            Assert.True(float.IsNaN(((SeismicSurvey3D)st.GetSeismic3DLayer()[0]).Datum));
+            Assert.True(float.IsNaN(((SeismicSurvey3D)st.GetSeismic3DLayer().ElementAt(0)).Datum));
 
             // 2D lines ordered by ID; only the one of a known vintage joins it
             Assert.Equal(new[] { 4, 12 }, st.GetSeismic2DLayer().Select(s => s.ID));
@@ -177,7 +177,7 @@ namespace callerel.tests
             Assert.Equal(50f, vint.Datum);
             Assert.Equal(3f, vint.WaveMatch.Gain);
             Assert.Equal(0x00FF8040u, vint.Color);
-            var line12 = (SeismicSurvey2D)st.GetSeismic2DLayer()[1];
+            var line12 = (SeismicSurvey2D)st.GetSeismic2DLayer().ElementAt(1);
             Assert.Equal("l12.sgy", line12.MainVersions.Single().FileName);
             Assert.True(float.IsNaN(line12.Datum));
 
@@ -323,7 +323,7 @@ namespace callerel.tests
             Assert.True(storedAtEvent);
             Assert.Equal(GeoObjectEventArgs.EventType.Remove, events.Single().Type);
             Assert.Equal(new[] { 5, 8 }, st.GetSeismic3DLayer().Select(s => s.ID));
-            Assert.Equal(0, st.GetMappingGridLayer().Count);
+            Assert.Empty(st.GetMappingGridLayer());
         }
 
         [Fact]

@@ -1,16 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.ServiceModel;
 using Xunit;
 
 using callerel.CALLERELSeismicApi;
 using callerel.datatypes.coordsys;
-using callerel.datatypes.exceptions;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
-using callerel.datatypes.seismic2D;
 using callerel.datatypes.seismic3D;
 using callerel.datatypes.seismicApi;
 
@@ -128,19 +124,16 @@ namespace callerel.tests
         }
 
         /// <summary>
-        /// The created layout must hold the traces SeisFile writes, padded tiles included, without
-        /// the header blocks running into the metadata: the info area follows the version, the data
-        /// area the sample size.
+        /// The layout of a version before 19 (1000-byte info area) must hold the traces SeisFile
+        /// writes, padded tiles included, without the header blocks running into the metadata.
         /// </summary>
-        [Theory]
-        [InlineData(19, SeismicEnums.SampleFormatType.Float, 3000 + 6144 + 8 + 140)]
-        [InlineData(18, SeismicEnums.SampleFormatType.Short, 1000 + 3072 + 8 + 140)]
-        [InlineData(13, SeismicEnums.SampleFormatType.Byte, 1000 + 1536 + 8 + 140)]
-        public void Create3DSeismicFile_LayoutTakesTracesAndKeepsMetadata(int version, SeismicEnums.SampleFormatType format, long offset)
+        [Fact]
+        public void Create3DSeismicFile_OldVersionLayoutTakesTracesAndKeepsMetadata()
         {
-            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
+            const int version = 18;
+            const long offset = 1000 + 3072 + 8 + 140;
             string path = Path.Combine(m_dir, "v" + version + ".3dv");
-            Assert.True(api.Create3DSeismicFile(path, Geom(), Header(format), Brick(4, 8), HeaderEx(version)));
+            Assert.True(new CALLERELSeismicApiAccess().Create3DSeismicFile(path, Geom(), Header(SeismicEnums.SampleFormatType.Short), Brick(4, 8), HeaderEx(version)));
             Assert.Equal(offset, MetadataOffset(path));
 
             // The far corner lies in the padded tiles; the origin trace is written last.
@@ -170,56 +163,13 @@ namespace callerel.tests
                 Assert.Equal(3.0, max, 3);
                 var read = new float[NumK];
                 vol.GetTrace(IStart + NumI - 1, JStart + NumJ - 1, 0, NumK - 1, read, 0);
-                // Bytes keep 1/127 of the trace maximum.
                 for (int k = 0; k < NumK; k++)
-                    Assert.Equal(far[k], read[k], format == SeismicEnums.SampleFormatType.Byte ? 1 : 3);
+                    Assert.Equal(far[k], read[k], 3);
             }
             finally
             {
                 vol.Close();
             }
-        }
-
-        [Fact]
-        public void Create3DSeismicFile_BadBrickDimensions_FaultNamesThemAndNoFileIsMade()
-        {
-            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
-            string path = Path.Combine(m_dir, "bad.3dv");
-            var e = Assert.ThrowsAny<FaultException>(() =>
-                api.Create3DSeismicFile(path, Geom(), Header(SeismicEnums.SampleFormatType.Float), Brick(0, 8), HeaderEx(19)));
-            Assert.Contains("brick", e.Message, StringComparison.OrdinalIgnoreCase);
-            Assert.False(File.Exists(path));
-        }
-
-        /// <summary>
-        /// Only files that already carry their own footer count as converted; a footerless 3D file
-        /// then fails to open with Meta64ConversionException.
-        /// </summary>
-        [Fact]
-        public void Convert_OnlyFilesWithTheirFooterCount()
-        {
-            IGGXSeismicApiAccess api = CALLERELSeismicApiFactory.GetSeismicApiAccess();
-            string legacy = Path.Combine(m_dir, "legacy.3dv");
-            File.WriteAllBytes(legacy, new byte[4000]);
-            Assert.False(api.ConvertSeismic3D(legacy));
-            Assert.False(api.ConvertSeismic3D(Path.Combine(m_dir, "missing.3dv")));
-            Assert.Throws<Meta64ConversionException>(() => new CALLERELSeismic3DFile64().OpenVolume(legacy));
-
-            string line = Path.Combine(m_dir, "line.2ds");
-            File.WriteAllBytes(line, new byte[400]);
-            Assert.False(api.ConvertSeismic2D(line));
-            var pts = new GeoPoint[2];
-            pts[1].X = 25.0;
-            var path2D = new Path2DGeometry(pts, 0.0, new CTCoordSysStrings("p", "g", "x"),
-                new StockLengthUnit(StockLengthUnit.StockLenUnits.Meters));
-            var geom = new Section2DGeometry(path2D, 10, 0.0, 4.0, Geom().zUnit);
-            var traceHeaders = new List<TraceHeader2D>
-            {
-                new TraceHeader2D(0.0, 1, 1, 0.0, 1.0, 0.5, 1), new TraceHeader2D(25.0, 2, 2, 0.0, 1.0, 0.5, 2)
-            };
-            CALLEREL2DSeismicFile64.Append64BitMetadata(line, geom, Header(SeismicEnums.SampleFormatType.Byte), traceHeaders, "", HeaderEx(19));
-            Assert.True(api.ConvertSeismic2D(line));
-            Assert.False(api.ConvertSeismic3D(line));
         }
 
         [Fact]

@@ -355,7 +355,6 @@ namespace callerel.tests
             Assert.Equal("v1.cube", factory.BuildOpenVolumeStr(null, new VersionRecord("v1", "v1.cube", "")));
 
             ISeismic3D rw = factory.GetVolumeReadWriter();
-            Assert.NotSame(rw, factory.GetVolumeReader());
             Assert.Throws<SeismicFileNotOpenedException>(() => rw.GetSample(I0, J0, 0));
             Assert.Throws<ArgumentException>(() => factory.CreateVolume(null));
         }

@@ -69,7 +69,7 @@ namespace callerel.tests
         public void J9_BlocksWithoutSurfaces_CoverTheRangeInOrder()
         {
             IndexRange range = V.Range3(102, 203, 4, 117, 215, 20);
-            IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(), null);
+            IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(null, 0f, 0f), null);
             HashSet<Index2> seen = new HashSet<Index2>();
             int n = 0;
             while (e.MoveNext())
@@ -143,7 +143,7 @@ namespace callerel.tests
         public void J9_OverlapWindow_ApronsFromNeighboursAndNearestSurveyEdge()
         {
             IndexRange range = V.Range3(V.I0, V.J0, 0, V.I0 + V.NI - 1, V.J0 + V.NJ - 1, V.NK - 1);
-            IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(), new BitKernel(2));
+            IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(null, 0f, 0f), new BitKernel(2));
             int n = 0;
             while (e.MoveNext())
             {
@@ -174,9 +174,9 @@ namespace callerel.tests
         [Fact]
         public void J9_RequestsOutsideTheVolumeAreRefused()
         {
-            Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(150, 250, 0, 160, 260, 5), new TraceBlockControl(), null));
-            Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, V.NK), new TraceBlockControl(), null));
-            Assert.Throws<ArgumentException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, 5), new TraceBlockControl(), new BitKernel(3, 5)));
+            Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(150, 250, 0, 160, 260, 5), new TraceBlockControl(null, 0f, 0f), null));
+            Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, V.NK), new TraceBlockControl(null, 0f, 0f), null));
+            Assert.Throws<ArgumentException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, 5), new TraceBlockControl(null, 0f, 0f), new BitKernel(3, 5)));
             TraceBlockControl badSurface = new TraceBlockControl(new List<float[][]> { new[] { new float[2], new float[2] } }, 0f, 0f);
             Assert.Throws<ArgumentException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, 5), badSurface, null));
         }

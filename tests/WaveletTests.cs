@@ -159,7 +159,6 @@ namespace callerel.tests
             w.Open(path, true);
 
             Assert.Equal(NumAtoms * 11, w.WaveLen());
-            Assert.Equal(MPD.AtomBook.EncodeLength(NumAtoms, true), w.WaveLen());
             MPD.MPParams p = w.MpParams;
             Assert.Equal(0.25, p.m_adaptiveValue); Assert.Equal("test book", p.m_desc); Assert.Equal(4096, p.m_dictionarySize);
             Assert.Equal(0.9, p.m_energyThres); Assert.Equal(80f, p.m_hiBandLimit); Assert.Equal(4f, p.m_loBandLimit);

@@ -30,39 +30,19 @@ namespace callerel.CALLERELSeismicApi
 		/// </summary>
 		private const int kLargeInfoVersion = 19;
 
-		public CALLERELSeismicApiAccess()
-		{
-		}
-
 		/// <summary>
 		/// true when the file already holds readable 64-bit metadata, so SeisFile opens it
-		/// natively; false for a missing file and for one without the footer, whose legacy header
-		/// cannot be read here.
+		/// natively; false for one without the footer, whose legacy header cannot be read here.
 		/// </summary>
 		public bool ConvertSeismic3D(string fileName)
 		{
-			if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
-				return false;
-			using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using (FileStream fs = File.OpenRead(fileName))
 			{
-				if (fs.Length < 24)
-					return false;
 				VolumeGeometry geom = null;
 				SeismicHeader header = null;
 				CALLERELSeismic3DBrickInfo brickInfo = null;
 				CALLERELSeismicHeaderEx headerEx = null;
-				try
-				{
-					return SeisFile.Read64BitMetadata(fs, ref geom, ref header, ref brickInfo, ref headerEx);
-				}
-				catch (InvalidDataException)
-				{
-					return false;
-				}
-				catch (EndOfStreamException)
-				{
-					return false;
-				}
+				return SeisFile.Read64BitMetadata(fs, ref geom, ref header, ref brickInfo, ref headerEx);
 			}
 		}
 
@@ -71,29 +51,14 @@ namespace callerel.CALLERELSeismicApi
 		/// </summary>
 		public bool ConvertSeismic2D(string fileName)
 		{
-			if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
-				return false;
-			using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			using (FileStream fs = File.OpenRead(fileName))
 			{
-				if (fs.Length < 24)
-					return false;
 				Section2DGeometry geom = null;
 				SeismicHeader header = null;
 				List<TraceHeader2D> traceHeaders = null;
 				string charHeader = null;
 				CALLERELSeismicHeaderEx headerEx = null;
-				try
-				{
-					return SeisFile2D.Read64BitMetadata(fs, ref geom, ref header, ref traceHeaders, ref charHeader, ref headerEx);
-				}
-				catch (InvalidDataException)
-				{
-					return false;
-				}
-				catch (EndOfStreamException)
-				{
-					return false;
-				}
+				return SeisFile2D.Read64BitMetadata(fs, ref geom, ref header, ref traceHeaders, ref charHeader, ref headerEx);
 			}
 		}
 
@@ -101,47 +66,14 @@ namespace callerel.CALLERELSeismicApi
 		/// Creates (or replaces) fileName as an empty volume: the info area (sized by
 		/// headerEx.m_version), the data area of whole tiles, the live-flag block with no trace live
 		/// and the trace-max block, then the 64-bit metadata footer. The file can then be opened
-		/// for write. Arguments that cannot describe a readable volume throw; false when the file
-		/// cannot be written.
+		/// for write. false when the file cannot be written.
 		/// </summary>
 		public bool Create3DSeismicFile(string fileName, VolumeGeometry geom, SeismicHeader header, CALLERELSeismic3DBrickInfo brickInfo, CALLERELSeismicHeaderEx headerEx)
 		{
-			if (string.IsNullOrEmpty(fileName))
-				throw new ArgumentNullException("fileName");
-			if (geom == null || geom.GridGeom == null)
-				throw new ArgumentNullException("geom");
-			if (header == null)
-				throw new ArgumentNullException("header");
-			if (brickInfo == null)
-				throw new ArgumentNullException("brickInfo");
-			if (headerEx == null)
-				throw new ArgumentNullException("headerEx");
-
 			GridGeometry grid = geom.GridGeom;
-			// The metadata writer needs both to store the coordinate system and the units.
-			if (grid.CoordSys == null || geom.zUnit == null)
-				throw new ArgumentException("The volume geometry needs a coordinate system and a Z unit", "geom");
-			if (grid.NumI <= 0 || grid.NumJ <= 0 || geom.NumK <= 0)
-				throw new ArgumentException("A volume needs at least one trace and one sample", "geom");
 			int xyTileSize = brickInfo.m_brickDims.m_xyTileSize;
 			int zTileSize = brickInfo.m_brickDims.m_zTileSize;
-			// The limits SeisFile checks when it reads the metadata back.
-			if (xyTileSize <= 0 || zTileSize <= 0 || (long)xyTileSize * xyTileSize * zTileSize > int.MaxValue)
-				throw new ArgumentException("Invalid brick dimensions", "brickInfo");
-			long numTraces = (long)grid.NumI * grid.NumJ;
-			if (numTraces * sizeof(float) > int.MaxValue)
-				throw new ArgumentException("Too many traces for one volume", "geom");
 			int sampleSize = SeismicEnums.NumBytes(header.m_sampleFormat);
-			if (sampleSize <= 0)
-				throw new ArgumentException("Samples of this format have no fixed size", "header");
-
-			// The metadata block stores these strings; a missing one is stored empty.
-			if (header.m_datasetName == null) header.m_datasetName = "";
-			if (header.m_procDescription == null) header.m_procDescription = "";
-			if (header.m_version == null) header.m_version = "";
-			if (headerEx.m_customerName == null) headerEx.m_customerName = "";
-			if (headerEx.m_locationName == null) headerEx.m_locationName = "";
-			if (headerEx.m_ownerName == null) headerEx.m_ownerName = "";
 
 			long fileSize = CalcBlocksSize(grid.NumI, grid.NumJ, geom.NumK, xyTileSize, zTileSize, sampleSize, headerEx.m_version);
 			try

@@ -1,6 +1,7 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Xml;
 
 namespace callerel.datatypes.seismicApi
 {
@@ -28,14 +29,10 @@ namespace callerel.datatypes.seismicApi
 
 		/// <summary>
 		/// Binding of IGGXSeismicApiAccess: TCP without message security (local calls only).
-		/// Creating a large volume writes the whole file, hence the long send timeout.
 		/// </summary>
 		public static Binding GetBinding()
 		{
-			NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-			binding.SendTimeout = TimeSpan.FromMinutes(10);
-			binding.ReceiveTimeout = TimeSpan.FromMinutes(10);
-			return binding;
+			return new NetTcpBinding(SecurityMode.None);
 		}
 
 		/// <summary>
@@ -47,12 +44,7 @@ namespace callerel.datatypes.seismicApi
 			NetTcpBinding binding = (NetTcpBinding)GetBinding();
 			binding.MaxReceivedMessageSize = int.MaxValue;
 			binding.MaxBufferSize = int.MaxValue;
-			binding.MaxBufferPoolSize = int.MaxValue;
-			binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
-			binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-			binding.ReaderQuotas.MaxDepth = int.MaxValue;
-			binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-			binding.ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
+			binding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
 			return binding;
 		}
 	}

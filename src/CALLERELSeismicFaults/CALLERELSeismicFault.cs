@@ -21,11 +21,6 @@ namespace callerel.CALLERELSeismicFaults
         private byte m_colorB;
         private bool m_display;
 
-        public CALLERELSeismicFault()
-        {
-            m_display = false;
-        }
-
         public string Name
         {
             get { return m_name; }

@@ -46,8 +46,6 @@ namespace callerel.SeismicService
 		public void SetMapExtents(double west, double south, double east, double north)
 		{
 			CheckMapControl();
-			if (!(west < east) || !(south < north))
-				throw new ArgumentException(string.Format("Empty map extents: west {0} east {1} south {2} north {3}", west, east, south, north));
 			m_west = west;
 			m_south = south;
 			m_east = east;
@@ -61,8 +59,6 @@ namespace callerel.SeismicService
 		public void SetLayers(string[] layerNames)
 		{
 			CheckMapControl();
-			if (layerNames == null)
-				throw new ArgumentNullException("layerNames");
 			m_layers = new List<string>(layerNames);
 			m_selectedLayers.Clear();
 		}
@@ -121,8 +117,6 @@ namespace callerel.SeismicService
 		/// </summary>
 		public MemoryStream TestRawBytes(int numBytes)
 		{
-			if (numBytes < 0)
-				throw new ArgumentOutOfRangeException("numBytes");
 			byte[] bytes = new byte[numBytes];
 			for (int i = 0; i < numBytes; i++)
 				bytes[i] = (byte)i;
@@ -130,12 +124,10 @@ namespace callerel.SeismicService
 		}
 
 		/// <summary>
-		/// The number of bytes the stream holds; a missing stream holds none.
+		/// The number of bytes the stream holds.
 		/// </summary>
 		public int SendRawBytes(MemoryStream ms)
 		{
-			if (ms == null)
-				return 0;
 			return (int)ms.Length;
 		}
 

@@ -25,9 +25,9 @@ namespace callerel.SeismicService
 	public static class SeismicServiceProgram
 	{
 		/// <summary>
-		/// Seconds without a request before the service exits; the first argument overrides it.
+		/// Seconds without a request before the service exits.
 		/// </summary>
-		private const int kDefaultIdleSeconds = 60;
+		private const int kIdleSeconds = 60;
 		/// <summary>
 		/// Attempts to open the endpoints while a running copy may be closing its own.
 		/// </summary>
@@ -39,15 +39,8 @@ namespace callerel.SeismicService
 		/// </summary>
 		private const int kMaxSessions = 200;
 
-		public static int Main(string[] args)
+		public static int Main()
 		{
-			int idleSeconds = kDefaultIdleSeconds;
-			if (args.Length > 0 && (!int.TryParse(args[0], out idleSeconds) || idleSeconds <= 0))
-			{
-				Console.Error.WriteLine("usage: {0} [idle seconds]", ServiceConfig._serviceExeName);
-				return 2;
-			}
-
 			int workers, ports;
 			ThreadPool.GetMinThreads(out workers, out ports);
 			ThreadPool.SetMinThreads(Math.Max(workers, kMaxSessions), Math.Max(ports, kMaxSessions));
@@ -76,7 +69,7 @@ namespace callerel.SeismicService
 					Thread.Sleep(500);
 					continue;
 				}
-				activity.WaitUntilIdle(TimeSpan.FromSeconds(idleSeconds));
+				activity.WaitUntilIdle(TimeSpan.FromSeconds(kIdleSeconds));
 				CloseHost(layerHost);
 				CloseHost(apiHost);
 				return 0;
@@ -88,14 +81,6 @@ namespace callerel.SeismicService
 		{
 			ServiceHost host = new ServiceHost(serviceType);
 			host.AddServiceEndpoint(contract, binding, address);
-			// Exceptions of the service reach the client with their message.
-			ServiceDebugBehavior debug = host.Description.Behaviors.Find<ServiceDebugBehavior>();
-			if (debug == null)
-			{
-				debug = new ServiceDebugBehavior();
-				host.Description.Behaviors.Add(debug);
-			}
-			debug.IncludeExceptionDetailInFaults = true;
 			host.Description.Behaviors.Add(activity);
 			ServiceThrottlingBehavior throttle = new ServiceThrottlingBehavior();
 			throttle.MaxConcurrentSessions = kMaxSessions;
@@ -139,18 +124,16 @@ namespace callerel.SeismicService
 	}
 
 	/// <summary>
-	/// Counts requests of every endpoint it is added to: the time of the last one and how many
-	/// are being served.
+	/// Notes the time of the last request or reply of every endpoint it is added to. Closing the
+	/// hosts afterwards lets a request still being served finish.
 	/// </summary>
 	internal class ActivityMonitor : IServiceBehavior, IDispatchMessageInspector
 	{
 		private readonly object m_lock = new object();
 		private DateTime m_lastActivity = DateTime.UtcNow;
-		private int m_inFlight;
-		private static readonly TimeSpan kLongestRequest = TimeSpan.FromMinutes(15);
 
 		/// <summary>
-		/// Returns once no request has been served or started for idleTime.
+		/// Returns once no request has come and no reply has gone for idleTime.
 		/// </summary>
 		public void WaitUntilIdle(TimeSpan idleTime)
 		{
@@ -159,10 +142,7 @@ namespace callerel.SeismicService
 				TimeSpan wait;
 				lock (m_lock)
 				{
-					// A request counts as served once the binding's timeouts are long past, even if
-					// its reply was never sent.
-					bool serving = m_inFlight > 0 && DateTime.UtcNow - m_lastActivity < kLongestRequest;
-					wait = serving ? idleTime : m_lastActivity + idleTime - DateTime.UtcNow;
+					wait = m_lastActivity + idleTime - DateTime.UtcNow;
 				}
 				if (wait <= TimeSpan.Zero)
 					return;
@@ -172,19 +152,19 @@ namespace callerel.SeismicService
 
 		public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
 		{
-			lock (m_lock)
-			{
-				m_inFlight++;
-				m_lastActivity = DateTime.UtcNow;
-			}
+			Touch();
 			return null;
 		}
 
 		public void BeforeSendReply(ref Message reply, object correlationState)
 		{
+			Touch();
+		}
+
+		private void Touch()
+		{
 			lock (m_lock)
 			{
-				m_inFlight--;
 				m_lastActivity = DateTime.UtcNow;
 			}
 		}

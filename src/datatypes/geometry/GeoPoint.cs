@@ -18,10 +18,5 @@ namespace callerel.datatypes.geometry
             X = x;
             Y = y;
         }
-
-        public override string ToString()
-        {
-            return String.Format("({0}, {1})", X, Y);
-        }
     }
 }

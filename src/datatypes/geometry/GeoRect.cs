@@ -55,10 +55,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public double GetDistanceSquared(double[] point)
         {
-            if (point == null)
-            {
-                throw new ArgumentNullException("point");
-            }
             double sum = 0.0;
             int dims = Math.Min(point.Length, Math.Min(m_min.Length, m_max.Length));
             for (int d = 0; d < dims; d++)
@@ -75,11 +71,6 @@ namespace callerel.datatypes.geometry
                 sum += delta * delta;
             }
             return sum;
-        }
-
-        public override string ToString()
-        {
-            return String.Format("[({0}, {1}) - ({2}, {3})]", m_min[0], m_min[1], m_max[0], m_max[1]);
         }
     }
 }

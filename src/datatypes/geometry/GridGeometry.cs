@@ -62,10 +62,6 @@ namespace callerel.datatypes.geometry
                             double xInterval, double yInterval, double angle, double datum,
                             ICoordSysInfo coordSys, ILengthUnit xyUnit)
         {
-            if (numI < 0 || numJ < 0)
-            {
-                throw new ArgumentOutOfRangeException(numI < 0 ? "numI" : "numJ", "Grid dimensions cannot be negative");
-            }
             m_numI = numI;
             m_numJ = numJ;
             m_iStart = startI;

@@ -1,5 +1,3 @@
-using System;
-
 namespace callerel.datatypes.geometry
 {
     /// <summary>
@@ -15,10 +13,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public Index(int[] components)
         {
-            if (components == null)
-            {
-                throw new ArgumentNullException("components");
-            }
             m_components = (int[])components.Clone();
         }
 
@@ -61,17 +55,12 @@ namespace callerel.datatypes.geometry
         {
             return new Index(new int[] { p.i, p.j });
         }
-
-        public override string ToString()
-        {
-            return "(" + String.Join(", ", m_components) + ")";
-        }
     }
 
     /// <summary>
     /// The inline and crossline grid index of one position.
     /// </summary>
-    public struct Index2 : IEquatable<Index2>
+    public struct Index2
     {
         private readonly int m_i;
         private readonly int m_j;
@@ -90,26 +79,6 @@ namespace callerel.datatypes.geometry
         public int j
         {
             get { return m_j; }
-        }
-
-        public bool Equals(Index2 other)
-        {
-            return m_i == other.m_i && m_j == other.m_j;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Index2 && Equals((Index2)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return (m_i * 397) ^ m_j;
-        }
-
-        public override string ToString()
-        {
-            return String.Format("({0}, {1})", m_i, m_j);
         }
     }
 
@@ -135,11 +104,6 @@ namespace callerel.datatypes.geometry
         public double j
         {
             get { return m_j; }
-        }
-
-        public override string ToString()
-        {
-            return String.Format("({0}, {1})", m_i, m_j);
         }
     }
 }

@@ -37,14 +37,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public IndexRange(Index start, Index end, Index incr)
         {
-            if (start == null || end == null)
-            {
-                throw new ArgumentNullException(start == null ? "start" : "end");
-            }
-            if (start.Length < 2 || end.Length != start.Length)
-            {
-                throw new ArgumentException("An index range needs start and end of the same dimension, at least 2");
-            }
             int dims = start.Length;
             m_start = new int[dims];
             m_end = new int[dims];
@@ -54,10 +46,6 @@ namespace callerel.datatypes.geometry
                 m_start[d] = start[d];
                 m_end[d] = end[d];
                 m_incr[d] = (incr != null && d < incr.Length) ? incr[d] : 1;
-                if (m_incr[d] <= 0)
-                {
-                    throw new ArgumentOutOfRangeException("incr", "Index range increments must be positive");
-                }
             }
         }
 
@@ -68,10 +56,6 @@ namespace callerel.datatypes.geometry
         public IndexRange(Index start, Index end, Index incr, int fixedDim)
             : this(start, end, incr)
         {
-            if (fixedDim < 0 || fixedDim >= m_start.Length)
-            {
-                throw new ArgumentOutOfRangeException("fixedDim");
-            }
             m_fixedDim = fixedDim;
             m_end[fixedDim] = m_start[fixedDim];
         }
@@ -83,11 +67,6 @@ namespace callerel.datatypes.geometry
         public IndexRange(Index start, Index end, Index incr, BitSurface mask)
             : this(start, end, incr)
         {
-            if (mask != null && !IsEmptyFootprint() &&
-                !(mask.Covers(m_start[0], m_start[1]) && mask.Covers(m_end[0], m_end[1])))
-            {
-                throw new ArgumentException("The mask must cover the range's inline/crossline footprint");
-            }
             m_mask = mask;
         }
 
@@ -97,10 +76,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public IndexRange(IList<Index2> ptList)
         {
-            if (ptList == null || ptList.Count == 0)
-            {
-                throw new ArgumentException("A point-list range needs at least one point");
-            }
             m_start = new int[] { int.MaxValue, int.MaxValue };
             m_end = new int[] { int.MinValue, int.MinValue };
             m_incr = new int[] { 1, 1 };
@@ -223,14 +198,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public static IndexRange ReorderDimensions(IndexRange r, int[] dims)
         {
-            if (r == null)
-            {
-                throw new ArgumentNullException("r");
-            }
-            if (dims == null || dims.Length < 2)
-            {
-                throw new ArgumentException("At least two dimensions must be kept");
-            }
             int[] start = new int[dims.Length];
             int[] end = new int[dims.Length];
             int[] incr = new int[dims.Length];
@@ -238,10 +205,6 @@ namespace callerel.datatypes.geometry
             for (int k = 0; k < dims.Length; k++)
             {
                 int d = dims[k];
-                if (d < 0 || d >= r.Dims)
-                {
-                    throw new ArgumentOutOfRangeException("dims");
-                }
                 start[k] = r.m_start[d];
                 end[k] = r.m_end[d];
                 incr[k] = r.m_incr[d];
@@ -281,16 +244,6 @@ namespace callerel.datatypes.geometry
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        private bool IsEmptyFootprint()
-        {
-            return m_end[0] < m_start[0] || m_end[1] < m_start[1];
-        }
-
-        public override string ToString()
-        {
-            return String.Format("{0}..{1} step {2}", Start, End, Incr);
         }
     }
 }

@@ -168,11 +168,6 @@ namespace callerel.datatypes.geometry
         {
             return GetEnumerator();
         }
-
-        public override string ToString()
-        {
-            return String.Format("[{0}..{1}, {2}..{3}]", m_startI, m_endI, m_startJ, m_endJ);
-        }
     }
 
     /// <summary>

@@ -16,10 +16,6 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public OrientedBox(GeoRect localBox, AffineTransform2D toWorld)
         {
-            if (localBox == null || toWorld == null)
-            {
-                throw new ArgumentNullException(localBox == null ? "localBox" : "toWorld");
-            }
             double x0 = localBox.Min[0], y0 = localBox.Min[1], x1 = localBox.Max[0], y1 = localBox.Max[1];
             m_corners = new GeoPoint[]
             {
@@ -28,14 +24,6 @@ namespace callerel.datatypes.geometry
                 toWorld.Transform(x1, y1),
                 toWorld.Transform(x0, y1)
             };
-        }
-
-        /// <summary>
-        /// The four world corners, in order around the box.
-        /// </summary>
-        public GeoPoint[] Corners
-        {
-            get { return (GeoPoint[])m_corners.Clone(); }
         }
     }
 }

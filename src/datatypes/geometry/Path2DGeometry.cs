@@ -19,10 +19,6 @@ namespace callerel.datatypes.geometry
 
         public Path2DGeometry(GeoPoint[] pts, double datum, ICoordSysInfo coordSys, ILengthUnit xyUnit)
         {
-            if (pts == null)
-            {
-                throw new ArgumentNullException("pts");
-            }
             m_pts = (GeoPoint[])pts.Clone();
             m_datum = datum;
             m_coordSys = coordSys;
@@ -70,16 +66,12 @@ namespace callerel.datatypes.geometry
         }
 
         /// <summary>
-        /// The smallest axis-aligned rectangle holding every point; null for an empty path.
+        /// The smallest axis-aligned rectangle holding every point.
         /// </summary>
         public GeoRect AABB
         {
             get
             {
-                if (m_pts.Length == 0)
-                {
-                    return null;
-                }
                 double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
                 foreach (GeoPoint p in m_pts)
                 {
@@ -94,16 +86,12 @@ namespace callerel.datatypes.geometry
 
         /// <summary>
         /// The box holding every point, aligned with the line from the first to the last point
-        /// (axis-aligned when those coincide); null for an empty path.
+        /// (axis-aligned when those coincide).
         /// </summary>
         public OrientedBox OBB
         {
             get
             {
-                if (m_pts.Length == 0)
-                {
-                    return null;
-                }
                 GeoPoint first = m_pts[0], last = m_pts[m_pts.Length - 1];
                 double dx = last.X - first.X, dy = last.Y - first.Y;
                 double len = Math.Sqrt(dx * dx + dy * dy);

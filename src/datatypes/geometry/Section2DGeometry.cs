@@ -19,10 +19,6 @@ namespace callerel.datatypes.geometry
 
         public Section2DGeometry(Path2DGeometry path, int numK, double geoZStart, double zInterval, SeismicZUnit zUnit)
         {
-            if (numK < 0)
-            {
-                throw new ArgumentOutOfRangeException("numK", "The number of samples cannot be negative");
-            }
             m_pathGeom = path;
             m_numK = numK;
             m_geoZStart = geoZStart;

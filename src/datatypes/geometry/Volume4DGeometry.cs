@@ -19,10 +19,6 @@ namespace callerel.datatypes.geometry
 
         public Volume4DGeometry(VolumeGeometry volGeom, int numM, double geoWStart, double wInterval, SeismicZUnit wUnit)
         {
-            if (numM < 0)
-            {
-                throw new ArgumentOutOfRangeException("numM", "The number of frequencies cannot be negative");
-            }
             m_volGeom = volGeom;
             m_numM = numM;
             m_geoWStart = geoWStart;

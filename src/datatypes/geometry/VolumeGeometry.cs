@@ -26,10 +26,6 @@ namespace callerel.datatypes.geometry
 
         public VolumeGeometry(GridGeometry grid, int numK, double geoZStart, double zInterval, SeismicZUnit zUnit)
         {
-            if (numK < 0)
-            {
-                throw new ArgumentOutOfRangeException("numK", "The number of samples cannot be negative");
-            }
             m_gridGeom = grid;
             m_numK = numK;
             m_geoZStart = geoZStart;
@@ -93,16 +89,7 @@ namespace callerel.datatypes.geometry
         /// </summary>
         public int GeoToKIndex(double z)
         {
-            return GeoToIndex(z, m_geoZStart, m_zInterval);
-        }
-
-        private static int GeoToIndex(double z, double start, double interval)
-        {
-            if (interval == 0.0)
-            {
-                throw new InvalidOperationException("The sample interval is zero");
-            }
-            return (int)Math.Floor((z - start) / interval + 0.5);
+            return (int)Math.Floor((z - m_geoZStart) / m_zInterval + 0.5);
         }
     }
 }

@@ -32,10 +32,6 @@ namespace callerel.datatypes.horizons
         private float m_invAmplitude;
         private PickMode m_mode;
 
-        public EventDectectParams()
-        {
-        }
-
         public bool AmplitudeTest
         {
             get { return m_amplitudeTest; }

@@ -13,10 +13,6 @@ namespace callerel.datatypes.horizons
         private string m_comment;
         private List<IHorizon> m_horizons = new List<IHorizon>();
 
-        public HorizonGroup()
-        {
-        }
-
         public int ID
         {
             get { return m_ID; }

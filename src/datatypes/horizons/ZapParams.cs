@@ -23,10 +23,6 @@ namespace callerel.datatypes.horizons
         private int m_faultBlurFactor;
         private int m_score;
 
-        public ZapParams()
-        {
-        }
-
         public bool ShowResults
         {
             get { return m_showResults; }

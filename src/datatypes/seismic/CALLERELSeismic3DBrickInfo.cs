@@ -21,21 +21,12 @@ namespace callerel.datatypes.seismic
 	/// It is only stored and read back.
 	/// </summary>
 	[DataContract]
-	public class GridAffineInfo
+	public struct GridAffineInfo
 	{
 		[DataMember] public double m_xDirMult;
 		[DataMember] public double m_xDirOffset;
 		[DataMember] public double m_yDirMult;
 		[DataMember] public double m_yDirOffset;
-
-		/// <summary>
-		/// The identity mapping: multipliers 1, offsets 0.
-		/// </summary>
-		public GridAffineInfo()
-		{
-			m_xDirMult = 1.0;
-			m_yDirMult = 1.0;
-		}
 	}
 
 	/// <summary>
@@ -53,13 +44,5 @@ namespace callerel.datatypes.seismic
 		[DataMember] public SeismicEnums.OptimizationType m_optimizationType;
 		[DataMember] public BrickDims m_brickDims;
 		[DataMember] public GridAffineInfo m_gridAffine;
-
-		/// <summary>
-		/// The affine info is allocated here so its fields can be set right after construction.
-		/// </summary>
-		public CALLERELSeismic3DBrickInfo()
-		{
-			m_gridAffine = new GridAffineInfo();
-		}
 	}
 }

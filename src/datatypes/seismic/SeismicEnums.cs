@@ -29,7 +29,8 @@ namespace callerel.datatypes.seismic
 		}
 
 		/// <summary>
-		/// Kind of data held by a volume; only stored and read back.
+		/// Kind of data held by a volume; only stored and read back. The default value is named,
+		/// because a data contract sends enum values by name.
 		/// </summary>
 		public enum SeisDataType
 		{

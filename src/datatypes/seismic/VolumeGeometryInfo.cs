@@ -7,7 +7,6 @@ namespace callerel.datatypes.seismic
 	/// create files (volumes are created through the seismic API with a VolumeGeometry), so it
 	/// carries nothing yet.
 	/// </summary>
-	[Serializable]
 	public class VolumeGeometryInfo
 	{
 	}

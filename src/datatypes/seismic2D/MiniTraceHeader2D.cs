@@ -1,5 +1,3 @@
-using System;
-
 namespace callerel.datatypes.seismic
 {
     /// <summary>

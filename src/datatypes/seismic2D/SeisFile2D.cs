@@ -136,9 +136,8 @@ namespace callerel.datatypes.seismic2D
             // GetSampleSize throws for a format without a fixed sample size (compressed).
             SeismicEnums.SampleFormatType format = m_header.m_sampleFormat;
             int sampleSize = GetSampleSize();
-            int bandBytes = NumTraces() * SamplesPerBand() * sampleSize;
-            if (m_achBuf == null || m_achBuf.Length != bandBytes)
-                m_achBuf = new byte[bandBytes];
+            if (m_achBuf == null)
+                m_achBuf = new byte[NumTraces() * SamplesPerBand() * sampleSize];
 
             int curSample = firstSampleIndex;
             int lastSample = firstSampleIndex + numSamples;

@@ -1,8 +1,7 @@
 namespace callerel.datatypes.seismic3D
 {
 	/// <summary>
-	/// Tile-aware and block reading of a 3D seismic volume: the tile layout, surface slices,
-	/// whole sub-volumes and blocks of traces.
+	/// Block reading of a 3D seismic volume: a trace block enumerator fills its blocks through it.
 	/// </summary>
 	public interface ISeismic3DReadAdv
 	{

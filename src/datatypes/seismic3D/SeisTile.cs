@@ -32,11 +32,6 @@ namespace callerel.datatypes.seismic3D
 		private IndexRect m_tileRect;	// traces of the loaded tile, not clipped to the grid
 		private int m_tileStartSample;	// file sample of the loaded tile's first sample
 
-		public SeisTile()
-		{
-			m_loaded = false;
-		}
-
 		/// <summary>
 		/// Caches the file's sizes and format. No tile is loaded yet.
 		/// </summary>

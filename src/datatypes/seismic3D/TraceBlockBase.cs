@@ -47,16 +47,15 @@ namespace callerel.datatypes.seismic3D
 		public static TraceBlockBase HatchTraceBlock(IndexedBlockMath blockMath, List<GeoRefSurfaceView> surfaces,
 			float staticShift, float traceWndOffset, int dualSurfTraceLen)
 		{
-			int numSurfaces = surfaces == null ? 0 : surfaces.Count;
-			for (int n = 0; n < numSurfaces; n++)
+			foreach (GeoRefSurfaceView view in surfaces)
 			{
-				if (surfaces[n].ViewType == GridSurfView.View_NONE)
+				if (view.ViewType == GridSurfView.View_NONE)
 					throw new ArgumentException("A surface must be sized like the survey grid or like the requested range", "surfaces");
 			}
-			switch (numSurfaces)
+			switch (surfaces.Count)
 			{
 				case 0:
-					return new RangeTraceBlock(blockMath, new List<GeoRefSurfaceView>(), staticShift, traceWndOffset);
+					return new RangeTraceBlock(blockMath, surfaces, staticShift, traceWndOffset);
 				case 1:
 					return new SurfTraceBlock(blockMath, surfaces, staticShift, traceWndOffset);
 				case 2:

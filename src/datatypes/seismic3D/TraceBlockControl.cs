@@ -17,21 +17,11 @@ namespace callerel.datatypes.seismic3D
 		private readonly float m_staticShift;
 		private readonly float m_traceWndOffset;
 
-		/// <summary>
-		/// No surfaces: traces hold the requested sample range.
-		/// </summary>
-		public TraceBlockControl()
-			: this(null, 0f, 0f)
-		{
-		}
-
 		/// <param name="surfaces">0, 1 or 2 surfaces; null is the same as none</param>
 		/// <param name="staticShift">geo-Z added to every surface value</param>
 		/// <param name="traceWndOffset">geo-Z from the (shifted) surface to the window start</param>
 		public TraceBlockControl(IList<float[][]> surfaces, float staticShift, float traceWndOffset)
 		{
-			if (surfaces != null && surfaces.Count > 2)
-				throw new ArgumentException("A trace block is windowed by at most two surfaces", "surfaces");
 			m_surfaces = surfaces ?? new List<float[][]>();
 			m_staticShift = staticShift;
 			m_traceWndOffset = traceWndOffset;

@@ -105,11 +105,6 @@ namespace callerel.datatypes.seismic3D
 			m_math = math;
 		}
 
-		public int BlockIndex
-		{
-			get { return m_blockIndex; }
-		}
-
 		public TraceBlockMath Math
 		{
 			get { return m_math; }

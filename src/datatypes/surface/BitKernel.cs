@@ -1,5 +1,3 @@
-using System;
-
 namespace callerel.datatypes.surface
 {
     /// <summary>
@@ -22,7 +20,7 @@ namespace callerel.datatypes.surface
         /// A window of ni by nj positions; both must be odd and positive.
         /// </summary>
         public BitKernel(int ni, int nj)
-            : base(-(ni / 2), -(nj / 2), CheckSide(ni, "ni"), CheckSide(nj, "nj"))
+            : base(-(ni / 2), -(nj / 2), ni, nj)
         {
             for (int i = -(ni / 2); i <= ni / 2; i++)
             {
@@ -56,15 +54,6 @@ namespace callerel.datatypes.surface
         public int HalfKernelSize()
         {
             return NumI / 2;
-        }
-
-        private static int CheckSide(int n, string name)
-        {
-            if (n <= 0 || n % 2 == 0)
-            {
-                throw new ArgumentOutOfRangeException(name, "A kernel side must be odd and positive");
-            }
-            return n;
         }
     }
 }

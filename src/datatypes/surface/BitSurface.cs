@@ -18,22 +18,10 @@ namespace callerel.datatypes.surface
         private readonly BitArray m_bits;
 
         /// <summary>
-        /// numI by numJ bits, all clear, indexed from 0 like an array of the same shape.
-        /// </summary>
-        public BitSurface(int numI, int numJ)
-            : this(0, 0, numI, numJ)
-        {
-        }
-
-        /// <summary>
         /// numI by numJ bits, all clear, covering grid positions originI.. and originJ..
         /// </summary>
         public BitSurface(int originI, int originJ, int numI, int numJ)
         {
-            if (numI < 0 || numJ < 0)
-            {
-                throw new ArgumentOutOfRangeException(numI < 0 ? "numI" : "numJ");
-            }
             m_originI = originI;
             m_originJ = originJ;
             m_numI = numI;
@@ -63,7 +51,7 @@ namespace callerel.datatypes.surface
         /// <summary>
         /// True when (i, j) lies on the surface.
         /// </summary>
-        internal bool Covers(int i, int j)
+        private bool Covers(int i, int j)
         {
             return i >= m_originI && i < m_originI + m_numI && j >= m_originJ && j < m_originJ + m_numJ;
         }

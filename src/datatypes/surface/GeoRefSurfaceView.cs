@@ -70,7 +70,7 @@ namespace callerel.datatypes.surface
         }
 
         /// <summary>
-        /// A static shift added to every value read through the view.
+        /// A static shift that goes with the surface values; the view does not apply it.
         /// </summary>
         public float ZShift
         {
@@ -81,14 +81,6 @@ namespace callerel.datatypes.surface
         public float[][] Data
         {
             get { return m_data; }
-        }
-
-        /// <summary>
-        /// The surface value at grid position (i, j), shifted by ZShift.
-        /// </summary>
-        public float this[int i, int j]
-        {
-            get { return m_data[i - m_offsetI][j - m_offsetJ] + m_zShift; }
         }
 
         private static bool HasShape(float[][] data, int numI, int numJ)

@@ -8,7 +8,6 @@ namespace callerel.datatypes.surveys
     /// </summary>
     public interface IGeoObjLayer : IEnumerable
     {
-        int Count { get; }
     }
 
     /// <summary>
@@ -23,16 +22,6 @@ namespace callerel.datatypes.surveys
         public GeoObjLayer(IComparer<T> comparer)
         {
             m_comparer = comparer;
-        }
-
-        public int Count
-        {
-            get { return m_items.Count; }
-        }
-
-        public T this[int index]
-        {
-            get { return m_items[index]; }
         }
 
         /// <summary>

@@ -15,10 +15,6 @@ namespace callerel.datatypes.surveys
         private bool m_useOnlyVelocityInBounds;
         private bool m_useFaults;
 
-        public MappingGridParams()
-        {
-        }
-
         public GriddingMethod GridMethod
         {
             get { return m_gridMethod; }

@@ -16,10 +16,6 @@ namespace callerel.datatypes.surveys
         private uint m_color;
         private List<ISeismicSurvey2D> m_surveys = new List<ISeismicSurvey2D>();
 
-        public Vintage2D()
-        {
-        }
-
         public string Name
         {
             get { return m_name; }

@@ -10,10 +10,6 @@ namespace callerel.datatypes.surveys
         private float m_phase;
         private float m_gain;
 
-        public WaveletMatch()
-        {
-        }
-
         public float StaticShift
         {
             get { return m_staticShift; }

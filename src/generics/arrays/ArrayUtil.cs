@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace callerel.generics.arrays
@@ -22,14 +21,6 @@ namespace callerel.generics.arrays
         /// </summary>
         public static void SetArray<T>(T[] a, T value, int startIndex)
         {
-            if (a == null)
-            {
-                throw new ArgumentNullException("a");
-            }
-            if (startIndex < 0)
-            {
-                throw new ArgumentOutOfRangeException("startIndex");
-            }
             for (int i = startIndex; i < a.Length; i++)
             {
                 a[i] = value;
@@ -41,10 +32,6 @@ namespace callerel.generics.arrays
         /// </summary>
         public static TBase[] ToBaseArray<TDerived, TBase>(IList<TDerived> src) where TDerived : TBase
         {
-            if (src == null)
-            {
-                throw new ArgumentNullException("src");
-            }
             TBase[] result = new TBase[src.Count];
             for (int i = 0; i < src.Count; i++)
             {

@@ -1,5 +1,3 @@
-using System;
-
 namespace callerel.generics.arrays
 {
     /// <summary>
@@ -38,10 +36,6 @@ namespace callerel.generics.arrays
         /// </summary>
         public static void SetAllValues<T>(T[][] a, T value)
         {
-            if (a == null)
-            {
-                throw new ArgumentNullException("a");
-            }
             foreach (T[] row in a)
             {
                 ArrayUtil.SetArray<T>(row, value);

@@ -37,10 +37,6 @@ namespace callerel.generics.intervals
         public Interval(IEnumerable<T> values)
         {
             m_isEmpty = true;
-            if (values == null)
-            {
-                throw new ArgumentNullException("values");
-            }
             foreach (T v in values)
             {
                 Include(v);
@@ -67,7 +63,7 @@ namespace callerel.generics.intervals
         /// </summary>
         public bool WithinInclusive(T v)
         {
-            if (m_isEmpty || IsNaN(v))
+            if (m_isEmpty)
             {
                 return false;
             }
@@ -75,21 +71,12 @@ namespace callerel.generics.intervals
         }
 
         /// <summary>
-        /// Grows the interval to hold every value of a jagged array; NaN values and null rows
-        /// are skipped.
+        /// Grows the interval to hold every value of a jagged array; NaN values are skipped.
         /// </summary>
         public void Add(T[][] values)
         {
-            if (values == null)
-            {
-                return;
-            }
             foreach (T[] row in values)
             {
-                if (row == null)
-                {
-                    continue;
-                }
                 foreach (T v in row)
                 {
                     Include(v);
@@ -131,11 +118,6 @@ namespace callerel.generics.intervals
                 return double.IsNaN(d);
             }
             return false;
-        }
-
-        public override string ToString()
-        {
-            return m_isEmpty ? "[]" : String.Format("[{0}, {1}]", m_min, m_max);
         }
     }
 }

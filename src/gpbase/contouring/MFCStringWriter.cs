@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Text;
 
@@ -70,9 +69,6 @@ namespace callerel.cstring
         /// </summary>
         public void WriteCArchiveArrayLen(int count)
         {
-            if (count < 0) {
-                throw new ArgumentOutOfRangeException("count", "An array count cannot be negative");
-            }
             if (count < 0xFFFF) {
                 base.Write((ushort)count);
             }
