@@ -249,21 +249,22 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void WaveletFile_SurfaceGather_FollowsSurface()
+        public void WaveletFile_SurfaceGather_FollowsShiftedSurface()
         {
             CALLERELWaveletFile f = OpenGathers();
             try
             {
-                // Inlines 10..11, crosslines 20..22; the surface gives each trace its own sample (geo z / 4 ms).
+                // Inlines 10..11, crosslines 20..22; the surface plus the shift of 2 samples gives
+                // each trace its own sample (geo z / 4 ms).
                 float[][] surf = new float[2][];
                 for (int i = 0; i < 2; i++)
                 {
                     surf[i] = new float[3];
                     for (int j = 0; j < 3; j++)
-                        surf[i][j] = (float)((3 + 4 * i + 2 * j) * ZInt);
+                        surf[i][j] = (float)((1 + 4 * i + 2 * j) * ZInt);
                 }
                 float[][][] g = Alloc3(3, 2, 3);
-                f.GetSurfaceGather(Range4(10, 11, 20, 22, 0, 0, 1, 2, 6, 2), surf, 0f, g);
+                f.GetSurfaceGather(Range4(10, 11, 20, 22, 0, 0, 1, 2, 6, 2), surf, (float)(2 * ZInt), g);
                 for (int s = 0; s < 3; s++)
                     for (int i = 0; i < 2; i++)
                         for (int j = 0; j < 3; j++)
@@ -280,21 +281,24 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void WaveletFile_SectionGather_ReadsFrequenciesFromRangeStart()
+        public void WaveletFile_SectionGather_ReadsFrequenciesFromRangeStart_DeadTracesNaN()
         {
             CALLERELWaveletFile f = OpenGathers();
             try
             {
-                // Inline 11, crosslines 21..22 (both written), samples 2..9, frequencies 3..5.
-                IndexRange r = Range4(11, 11, 21, 22, 2, 9, 1, 3, 5, 1);
-                float[][][] sec = Alloc3(3, 2, 8);
+                // Inline 11, crosslines 20..22 (20 dead, 21 and 22 written), samples 2..9, frequencies 3..5.
+                IndexRange r = Range4(11, 11, 20, 22, 2, 9, 1, 3, 5, 1);
+                float[][][] sec = Alloc3(3, 3, 8);
                 f.GetSectionGather(r, true, sec);
                 for (int m = 0; m < 3; m++)
-                    for (int t = 0; t < 2; t++)
+                    for (int t = 0; t < 3; t++)
                         for (int z = 0; z < 8; z++)
-                            Near(Energy(new Index2(11, 21 + t), 2 + z, Omega(3 + m)), sec[m][t][z]);
+                            if (t == 0)
+                                Assert.True(float.IsNaN(sec[m][t][z]), "dead trace in section " + m);
+                            else
+                                Near(Energy(new Index2(11, 20 + t), 2 + z, Omega(3 + m)), sec[m][t][z]);
 
-                Assert.Throws<ArgumentException>(() => f.GetSectionGather(r, true, Alloc3(2, 2, 8)));
+                Assert.Throws<ArgumentException>(() => f.GetSectionGather(r, true, Alloc3(2, 3, 8)));
                 Assert.Throws<ArgumentOutOfRangeException>(() => f.GetSectionGather(r, true, Alloc3(3, 1, 8)));
             }
             finally { f.Close(); }

@@ -286,7 +286,10 @@ namespace callerel.datatypes.gather.mpd
                     if (areFreqSections)
                     {
                         m_file.GetGather(c.i, c.j, kStart, numSamples, freq, temp);
-
+                    }
+                }
+                if (areFreqSections)
+                {
                         for (int i = 0; i < freq.Length; ++i)
                         {
                             for (int z = 0; z < numSamples; ++z)
@@ -295,7 +298,6 @@ namespace callerel.datatypes.gather.mpd
                                 sectionGather[i][trace][z] = temp[z][i];
                             }
                         }
-                    }
                 }
                 // The trace counter moves on for every location, live or dead, so sections stay in
                 // line with the range order.
@@ -613,10 +615,10 @@ namespace callerel.datatypes.gather.mpd
                                             if (grs != null && !Single.IsNaN(geoSurf[i - gOffsetI][j - gOffsetJ]))
                                             {
                                                 // When a surface is given and defined here, the
-                                                // trace starts at the surface depth, so a slice
+                                                // trace starts at the shifted surface depth, so a slice
                                                 // follows the surface instead of a fixed sample.
                                                 traces[thread].m_startSample =
-                                                vGeom.GeoToKIndex(geoSurf[i - gOffsetI][j - gOffsetJ]);
+                                                vGeom.GeoToKIndex(geoSurf[i - gOffsetI][j - gOffsetJ] + grs.ZShift);
                                             }
                                             // Each worker owns its own trace, wavelet buffer and
                                             // decode book, indexed by worker number, so decoding
