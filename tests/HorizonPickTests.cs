@@ -194,16 +194,20 @@ namespace callerel.tests
                 }
 
                 pf.ErasePicks(masked, false);
+                // Only auto-picked values go; manual picks stay.
+                pf.ErasePicks(new IndexRange(new IndexRect(112, 200, 119, 226)), true);
+            }
+
+            // Erased picks stay erased after the file is reopened.
+            using (CALLEREL3DHorizonPickFile pf = new CALLEREL3DHorizonPickFile(path, PickSurfaceType.Time))
+            {
+                pf.Open(true);
                 foreach (Index2 p in new IndexRect(102, 204, 111, 215))
                 {
                     bool auto;
                     Assert.Equal(mask[p.i, p.j] ? float.NaN : Value(p.i, p.j), pf.GetPick(p.i, p.j, out auto));
                 }
-
-                // Only auto-picked values go; manual picks stay.
-                IndexRange rest = new IndexRange(new IndexRect(112, 200, 119, 226));
-                pf.ErasePicks(rest, true);
-                foreach (Index2 p in rest)
+                foreach (Index2 p in new IndexRect(112, 200, 119, 226))
                 {
                     bool auto;
                     Assert.Equal(Auto(p.i, p.j) ? float.NaN : Value(p.i, p.j), pf.GetPick(p.i, p.j, out auto));

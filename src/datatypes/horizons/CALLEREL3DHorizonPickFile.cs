@@ -548,6 +548,7 @@ namespace callerel.datatypes.horizons
 					m_pickFile.EraseTile(tile.i, tile.j, fillRect, eraseOnlyAutopicks, range.Mask);
 				}
 			}
+			m_dataStream.Commit(0);
 			// Copying the handler to a local keeps an unsubscribe between the null check and the
 			// call from breaking the call.
 			PropertyChangedEventHandler handler = PropertyChanged;
