@@ -171,6 +171,122 @@ namespace callerel.tests
             reader.Close();
         }
 
+        // A float volume of 6 x 7 traces from (20, 40), 18 samples, in 4-trace, 6-sample tiles:
+        // tile columns (0,0) = 20..23 x 40..43 and (1,1) = 24..25 x 44..46.
+        private const int SI = 20, SJ = 40, SNI = 6, SNJ = 7, SK = 18;
+
+        private static CALLERELVolumeCreateInfo SmallInfo(string path)
+        {
+            GridGeometry grid = new GridGeometry(SNI, SNJ, SI, SJ, 1000.0, 2000.0, 25.0, 25.0, 0.0, 0.0,
+                new CTCoordSysStrings("", "", ""), new StockLengthUnit(StockLengthUnit.StockLenUnits.Meters));
+            SeismicHeader header = new SeismicHeader();
+            header.m_sampleFormat = SeismicEnums.SampleFormatType.Float;
+            CALLERELSeismic3DBrickInfo brick = new CALLERELSeismic3DBrickInfo();
+            brick.m_brickDims.m_xyTileSize = 4;
+            brick.m_brickDims.m_zTileSize = 6;
+            return new CALLERELVolumeCreateInfo(path, new VolumeGeometry(grid, SK, 0.0, 4.0,
+                new SeismicZUnit(SeismicZUnit.ZUnit.TIME, null, new SeismicTimeUnit(SeismicTimeUnit.TimeUnit.milliseconds))),
+                header, brick, new CALLERELSeismicHeaderEx());
+        }
+
+        /// <summary>Writes samples k1..k2 of (i, j), shifted by shift, and records them in expected
+        /// (samples never written are 0, a trace never written is null: dead).</summary>
+        private static void WriteWindow(ISeismic3D vol, float[][][] expected, int i, int j, int k1, int k2, float shift)
+        {
+            float[] full = expected[i - SI][j - SJ] ?? new float[SK];
+            float[] window = new float[k2 - k1 + 1];
+            for (int k = k1; k <= k2; k++)
+                window[k - k1] = full[k] = Value(i, j, k) + shift;
+            expected[i - SI][j - SJ] = full;
+            vol.SetTrace(i, j, k1, k2, true, window);
+        }
+
+        private static void AssertSmallVolume(CALLERELSeismicFactory factory, string path, float[][][] expected)
+        {
+            ISeismic3DRead reader = factory.GetVolumeReader();
+            reader.OpenVolume(path);
+            float[] trace = new float[SK];
+            for (int i = SI; i < SI + SNI; i++)
+            {
+                for (int j = SJ; j < SJ + SNJ; j++)
+                {
+                    float[] want = expected[i - SI][j - SJ];
+                    Assert.True((want != null) == reader.IsTraceLive(i, j), string.Format("({0},{1}) live", i, j));
+                    reader.GetTrace(i, j, 0, SK - 1, trace, 0);
+                    for (int k = 0; k < SK; k++)
+                    {
+                        if (want == null)
+                            Assert.True(float.IsNaN(trace[k]), string.Format("({0},{1},{2}) should be dead", i, j, k));
+                        else
+                            Assert.True(Math.Abs(want[k] - trace[k]) <= 1e-3f, string.Format("({0},{1},{2}): expected {3} got {4}", i, j, k, want[k], trace[k]));
+                    }
+                }
+            }
+            reader.Close();
+        }
+
+        private static float[][][] SmallExpected()
+        {
+            float[][][] expected = new float[SNI][][];
+            for (int i = 0; i < SNI; i++)
+                expected[i] = new float[SNJ][];
+            return expected;
+        }
+
+        [Fact]
+        public void J8_SampleWindowsOnANewVolume_KeepTheOtherTiles_AndTracesNeverWrittenReadDead()
+        {
+            CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
+            string path = Path.Combine(m_dir, "windows.cube");
+            float[][][] expected = SmallExpected();
+            ISeismic3D vol = factory.CreateVolume(SmallInfo(path));
+            foreach (Index2 p in new IndexRect(24, 44, 25, 45))
+                WriteWindow(vol, expected, p.i, p.j, 0, SK - 1, 0f);
+            foreach (Index2 p in new IndexRect(20, 40, 23, 43))
+                WriteWindow(vol, expected, p.i, p.j, 0, SK - 1, 0f);
+            // back in column (1,1): one time tile loaded, then the next one added
+            WriteWindow(vol, expected, 24, 46, 0, 5, 0f);
+            WriteWindow(vol, expected, 25, 46, 6, 11, 0f);
+            vol.Close();
+            AssertSmallVolume(factory, path, expected);
+        }
+
+        [Fact]
+        public void J8_ReopenedVolume_KeepsTheTracesNotRewritten_WithReadsBetweenWrites()
+        {
+            CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
+            string path = Path.Combine(m_dir, "rewrite.cube");
+            float[][][] expected = SmallExpected();
+            ISeismic3D vol = factory.CreateVolume(SmallInfo(path));
+            foreach (Index2 p in new IndexRect(SI, SJ, SI + SNI - 1, SJ + SNJ - 1))
+                if (p.i != 22 || p.j != 43)
+                    WriteWindow(vol, expected, p.i, p.j, 0, SK - 1, 0f);
+            float[] nan = new float[SK];
+            for (int k = 0; k < SK; k++) nan[k] = float.NaN;
+            vol.SetTrace(22, 43, 0, SK - 1, false, nan);
+            vol.Close();
+
+            // one trace rewritten: the others, the dead one included, keep what they held
+            vol = factory.GetVolumeReadWriter();
+            vol.OpenVolumeForWrite(path);
+            WriteWindow(vol, expected, 21, 41, 0, SK - 1, -2f);
+            vol.Close();
+            AssertSmallVolume(factory, path, expected);
+
+            // reads between writes, of the same column and of another one, keep the writes
+            vol = factory.GetVolumeReadWriter();
+            vol.OpenVolumeForWrite(path);
+            WriteWindow(vol, expected, 20, 40, 0, SK - 1, -1f);
+            float[] read = new float[SK];
+            vol.GetTrace(21, 40, 0, SK - 1, read, 0);
+            Assert.Equal(expected[1][0][7], read[7], 3);
+            WriteWindow(vol, expected, 24, 44, 0, SK - 1, 3f);
+            vol.GetTrace(20, 40, 0, SK - 1, read, 0);
+            Assert.Equal(expected[0][0][7], read[7], 3);
+            vol.Close();
+            AssertSmallVolume(factory, path, expected);
+        }
+
         [Fact]
         public void J7_FileWithoutFooter_FailsConversion_ThenAppendMakesItReadableOnce()
         {

@@ -113,18 +113,15 @@ namespace callerel.datatypes.seismic3D
             // Since the column is expanding, m_localIDX must be reset
             m_localStartTileIndex -= numLowerTiles;
             m_localEndTileIndex += numHigherTiles;
-            int numTilesToLoad = m_localEndTileIndex - m_localStartTileIndex + 1;
-            int numTileSamples = numTilesToLoad * tileSize;
-            // The widened window is read into the buffer at its own position. The buffer always
-            // holds a full column, so this cannot run past its end.
+            // Only the added tiles are read, each at its own position in the buffer. The tiles
+            // already loaded may hold stored samples that are not flushed yet.
             int st = m_localStartTileIndex * tileSize; // how far to back up into the collumn
 
             long llongPrt = ((long)m_index) * tileSpanAmount;
-            long lonInc = st;
 
-            long fileStart = llongPrt + lonInc;
-
-            m_seisFile.GetSampleBytes(m_fileSamples, st, fileStart, numTileSamples);
+            m_seisFile.GetSampleBytes(m_fileSamples, st, llongPrt + st, numLowerTiles * tileSize);
+            int higherSt = (m_localEndTileIndex + 1 - numHigherTiles) * tileSize;
+            m_seisFile.GetSampleBytes(m_fileSamples, higherSt, llongPrt + higherSt, numHigherTiles * tileSize);
         } // private SeisColumn::AppendTiles
 
         /// <summary>
@@ -270,8 +267,6 @@ namespace callerel.datatypes.seismic3D
         /// </summary>
         public int Flush()
         {
-            // The dirty flag is never cleared here. A flushed column keeps writing on each flush
-            // until a read-only MoveTrace resets the flag.
             if (!m_dirty)
             {
                 return 0;
@@ -281,12 +276,13 @@ namespace callerel.datatypes.seismic3D
 
             int tileSize = scanSize * m_sampleSize; // one tile slice size
 
-            // The whole column is written back, including tiles outside the load window. Those
-            // bytes hold whatever the buffer last had there.
+            // Only the tiles of the load window are written back. The others hold whatever the
+            // buffer last had there.
             int tilgSpan = tileSize * m_numTiles; // tile span
-            long st = ((long)m_index) * tilgSpan; // how far into the tiles to start
+            int st = m_localStartTileIndex * tileSize; // how far into the tiles to start
 
-            m_seisFile.PutSampleBytes(m_fileSamples, st, tilgSpan);
+            m_seisFile.PutSampleBytes(m_fileSamples, st, ((long)m_index) * tilgSpan + st, (m_localEndTileIndex - m_localStartTileIndex + 1) * tileSize);
+            m_dirty = false;
 
             return 0;
         }
@@ -331,15 +327,15 @@ namespace callerel.datatypes.seismic3D
 
         public MoveTraceResult MoveTrace(int iline, int xline, SeisTrace theTrace, bool storing)
         {
-            MoveTraceResult traceMoveResult = CorrectColumnLoaded(iline, xline, theTrace, storing);
+            // A read that loads another column flushes a dirty one too; Flush skips a clean one.
+            MoveTraceResult traceMoveResult = CorrectColumnLoaded(iline, xline, theTrace, true);
 
             // The result from MoveTheTrace, including mtColErr, is dropped. Callers see only the
             // cache outcome.
             MoveTheTrace(iline, xline, theTrace, storing);
 
-            // This overwrites the flag rather than OR-ing it. A read that follows a store without
-            // flushing clears the dirty state.
-            m_dirty = storing;
+            // A read keeps a column dirty that holds stored samples not yet flushed.
+            m_dirty = m_dirty || storing;
 
             return traceMoveResult;
         }

@@ -738,10 +738,9 @@ namespace callerel.datatypes.seismic3D
 		}
 		public virtual void SetTraceScalars( int iline, int xline, float maxValue, float rmsValue)
 		{
-			// Setting scalars before any load creates fresh all-live blocks instead of reading
-			// existing headers.
+			// Headers are loaded from the file on first use, so the other traces keep theirs.
 			if (m_traceMaxValues == null)
-				AllocHeaderBlocks(false);
+				AllocHeaderBlocks(true);
 			int headerIndex = CalcHeaderIndex( iline, xline );
 			m_traceMaxValues[headerIndex] = maxValue;
 			if ( m_traceRmsValues != null )
@@ -799,7 +798,7 @@ namespace callerel.datatypes.seismic3D
 				return kInfoOffset;
 		}
 	
-		public int PutSampleBytes( byte[] sourcePtr, long offset, int numBytes )
+		public int PutSampleBytes( byte[] sourcePtr, int sourceOffset, long offset, int numBytes )
 		{
 			long startOffset = GetSamplesStartOffset();
 			long startPos = startOffset+offset;
@@ -809,7 +808,7 @@ namespace callerel.datatypes.seismic3D
 			if ( endPos > m_file.Length )
 				m_file.SetLength(endPos);
 			m_file.Seek( startPos, System.IO.SeekOrigin.Begin );
-			m_file.Write( sourcePtr, 0, numBytes );
+			m_file.Write( sourcePtr, sourceOffset, numBytes );
 			return 0;
 		}
 		const long k3dsArealDim = 32L;
