@@ -168,7 +168,7 @@ namespace callerel.tests
             Assert.Equal(NumM, g.NumM); Assert.Equal(WStart, g.GeoWStart); Assert.Equal(WInt, g.WInterval);
             Assert.Equal(NumK, g.VolGeom.NumK); Assert.Equal(ZInt, g.VolGeom.ZInterval); Assert.Equal(0.0, g.VolGeom.GeoZStart);
             GridGeometry grid = g.VolGeom.GridGeom;
-            Assert.Equal(NumI, grid.NumI); Assert.Equal(NumJ, grid.NumJ);
+            Assert.Equal(NumI, grid.NumI); Assert.Equal(NumJ, grid.NumJ); Assert.Equal(IStart, grid.IStart); Assert.Equal(JStart, grid.JStart);
             Assert.Equal(1000.0, grid.X); Assert.Equal(2000.0, grid.Y); Assert.Equal(25.0, grid.XInterval); Assert.Equal(12.5, grid.YInterval);
             Assert.Equal(SeismicZUnit.ZUnit.tWay, ((SeismicZUnit)g.wUnit).Unit);
 
@@ -196,6 +196,8 @@ namespace callerel.tests
             try
             {
                 Assert.Equal(NumM, f.Vol4DGeom.NumM);
+                Assert.Equal(IStart, f.Vol4DGeom.VolGeom.GridGeom.IStart);
+                Assert.Equal(JStart, f.Vol4DGeom.VolGeom.GridGeom.JStart);
                 Assert.Equal(NumAtoms, f.Params.m_numAtoms);
                 Assert.Equal("wavelets", f.CommonHeader.m_datasetName);
 
@@ -235,12 +237,13 @@ namespace callerel.tests
                 f.GetSliceGather(Range4(10, 12, 20, 22, 7, 7, 1, 1, 7, 2), zs);
                 CheckSlices(zs, (s, tr) => Energy(tr, 7, Omega(1 + 2 * s)));
 
-                // Frequency fixed at index 3, samples 0..4 by 2 (3 slices).
-                float[][][] fs = Alloc3(3, 3, 3);
-                f.GetSliceGather(Range4(10, 12, 20, 22, 0, 4, 2, 3, 3, 1), fs);
-                CheckSlices(fs, (s, tr) => Energy(tr, 2 * s, (float)Omega(3)));
+                // Frequency fixed at index 3, samples 1..23 by 2 (12 slices), past the encoded
+                // wavelet length of 22 bytes.
+                float[][][] fs = Alloc3(12, 3, 3);
+                f.GetSliceGather(Range4(10, 12, 20, 22, 1, NumK - 1, 2, 3, 3, 1), fs);
+                CheckSlices(fs, (s, tr) => Energy(tr, 1 + 2 * s, (float)Omega(3)));
 
-                Assert.Throws<ArgumentException>(() => f.GetSliceGather(Range4(10, 12, 20, 22, 0, 4, 2, 3, 3, 1), Alloc3(2, 3, 3)));
+                Assert.Throws<ArgumentException>(() => f.GetSliceGather(Range4(10, 12, 20, 22, 1, NumK - 1, 2, 3, 3, 1), Alloc3(2, 3, 3)));
                 IndexRange three = new IndexRange(new Index(new[] { 10, 20, 0 }), new Index(new[] { 12, 22, 4 }), new Index(new[] { 1, 1, 1 }));
                 Assert.Throws<ArgumentException>(() => f.GetSliceGather(three, fs));
                 Assert.Throws<ArgumentException>(() => f.GetSliceGather(Range4(10, 12, 20, 22, NumK, NumK, 1, 0, 3, 1), Alloc3(4, 3, 3)));
@@ -254,13 +257,13 @@ namespace callerel.tests
             CALLERELWaveletFile f = OpenGathers();
             try
             {
-                // Inlines 10..11, crosslines 20..22; the surface plus the shift of 2 samples gives
-                // each trace its own sample (geo z / 4 ms).
-                float[][] surf = new float[2][];
-                for (int i = 0; i < 2; i++)
+                // Inlines 10..11, crosslines 20..22 of a surface over the whole grid; the surface
+                // plus the shift of 2 samples gives each trace its own sample (geo z / 4 ms).
+                float[][] surf = new float[NumI][];
+                for (int i = 0; i < NumI; i++)
                 {
-                    surf[i] = new float[3];
-                    for (int j = 0; j < 3; j++)
+                    surf[i] = new float[NumJ];
+                    for (int j = 0; j < NumJ; j++)
                         surf[i][j] = (float)((1 + 4 * i + 2 * j) * ZInt);
                 }
                 float[][][] g = Alloc3(3, 2, 3);

@@ -637,9 +637,8 @@ namespace callerel.datatypes.seismic3D
 				int cubeDepthDomain = br.ReadInt32();
 				int cubeXYDomain = br.ReadInt32();
 				double angle = br.ReadDouble();
-				// inline and crossline start are skipped
-				br.ReadInt32();
-				br.ReadInt32();
+				int iStart = br.ReadInt32();
+				int jStart = br.ReadInt32();
 				int numI = br.ReadInt32();
 				int numJ = br.ReadInt32();
 				double locX = br.ReadDouble();
@@ -666,7 +665,7 @@ namespace callerel.datatypes.seismic3D
 
 				SeismicZUnit zUnit = cubeTimeDepth == -1 ? null : new SeismicZUnit((SeismicZUnit.ZUnit)cubeTimeDepth, sDepthUnit, sTimeUnit);
 				callerel.datatypes.coordsys.ICoordSysInfo iCoordSys = new callerel.datatypes.coordsys.CTCoordSysStrings(datumStr, projStr, elipseStr);
-				GridGeometry gridGeom = new GridGeometry(numI, numJ, locX, locY, iInterval, jInterval, angle, datum,
+				GridGeometry gridGeom = new GridGeometry(numI, numJ, iStart, jStart, locX, locY, iInterval, jInterval, angle, datum,
 					iCoordSys, cubeXYUnit);
 
 				VolumeGeometry volGeom = new VolumeGeometry(gridGeom, numK, geoZStart, zInterval, zUnit);

@@ -484,7 +484,12 @@ namespace callerel.datatypes.gather.mpd
 
             Interval<int> iRange = calleRel.IGridRange();
             Interval<int> xRange = calleRel.JGridRange();
-            Interval<int> kRange = m_file.VolGeom.KGridRange();
+            // The third dimension is samples with the frequency fixed, frequencies with z fixed.
+            VolumeGeometry fixedGeom = null;
+            SeismicHeader fixedHeader = null;
+            CALLERELSeismic3DBrickInfo fixedBrick = null;
+            m_file.GetFixedDimMetadata(ref fixedGeom, ref fixedHeader, ref fixedBrick);
+            Interval<int> kRange = fixedGeom.KGridRange();
 
             Interval<int> interI = range.Range(0);
             Interval<int> interJ = range.Range(1);
