@@ -248,15 +248,17 @@ namespace callerel.tests
             single.Close();
             Assert.Null(mgr.GetPicks3D(survey, h30, PickSurfaceType.Time));
 
-            // Over a range: one row per horizon in the range's order (i outer, j fastest).
+            // Over a range: one row per horizon in the range's order (i outer, j fastest); a
+            // missing file leaves its row.
             IndexRange range = new IndexRange(new IndexRect(101, 202, 103, 206));
-            float[][] rows = NewArray(2, 15, 0f);
-            mgr.GetPicks3D(survey, new List<IHorizon> { h7, h12 }, range, rows, PickSurfaceType.Time);
+            float[][] rows = NewArray(3, 15, -1f);
+            mgr.GetPicks3D(survey, new List<IHorizon> { h7, h30, h12 }, range, rows, PickSurfaceType.Time);
             for (int n = 0; n < 15; n++)
             {
                 int i = 101 + n / 5, j = 202 + n % 5;
                 Assert.Equal(Value(i, j), rows[0][n]);
-                Assert.Equal(Value(i, j) * 2f, rows[1][n]);
+                Assert.Equal(-1f, rows[1][n]);
+                Assert.Equal(Value(i, j) * 2f, rows[2][n]);
             }
 
             // Over point lists: a missing file leaves its row, an unopenable one gives NaN and one exception at the end.

@@ -18,8 +18,9 @@ namespace callerel.tests
     /// </summary>
     public class WaveletTests : IDisposable
     {
-        // 4D survey: inlines 10..12, crosslines 20..23, 24 samples of 4 ms, 8 frequencies 5..40 Hz.
-        const int NumI = 3, NumJ = 4, IStart = 10, JStart = 20, NumK = 24, NumM = 8;
+        // 4D survey: inlines 10..12, crosslines 20..52 (two tile columns of 32, the second with no
+        // live trace), 24 samples of 4 ms, 8 frequencies 5..40 Hz.
+        const int NumI = 3, NumJ = 33, IStart = 10, JStart = 20, NumK = 24, NumM = 8;
         const double ZInt = 0.004, WStart = 5, WInt = 5;
         const int NumAtoms = 2;
 
@@ -224,6 +225,14 @@ namespace callerel.tests
             }
             finally { f.Close(); }
             Assert.Throws<SeismicFileNotOpenedException>(() => f.GetGather(10, 20, Alloc(NumK, NumM)));
+
+            // The same object opens other files, each read through its own trace cache.
+            f.OpenGathers(WriteFile(true));
+            f.OpenGathers(WriteFile(false));
+            float[][] again = Alloc(NumK, NumM);
+            f.GetGather(10, 20, again);
+            Near(Energy(new Index2(10, 20), 5, Omega(2)), again[5][2]);
+            f.Close();
         }
 
         [Fact]
@@ -232,9 +241,10 @@ namespace callerel.tests
             CALLERELWaveletFile f = OpenGathers();
             try
             {
-                // z fixed at sample 7, frequencies 1..7 by 2 (4 slices), inlines 10..12, crosslines 20..22.
-                float[][][] zs = Alloc3(4, 3, 3);
-                f.GetSliceGather(Range4(10, 12, 20, 22, 7, 7, 1, 1, 7, 2), zs);
+                // z fixed at sample 7, frequencies 1..7 by 2 (4 slices), the whole grid: the tile
+                // without live traces gives NaN too.
+                float[][][] zs = Alloc3(4, 3, NumJ);
+                f.GetSliceGather(Range4(10, 12, 20, 19 + NumJ, 7, 7, 1, 1, 7, 2), zs);
                 CheckSlices(zs, (s, tr) => Energy(tr, 7, Omega(1 + 2 * s)));
 
                 // Frequency fixed at index 3, samples 1..23 by 2 (12 slices), past the encoded
@@ -258,7 +268,8 @@ namespace callerel.tests
             try
             {
                 // Inlines 10..11, crosslines 20..22 of a surface over the whole grid; the surface
-                // plus the shift of 2 samples gives each trace its own sample (geo z / 4 ms).
+                // plus the shift of 2 samples gives each trace its own sample (geo z / 4 ms). The
+                // surface is undefined at the written trace (11,21), which comes back NaN.
                 float[][] surf = new float[NumI][];
                 for (int i = 0; i < NumI; i++)
                 {
@@ -266,6 +277,7 @@ namespace callerel.tests
                     for (int j = 0; j < NumJ; j++)
                         surf[i][j] = (float)((1 + 4 * i + 2 * j) * ZInt);
                 }
+                surf[1][1] = float.NaN;
                 float[][][] g = Alloc3(3, 2, 3);
                 f.GetSurfaceGather(Range4(10, 11, 20, 22, 0, 0, 1, 2, 6, 2), surf, (float)(2 * ZInt), g);
                 for (int s = 0; s < 3; s++)
@@ -273,7 +285,7 @@ namespace callerel.tests
                         for (int j = 0; j < 3; j++)
                         {
                             Index2 tr = new Index2(10 + i, 20 + j);
-                            if (Written.ContainsKey(tr))
+                            if (Written.ContainsKey(tr) && !(i == 1 && j == 1))
                                 Near(Energy(tr, 3 + 4 * i + 2 * j, Omega(2 + 2 * s)), g[s][i][j]);
                             else
                                 Assert.True(float.IsNaN(g[s][i][j]));
@@ -289,17 +301,22 @@ namespace callerel.tests
             CALLERELWaveletFile f = OpenGathers();
             try
             {
-                // Inline 11, crosslines 20..22 (20 dead, 21 and 22 written), samples 2..9, frequencies 3..5.
+                // Inline 11, crosslines 20..22 (20 dead, 21 and 22 written), samples 2..9, frequencies
+                // 3..5: sections by frequency, then by sample.
                 IndexRange r = Range4(11, 11, 20, 22, 2, 9, 1, 3, 5, 1);
-                float[][][] sec = Alloc3(3, 3, 8);
+                float[][][] sec = Alloc3(3, 3, 8), zsec = Alloc3(8, 3, 3);
                 f.GetSectionGather(r, true, sec);
+                f.GetSectionGather(r, false, zsec);
                 for (int m = 0; m < 3; m++)
                     for (int t = 0; t < 3; t++)
                         for (int z = 0; z < 8; z++)
                             if (t == 0)
-                                Assert.True(float.IsNaN(sec[m][t][z]), "dead trace in section " + m);
+                                Assert.True(float.IsNaN(sec[m][t][z]) && float.IsNaN(zsec[z][t][m]), "dead trace in section " + m);
                             else
+                            {
                                 Near(Energy(new Index2(11, 20 + t), 2 + z, Omega(3 + m)), sec[m][t][z]);
+                                Near(Energy(new Index2(11, 20 + t), 2 + z, Omega(3 + m)), zsec[z][t][m]);
+                            }
 
                 Assert.Throws<ArgumentException>(() => f.GetSectionGather(r, true, Alloc3(2, 3, 8)));
                 Assert.Throws<ArgumentOutOfRangeException>(() => f.GetSectionGather(r, true, Alloc3(3, 1, 8)));

@@ -70,19 +70,30 @@ namespace callerel.datatypes.horizons
             foreach (IHorizon hrz in hrzs)
             {
                 IHorizonPicks3D hPickFile = GetPicks3D(survey, hrz, surfaceType);
-                // GetPicks3D returns null when the file is missing, so here a missing file raises
-                // NullReferenceException.
-                hPickFile.Open(true);
-                int id = 0;
-                // Picks are written in the enumeration order of range, one row per horizon.
-                foreach (Index2 ix in range)
+                // GetPicks3D returns null when the file is missing: that horizon's row is left
+                // unchanged, as in the list overload.
+                if (hPickFile == null)
                 {
-                    bool isNull = false;
-                    picks[i][id] = hPickFile.GetPick(ix.i, ix.j, out isNull);
-                    id++;
+                    i++;
+                    continue;
+                }
+                hPickFile.Open(true);
+                try
+                {
+                    int id = 0;
+                    // Picks are written in the enumeration order of range, one row per horizon.
+                    foreach (Index2 ix in range)
+                    {
+                        bool isNull = false;
+                        picks[i][id] = hPickFile.GetPick(ix.i, ix.j, out isNull);
+                        id++;
+                    }
+                }
+                finally
+                {
+                    hPickFile.Close();
                 }
                 i++;
-                hPickFile.Close();
             }
         }
         public void GetPicks3D(ISeismicSurvey3D survey, List<IHorizon> hrzs, int[] ilines, int[] xlines, float[][] picks, PickSurfaceType surfaceType)

@@ -48,10 +48,9 @@ namespace callerel.datatypes.interpretation
 
             using (FileStream fs = new FileStream(fileNames[0], FileMode.Open, FileAccess.Read))
             {
-                byte[] metaStrings = new byte[fs.Length];
-                // The whole file is loaded into memory in one call, and metaStrings.Length later
-                // serves as the upper bound for item counts.
-                fs.Read(metaStrings, 0, metaStrings.Length);
+                // The whole file is loaded into memory (ReadBytes reads until it has it all), and
+                // metaStrings.Length later serves as the upper bound for item counts.
+                byte[] metaStrings = new BinaryReader(fs).ReadBytes((int)fs.Length);
                 MemoryStream memStream = new MemoryStream(metaStrings);
 
                 IGeoObjStorage storages = interpInfo.Storages;
@@ -350,6 +349,8 @@ namespace callerel.datatypes.interpretation
                     // map fine K to old float K
                     opValid = metaReader.ReadBoolean();
                     hrz.K = (float)metaReader.ReadDouble();
+                    if (!opValid)
+                        hrz.K = float.NaN;
 
                     hrz.ID = metaReader.ReadInt32();
                    

@@ -32,11 +32,10 @@ namespace callerel.datatypes.interpretation
 
                 using (FileStream fs = new FileStream(filenames[0], FileMode.Open, FileAccess.Read))
                 {
-                    byte[] metaBytes = new byte[fs.Length];
                     // Loads the whole file into memory so every list count can be checked against
-                    // the file size. A single Read call is not guaranteed to fill the buffer for
-                    // every stream type.
-                    fs.Read(metaBytes, 0, metaBytes.Length);
+                    // the file size. ReadBytes reads until the buffer is full, which a single Read
+                    // call is not guaranteed to do for every stream type.
+                    byte[] metaBytes = new BinaryReader(fs).ReadBytes((int)fs.Length);
 
                     MemoryStream ms = new MemoryStream(metaBytes);
                     IGeoObjStorage storages = si.Storages;
@@ -357,10 +356,10 @@ namespace callerel.datatypes.interpretation
 
                         hrz.Usage = (HorizonUsage)mtdata.ReadInt32();
 
-                        // The validity flag is read to keep the stream aligned but is not applied
-                        // to K, and K is stored as a double but narrowed to float.
+                        // K is stored as a double but narrowed to float; NaN when not valid.
                         anythingValid = mtdata.ReadBoolean();
                         hrz.K = (float)mtdata.ReadDouble();
+                        if (!anythingValid) hrz.K = Single.NaN;
 
                         int iid;
                         iid = mtdata.ReadInt32();

@@ -58,6 +58,7 @@ namespace callerel.datatypes.gather.mpd
             }
 
             m_isFileOpen = false;
+            m_isCacheOpen = false;
             m_file = null;
         }
 
@@ -171,7 +172,8 @@ namespace callerel.datatypes.gather.mpd
         //Open the file
         public void OpenGathers(string name)
         {
-            // A later call replaces the current file without closing it.
+            // A later call closes the current file first.
+            Close();
             m_file = new Wavelet3DFile(name);
             m_file.Open(true, true);
 
@@ -252,22 +254,19 @@ namespace callerel.datatypes.gather.mpd
 
             double volSectionStart = areFreqSections ? (double)Vol4DGeom.GeoWStart : Vol4DGeom.VolGeom.GeoZStart;
             double volSectionStep = areFreqSections ? Vol4DGeom.WInterval : Vol4DGeom.VolGeom.ZInterval;
-            int sectionMask = areFreqSections ? Wavelet3DFile.kZValue : Wavelet3DFile.kFreq;
-            int sampleMask = areFreqSections ? Wavelet3DFile.kFreq : Wavelet3DFile.kZValue;
-            int numSamples = areFreqSections ? range[Wavelet3DFile.kZValue] : range[Wavelet3DFile.kFreq];
+            // Every gather is read as samples by frequencies; only the copy into the sections
+            // differs.
+            int numSamples = range[Wavelet3DFile.kZValue];
 
-            float[] freq = new float[range[sampleMask]];
+            float[] freq = new float[range[Wavelet3DFile.kFreq]];
             for (int i = 0; i < freq.Length; ++i)
             {
-                if (areFreqSections)
-                {
-                    // Frequency index of section i: from the range start, stepping by its increment.
-                    int k = range.Start[Wavelet3DFile.kFreq] + i * range.Incr[Wavelet3DFile.kFreq];
-                    freq[i] = m_file.Frequencies[k];
-                }
+                // Frequency index i: from the range start, stepping by its increment.
+                int k = range.Start[Wavelet3DFile.kFreq] + i * range.Incr[Wavelet3DFile.kFreq];
+                freq[i] = m_file.Frequencies[k];
             }
 
-            int kStart = range.Start[sectionMask];
+            int kStart = range.Start[Wavelet3DFile.kZValue];
 
             float[][] temp = JaggedArray.Allocate<float>(numSamples, freq.Length);
 
@@ -283,21 +282,19 @@ namespace callerel.datatypes.gather.mpd
                 }
                 else
                 {
-                    if (areFreqSections)
-                    {
-                        m_file.GetGather(c.i, c.j, kStart, numSamples, freq, temp);
-                    }
+                    m_file.GetGather(c.i, c.j, kStart, numSamples, freq, temp);
                 }
-                if (areFreqSections)
+                for (int i = 0; i < freq.Length; ++i)
                 {
-                        for (int i = 0; i < freq.Length; ++i)
-                        {
-                            for (int z = 0; z < numSamples; ++z)
-                            {
-                                // Turns sample by frequency into one section per frequency.
-                                sectionGather[i][trace][z] = temp[z][i];
-                            }
-                        }
+                    for (int z = 0; z < numSamples; ++z)
+                    {
+                        // Turns sample by frequency into one section per frequency, or one per
+                        // depth or time sample.
+                        if (areFreqSections)
+                            sectionGather[i][trace][z] = temp[z][i];
+                        else
+                            sectionGather[z][trace][i] = temp[z][i];
+                    }
                 }
                 // The trace counter moves on for every location, live or dead, so sections stay in
                 // line with the range order.
@@ -565,10 +562,21 @@ namespace callerel.datatypes.gather.mpd
                 IndexRect tileR = m_file.GetTileRect(SeisFile.SeisAspectType.timesliceAspect,t.i,t.j);
                 IndexRect tileWork = IndexRect.Intersect(rangeRect,tileR);
 
-                // Tiles outside the request or without live traces are skipped; no column is
-                // loaded or swapped for them.
-                if (tileWork.IsEmpty || !m_file.AnyLiveTracesInTile(t.i, t.j))
+                // Tiles outside the request are skipped; tiles without live traces only get NaN.
+                // No column is loaded or swapped for either.
+                if (tileWork.IsEmpty)
                     continue;
+                if (!m_file.AnyLiveTracesInTile(t.i, t.j))
+                {
+                    foreach (Index2 c in tileWork)
+                    {
+                        for (int sl = 0; sl < slices.Length; sl++)
+                        {
+                            slices[sl][c.i - offsetI][c.j - offsetX] = Single.NaN;
+                        }
+                    }
+                    continue;
+                }
 
                 m_file.LoadCorrectColumn(tileWork.StartI, tileWork.StartJ, 0, m_file.VolGeom.NumK);
 
@@ -609,14 +617,15 @@ namespace callerel.datatypes.gather.mpd
                                 {
                                     for (int j = di.StartJ; j <= di.EndJ; j++)
                                     {
-                                        bool isLive = m_file.LiveTrace(i, j);
+                                        // A trace where the given surface is undefined is
+                                        // output as dead.
+                                        bool isLive = m_file.LiveTrace(i, j)
+                                            && (grs == null || !Single.IsNaN(geoSurf[i - gOffsetI][j - gOffsetJ]));
 
                                         //do trace loading outside of hot section
                                         //trace loading is dominant time use
                                         if (isLive)
                                         {
-                                            // A NaN surface value leaves the start sample as it
-                                            // was set for the previous trace on this worker.
                                             if (grs != null && !Single.IsNaN(geoSurf[i - gOffsetI][j - gOffsetJ]))
                                             {
                                                 // When a surface is given and defined here, the
