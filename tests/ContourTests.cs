@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
+using callerel.datatypes.geometry;
 using callerel.gpbase.contouring;
 using callerel.gpbase.gridding;
 
@@ -121,6 +123,27 @@ namespace callerel.tests
             CALLERELContourFile again = new CALLERELContourFile();
             again.ReadFile(outPath);
             AssertContents(again, values);
+        }
+
+        [Fact]
+        public void NewObject_GivenItsGridGeometry_WritesTheContents()
+        {
+            double[] values = { 10.0, 20.5, -30.25 };
+            byte[] original = Build(values, null);
+            CALLERELContourFile read = new CALLERELContourFile();
+            read.ReadFile(Save("in.ctr", original));
+
+            // Built in memory: every part is set, the grid geometry as Build writes it.
+            CALLERELContourFile made = new CALLERELContourFile();
+            made.Identifiers = read.Identifiers;
+            made.ContourProps = read.ContourProps;
+            made.ContourLines = read.ContourLines;
+            made.ContourValues = read.ContourValues;
+            made.GridGeom = new GridGeometry(11, 23, 5, 7, 1000.5, 2000.25, 12.5, 25.0, 30.0, 0.0, null, null);
+            string outPath = Path.Combine(m_dir, "made.ctr");
+            made.WriteFile(outPath);
+            // Only the version differs: 0 for an object that was never read.
+            Assert.Equal(original.Skip(4), File.ReadAllBytes(outPath).Skip(4));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using Xunit;
 
 using callerel.datatypes.coordsys;
+using callerel.datatypes.exceptions;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
 using callerel.datatypes.seismic2D;
@@ -198,9 +199,8 @@ namespace callerel.tests
             S2FileWriters.WriteLineData(path, new[] { new double[60], new double[60] }, 2);
             long length = new FileInfo(path).Length;
             var line = new CALLEREL2DSeismicFile64();
-            // The API cannot convert a legacy line, and OpenLine does not check the second read.
-            line.OpenLine(path);
-            line.Close();
+            // The API cannot convert a legacy line, so the second read fails too and OpenLine throws.
+            Assert.Throws<Meta64ConversionException>(() => line.OpenLine(path));
             Assert.Null(line.CommonHeader);
             Assert.Null(line.TraceHeaders);
             Assert.Equal(length, new FileInfo(path).Length);

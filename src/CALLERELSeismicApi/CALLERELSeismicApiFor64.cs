@@ -47,12 +47,14 @@ namespace callerel.CALLERELSeismicApi
 		{
 
 			Process pexeExe = null;
-			// Is the service running on this machine?
-			Process[] pname = Process.GetProcessesByName(callerel.datatypes.seismicApi.ServiceConfig._serviceExeName);
-			// The service is detected only by process name.
-			if (pname == null || pname.Length == 0)
+			// The check and the start are made under one lock, so two threads cannot both find
+			// the service absent and start it twice.
+			lock (m_lock)
 			{
-				lock (m_lock)
+				// Is the service running on this machine?
+				Process[] pname = Process.GetProcessesByName(callerel.datatypes.seismicApi.ServiceConfig._serviceExeName);
+				// The service is detected only by process name.
+				if (pname == null || pname.Length == 0)
 				{
 					pexeExe = new Process();
 					string servicename = callerel.datatypes.seismicApi.ServiceConfig._serviceExeName + ".exe";
@@ -66,7 +68,13 @@ namespace callerel.CALLERELSeismicApi
 					// A fixed 3 s wait gives the service time to open its endpoint before a proxy
 					// calls it.
 					System.Threading.Thread.Sleep(3000);
-
+					// Releases the handle only; the service keeps running.
+					pexeExe.Dispose();
+				}
+				else
+				{
+					foreach (Process p in pname)
+						p.Dispose();
 				}
 			}
 

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.ServiceModel;
 
 using callerel.datatypes.interpretation;
 using callerel.datatypes.surveys;
@@ -73,8 +75,14 @@ namespace callerel.datatypes.factory
             IGGXSeismicApiAccess iggx = CALLERELSeismicApiFactory.GetSeismicApiAccess();
 
             // The file has to exist on disk before OpenVolumeForWrite, so creation through the API
-            // must come first.
-            iggx.Create3DSeismicFile(callerelInfo.VolumePath, callerelInfo.VolumeGeom, callerelInfo.Header, callerelInfo.BrickInfo, callerelInfo.CALLERELHeader);
+            // must come first; a file it could not create is not opened.
+            bool created = iggx.Create3DSeismicFile(callerelInfo.VolumePath, callerelInfo.VolumeGeom, callerelInfo.Header, callerelInfo.BrickInfo, callerelInfo.CALLERELHeader);
+            // A service proxy's channel is closed once the file is made.
+            ICommunicationObject channel = iggx as ICommunicationObject;
+            if (channel != null)
+                channel.Close();
+            if (!created)
+                throw new IOException("The seismic API could not create " + callerelInfo.VolumePath);
 
             CALLERELSeismic3DFile64 file = new CALLERELSeismic3DFile64();
             file.OpenVolumeForWrite(callerelInfo.VolumePath);

@@ -135,18 +135,25 @@ namespace callerel.datatypes.seismic2D
 		}
 
         /// <summary>
-        /// If the 64-bit metadata cannot be read, the file is closed, converted in place through
-        /// the API, reopened and read again. The second read's result is not checked.
+        /// A line already open is closed first. If the 64-bit metadata cannot be read, the file is
+        /// closed, converted in place through the API, reopened and read again; when that read
+        /// fails too, the file is closed and Meta64ConversionException is thrown.
         /// </summary>
         public void OpenLine(string fullFileName)
         {
+            Close();
             m_file = new SeisFile2D(fullFileName);
             if (!SeisFile2D.Read64BitMetadata(m_file.m_file, ref m_geom, ref m_header, ref m_traceHeaders, ref m_charHeader, ref m_headerEx))
             {
                 m_file.Close();
                 CALLERELSeismicApiFactory.GetSeismicApiAccess().ConvertSeismic2D(fullFileName);
                 m_file = new SeisFile2D(fullFileName);
-                SeisFile2D.Read64BitMetadata(m_file.m_file, ref m_geom, ref m_header, ref m_traceHeaders, ref m_charHeader, ref m_headerEx);
+                if (!SeisFile2D.Read64BitMetadata(m_file.m_file, ref m_geom, ref m_header, ref m_traceHeaders, ref m_charHeader, ref m_headerEx))
+                {
+                    Close();
+                    throw new Meta64ConversionException(
+                        string.Format("{0} has not yet been modified to run native 64-bit", fullFileName));
+                }
             }
 
             // geom is a structural copy and isnt the same copy as passed to the constructor.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
+using callerel.cstring;
 using callerel.datatypes.geometry;
 using callerel.datatypes.seismic;
 
@@ -146,13 +147,13 @@ namespace callerel.datatypes.seismic2D
             try
             {
                 proc_file = new FileStream(svxPath, FileMode.Open, FileAccess.Read);
-                BinaryReader reader = new BinaryReader(proc_file);
+                // Strings are CArchive CStrings, like the counts.
+                BinaryReader reader = new MFCStringReader(proc_file);
 
                 /* file magic number */
                 reader.ReadInt32();
 
-                // This string is read only to move past it. BinaryReader.ReadString expects a
-                // 7-bit-encoded length prefix.
+                // This string is read only to move past it.
                 string str = reader.ReadString();
 
                 int numFiles = CArchiveReadCount(reader);

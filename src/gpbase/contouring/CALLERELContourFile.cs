@@ -55,6 +55,11 @@ namespace callerel.gpbase.contouring
         }
 
         callerel.datatypes.geometry.GridGeometry m_geom;
+        public callerel.datatypes.geometry.GridGeometry GridGeom
+        {
+            get { return m_geom; }
+            set { m_geom = value; }
+        }
         ContourProperties m_contourProps;
         public ContourProperties ContourProps
         {
@@ -70,7 +75,7 @@ namespace callerel.gpbase.contouring
             FileStream fileStream = null;
             try
             {
-                fileStream = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Write);
+                fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 using (MFCStringWriter archive = new MFCStringWriter(fileStream))
                 {
                     archive.Write(m_version);
