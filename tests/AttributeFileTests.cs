@@ -130,10 +130,14 @@ namespace callerel.tests
         [Fact]
         public void LoadAll_RejectsNodeCountsOffTheGridAndMissingStreams()
         {
-            // The grid of the revision-2 header has one node more than the stream holds.
-            // A failed load leaves its storage open, so each case has a file of its own.
+            // The grid of the revision-2 header has one node more than the stream holds. The
+            // failed load closes its storage, so the file can be written again and loaded.
             Write(SvHeader(2, NumI + 1, NumJ), path: m_path + "1");
             Assert.Throws<ArgumentOutOfRangeException>(() => new CALLEREL3DAttributeFile64().LoadAll(m_path + "1"));
+            Write(SvHeader(2), path: m_path + "1");
+            CALLEREL3DAttributeFile64 fixedFile = new CALLEREL3DAttributeFile64();
+            fixedFile.LoadAll(m_path + "1");
+            Assert.Equal(3.0f, fixedFile.Values[2][1]);
 
             Write(null, path: m_path + "2");
             Assert.Throws<IOException>(() => new CALLEREL3DAttributeFile64().LoadAll(m_path + "2"));

@@ -171,6 +171,37 @@ namespace callerel.tests
             reader.Close();
         }
 
+        [Fact]
+        public void J8_VolumeOfAVersionBefore13_KeepsItsTraceMaximaAsBytes()
+        {
+            CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
+            string path = Path.Combine(m_dir, "v12.cube");
+            CALLERELVolumeCreateInfo info = CreateInfo(path, SeismicEnums.SampleFormatType.Float, 0);
+            info.CALLERELHeader.m_version = 12;
+            // Trace maxima are stored as 255ths of the dataset maximum: steps of 0.1.
+            info.Header.m_datasetMaxValue = 25.5;
+            ISeismic3D vol = factory.CreateVolume(info);
+            ((ISeismic3DWriteAdv)vol).SetTraces(Range3(I0, J0, 0, I0 + NI - 1, J0 + NJ - 1, NK - 1), AllTraces());
+            vol.Close();
+
+            ISeismic3DRead reader = factory.GetVolumeReader();
+            reader.OpenVolume(path);
+            float[] trace = new float[NK];
+            double max = 0;
+            foreach (Index2 p in new IndexRect(I0, J0, I0 + NI - 1, J0 + NJ - 1))
+            {
+                Assert.Equal(Live(p.i, p.j), reader.IsTraceLive(p.i, p.j));
+                if (!Live(p.i, p.j))
+                    continue;
+                reader.GetTraceMax(p.i, p.j, ref max);
+                Assert.True(Math.Abs(TraceMax(p.i, p.j) - max) <= 0.051, string.Format("({0},{1}) max {2}", p.i, p.j, max));
+                reader.GetTrace(p.i, p.j, 0, NK - 1, trace, 0);
+                for (int k = 0; k < NK; k++)
+                    Assert.True(Math.Abs(Value(p.i, p.j, k) - trace[k]) <= 0.051, string.Format("({0},{1},{2})", p.i, p.j, k));
+            }
+            reader.Close();
+        }
+
         // A float volume of 6 x 7 traces from (20, 40), 18 samples, in 4-trace, 6-sample tiles:
         // tile columns (0,0) = 20..23 x 40..43 and (1,1) = 24..25 x 44..46.
         private const int SI = 20, SJ = 40, SNI = 6, SNJ = 7, SK = 18;
@@ -273,11 +304,12 @@ namespace callerel.tests
             vol.Close();
             AssertSmallVolume(factory, path, expected);
 
-            // reads between writes, of the same column and of another one, keep the writes
+            // reads before and between writes, of the same column and of another one, keep the writes
             vol = factory.GetVolumeReadWriter();
             vol.OpenVolumeForWrite(path);
-            WriteWindow(vol, expected, 20, 40, 0, SK - 1, -1f);
             float[] read = new float[SK];
+            vol.GetTrace(25, 46, 0, SK - 1, read, 0);
+            WriteWindow(vol, expected, 20, 40, 0, SK - 1, -1f);
             vol.GetTrace(21, 40, 0, SK - 1, read, 0);
             Assert.Equal(expected[1][0][7], read[7], 3);
             WriteWindow(vol, expected, 24, 44, 0, SK - 1, 3f);
@@ -402,6 +434,15 @@ namespace callerel.tests
             Assert.Throws<IndexOutOfRangeException>(() => vol.IsTraceLive(I0 + NI, J0));
             vol.Close();
             Assert.Throws<SeismicFileNotOpenedException>(() => vol.GetSample(I0, J0, 0));
+
+            // The same object opens a volume of another format and reads it through new caches.
+            SeismicEnums.SampleFormatType other = fmt == SeismicEnums.SampleFormatType.Float ? SeismicEnums.SampleFormatType.Byte : SeismicEnums.SampleFormatType.Float;
+            // The window is GetVolume's, the last one read before Close.
+            vol.OpenVolume(WriteVolume(m_dir, other, 0));
+            vol.GetTrace(103, 205, 12, 20, trace, 4);
+            for (int k = 12; k <= 20; k++)
+                AssertSample(other, 103, 205, k, trace[k - 12 + 4]);
+            vol.Close();
         }
 
         [Fact]
@@ -447,8 +488,9 @@ namespace callerel.tests
             Assert.True(Live(103, 205) && Live(104, 205) && Live(103, 206) && Live(104, 206));
             Assert.False(Live(110, 209));
             List<IndexD2> pts = new List<IndexD2> { new IndexD2(103.25, 205.5), new IndexD2(109.7, 208.8), new IndexD2(109.2, 208.8) };
+            // output arrays longer than the 11 samples asked for
             float[][] traces = new float[3][];
-            for (int t = 0; t < 3; t++) traces[t] = new float[11];
+            for (int t = 0; t < 3; t++) traces[t] = new float[13];
             vol.GetArbitraryTraces(pts, 5, 15, traces);
             for (int k = 5; k <= 15; k++)
             {

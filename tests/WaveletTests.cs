@@ -186,6 +186,20 @@ namespace callerel.tests
             // The buffer must hold WaveLen bytes.
             Assert.Throws<ArgumentException>(() => w.ReadWavelet(10, 20, new sbyte[3]));
             w.Close();
+
+            // One object creates and writes two files in turn.
+            wavefile writer = new wavefile();
+            string[] paths = { Path.Combine(m_dir, "a.4dw"), Path.Combine(m_dir, "b.4dw") };
+            foreach (string name in paths)
+            {
+                writer.Create(name, Geometry(), Header(), HeaderEx(), Params());
+                writer.WriteWavelet(11, 22, Encode(Written[new Index2(11, 22)]));
+                writer.Close();
+            }
+            w.Open(paths[1], true);
+            w.ReadWavelet(11, 22, buf);
+            Assert.Equal(Encode(Written[new Index2(11, 22)]), buf);
+            w.Close();
         }
 
         // ---- J13 ----

@@ -102,12 +102,17 @@ namespace callerel.datatypes.seismic3D
             // Streams are read in a fixed order: the header builds the grid geometry, the SVHeader
             // stream may replace that geometry, and the node stream sizes its loops from it.
             OpenStorage(true);
-            ReadHeaderStream();
-            ReadSVNHeaderStream();
-            ReadNodeStream();
-            // Close is skipped when a read throws, so the storage stays open until Close is called
-            // again.
-            Close();
+            // The storage is closed also when a read throws.
+            try
+            {
+                ReadHeaderStream();
+                ReadSVNHeaderStream();
+                ReadNodeStream();
+            }
+            finally
+            {
+                Close();
+            }
         }
         /// <summary>
         /// Loads surface headers
@@ -118,9 +123,15 @@ namespace callerel.datatypes.seismic3D
             m_fullFileName = fullFileName;
 
             OpenStorage(true);
-            ReadHeaderStream();
-            ReadSVNHeaderStream();
-            Close();
+            try
+            {
+                ReadHeaderStream();
+                ReadSVNHeaderStream();
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         /// <summary>
@@ -278,6 +289,7 @@ namespace callerel.datatypes.seismic3D
             if (totalNumI < 0 || totalNumJ < 0 || numSamps < 0 ||
                 numSamps != numNodes || numSamps > int.MaxValue / 8)
             {
+                Marshal.ReleaseComObject(iStreamObj);
                 throw new ArgumentOutOfRangeException("Buffer/GridNode size mismatch");
             }
 

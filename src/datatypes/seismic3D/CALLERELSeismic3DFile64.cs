@@ -26,6 +26,7 @@ namespace callerel.datatypes.seismic3D
         private CALLERELSeismic3DBrickInfo m_brickInfo;
         private SeisTrace m_pTrace;
         private bool m_isTraceCacheOpen;
+        private bool m_isWriteCacheOpen;
         private bool m_isFileOpen;
         private IndexRange m_tileIndexer;
         private SeisFile m_pFile;
@@ -113,12 +114,13 @@ namespace callerel.datatypes.seismic3D
 
         private void OpenWriteTraceCache()
         {
-            if (!m_isTraceCacheOpen)
+            // Output is opened once, also after a read opened the input cache, which stores
+            // nothing. Reads then go through the output cache.
+            if (!m_isWriteCacheOpen)
             {
                 m_pFile.OpenMoveTraces(SeisFile.MovetracesType.movetracesOutput);
+                m_isWriteCacheOpen = true;
             }
-            // The flag is shared by the input and output caches. Once either has been opened,
-            // neither open call opens anything more.
             m_isTraceCacheOpen = true;
         }
         private SeisTrace InitTheSeisTrace(int kFirst, int kLast)
@@ -299,6 +301,10 @@ namespace callerel.datatypes.seismic3D
             {
                 m_pFile.Close();
                 m_isFileOpen = false;
+                // A volume opened next gets its own trace caches and trace.
+                m_isTraceCacheOpen = false;
+                m_isWriteCacheOpen = false;
+                m_pTrace = null;
             }
         }
         #endregion Volume Opening Methods
@@ -535,10 +541,9 @@ namespace callerel.datatypes.seismic3D
                         float w3 = (1 - xfrac) * zfrac;
                         float w4 = xfrac * zfrac;
 
-                        // This loop runs over the output trace length, so each neighbour trace
-                        // must be at least that long. Neighbour traces hold kLast-kFirst+1
-                        // samples.
-                        for (int zi = 0; zi < trace.Length; zi++)
+                        // This loop runs over the kLast-kFirst+1 samples the neighbour traces hold;
+                        // a longer output trace keeps the rest as it was.
+                        for (int zi = 0; zi < samplesPerTrace; zi++)
                         {
                             trace[zi] = w1 * iLineXlineTrace[zi] +
                                         w2 * iLinePlus1XlineTrace[zi] +
@@ -548,9 +553,10 @@ namespace callerel.datatypes.seismic3D
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
+                // A trace read error is passed on, not dropped with the remaining traces unfilled.
+                throw;
             }
         }
 

@@ -87,6 +87,14 @@ namespace callerel.datatypes.seismic3D
 
         public void Dispose()
         {
+            // A prefetch still running is ended, so its wait handle is released and a load error
+            // is passed on.
+            if (m_nextAsyncResult != null)
+            {
+                m_proc.EndInvoke(m_nextAsyncResult);
+                m_proc = null;
+                m_nextAsyncResult = null;
+            }
         }
 
         #endregion

@@ -14,7 +14,7 @@ namespace callerel.datatypes.seismic3D
     {
         /// <summary>
         /// CorrectColumnLoaded returns mtColHit, mtColDisk or mtColAppend. mtColErr comes only from
-        /// MoveTheTrace, and MoveTrace passes on the CorrectColumnLoaded result, not that one.
+        /// MoveTheTrace, and MoveTrace passes it on in place of the CorrectColumnLoaded result.
         /// </summary>
         public enum MoveTraceResult
         {
@@ -330,9 +330,9 @@ namespace callerel.datatypes.seismic3D
             // A read that loads another column flushes a dirty one too; Flush skips a clean one.
             MoveTraceResult traceMoveResult = CorrectColumnLoaded(iline, xline, theTrace, true);
 
-            // The result from MoveTheTrace, including mtColErr, is dropped. Callers see only the
-            // cache outcome.
-            MoveTheTrace(iline, xline, theTrace, storing);
+            // Callers see the cache outcome, or mtColErr when the trace could not be moved.
+            if (MoveTheTrace(iline, xline, theTrace, storing) == MoveTraceResult.mtColErr)
+                traceMoveResult = MoveTraceResult.mtColErr;
 
             // A read keeps a column dirty that holds stored samples not yet flushed.
             m_dirty = m_dirty || storing;
@@ -427,9 +427,8 @@ namespace callerel.datatypes.seismic3D
             var srcTrace = (sbyte*)pBase2.ToPointer(); // base of the trace destination pointer
 
             int baseIndex = CalcDataPtrOffset(0, localInline, localCrossline);
-            // This handle does not pin the array. The address taken next is used only while these
-            // handles exist.
-            var pDataBase = GCHandle.Alloc(m_fileSamples);
+            // The array is pinned while the address taken next is in use.
+            var pDataBase = GCHandle.Alloc(m_fileSamples, GCHandleType.Pinned);
             var pBase1 = Marshal.UnsafeAddrOfPinnedArrayElement(m_fileSamples, baseIndex);
             var colTrace = (sbyte*)pBase1.ToPointer(); // base of the column sample pointer
 
@@ -440,16 +439,18 @@ namespace callerel.datatypes.seismic3D
 
             // The trace start is made relative to the volume's first sample.
             int start = theTrace.m_startSample - m_seisFile.m_brickInfo.m_svStartSample;
+            int numSamples = theTrace.m_numSamples;
 
             if (start < 0)
             {
-                // Samples before the volume start are skipped in the trace buffer. The skip is one
-                // more than the overshoot, and numSamples is not reduced.
-                srcTrace += (-start + 1) * m_sampleSize; // Don't forget start sample
+                // Samples before the volume start are skipped in the trace buffer, and the run is
+                // shortened by as many.
+                srcTrace += (-start) * m_sampleSize;
+                numSamples += start;
                 start = 0;
             }
 
-            int stop = start + theTrace.m_numSamples - 1;
+            int stop = start + numSamples - 1;
             int startTileNum = (start) / tileSize;
             int startTileEnd = (start) - startTileNum * tileSize;
             int stopTileNum = (stop) / tileSize;
@@ -475,7 +476,7 @@ namespace callerel.datatypes.seismic3D
                 if (startTileNum == stopTileNum)
                 {
                     tileStartOffset = startTileEnd;
-                    tileStart = theTrace.m_numSamples;
+                    tileStart = numSamples;
                 }
                 else if (i == startTileNum)
                 {
@@ -527,10 +528,10 @@ namespace callerel.datatypes.seismic3D
             m_localStartTileIndex = pSrc.m_localStartTileIndex;
             m_localEndTileIndex = pSrc.m_localEndTileIndex;
 
-            // The interval objects are shared by reference. A later TracePointToGlobal on either
-            // column changes both.
-            m_inlineRange = pSrc.m_inlineRange;
-            m_crosslineRange = pSrc.m_crosslineRange;
+            // Only the bounds are copied: each column keeps its own interval objects, which
+            // TracePointToGlobal refills in place.
+            m_inlineRange = new Interval<int>(pSrc.m_inlineRange.Min, pSrc.m_inlineRange.Max);
+            m_crosslineRange = new Interval<int>(pSrc.m_crosslineRange.Min, pSrc.m_crosslineRange.Max);
 
             Array.Copy(pSrc.m_fileSamples, m_fileSamples, TotalColumnBytes());
         }

@@ -89,8 +89,16 @@ namespace callerel.datatypes.seismic3D
 		}
 		~SeisFile()
 		{
-			if (m_fileOpen)
-				Close();
+			// The stream may have been finalized first, and nothing may leave a finalizer: a close
+			// that fails is dropped.
+			try
+			{
+				if (m_fileOpen)
+					Close();
+			}
+			catch (Exception)
+			{
+			}
 			m_fileOpen = false;
 		}
 		public virtual void Init()
@@ -148,15 +156,23 @@ namespace callerel.datatypes.seismic3D
 				new System.IO.FileStream(m_filename, System.IO.FileMode.Open, System.IO.FileAccess.Read) :
 				new System.IO.FileStream(m_filename, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
 			// In 64-bit mode geometry, header and brick info come from the file footer and replace
-			// whatever was set before; the stream is closed before throwing so the handle is not
-			// left open.
-			if ( native64Bit && !Read64BitMetadata(m_file, ref m_geom, ref m_header, ref m_brickInfo, ref m_callerelHeaderEx) )
+			// whatever was set before; the stream is closed before throwing, also when the footer
+			// cannot be read, so the handle is not left open.
+			try
+			{
+				if ( native64Bit && !Read64BitMetadata(m_file, ref m_geom, ref m_header, ref m_brickInfo, ref m_callerelHeaderEx) )
+				{
+					m_file.Close();
+
+					throw new Meta64ConversionException(
+						string.Format("{0} has not yet been modified to run native 64-bit",
+						m_filename));
+				}
+			}
+			catch
 			{
 				m_file.Close();
-
-				throw new Meta64ConversionException(
-					string.Format("{0} has not yet been modified to run native 64-bit",
-					m_filename));
+				throw;
 			}
 			
 			// Everything below reads m_geom, so it must run after metadata has been loaded.
@@ -192,11 +208,23 @@ namespace callerel.datatypes.seismic3D
 					//	of 1) live trace flags, 2) then maxvals, 3) then premulticands .
 					
 					// written as a single block instead of consecutive writes
+					int legacyRmsSize;
+					if ( m_callerelHeaderEx.m_version < 13 )
+						CalcLegacyTraceScalarSizes( out maxHeaderBlkSize, out legacyRmsSize);
 					byte[] block = new byte[maxHeaderBlkSize + liveHeaderBlkSize]; // don't include rms!!
 					// Both sizes are in bytes here because CalcSizes was called with calcInBytes
 					// true.
 					Buffer.BlockCopy(m_liveTraceFlagBlk, 0, block, 0, liveHeaderBlkSize);
-					Buffer.BlockCopy(m_traceMaxValues, 0, block, liveHeaderBlkSize, maxHeaderBlkSize );
+					if ( m_callerelHeaderEx.m_version >= 13 )
+						Buffer.BlockCopy(m_traceMaxValues, 0, block, liveHeaderBlkSize, maxHeaderBlkSize );
+					else
+					{
+						// Older files hold one byte per trace, a fraction of the dataset max, as
+						// AllocHeaderBlocks reads it back.
+						float maxValue = (float)m_header.m_datasetMaxValue;
+						for ( int i = 0; i < maxHeaderBlkSize; i++ )
+							block[liveHeaderBlkSize + i] = (byte)Math.Max(0.0, Math.Min(255.0, Math.Round(m_traceMaxValues[i] * 255f / maxValue)));
+					}
 					
 					// move file pointer to the headers
 					m_file.Seek(infoSize+dataSize, System.IO.SeekOrigin.Begin);
@@ -238,7 +266,7 @@ namespace callerel.datatypes.seismic3D
 		{
 			m_filename = fileName;
 		}
-		public void GetNameAndPath( string fileName)
+		public void GetNameAndPath( out string fileName)
 		{
 			fileName = m_filename;
 		}
@@ -293,9 +321,9 @@ namespace callerel.datatypes.seismic3D
 				else if (movetype == MovetracesType.movetracesOutput)
 				{
 					m_maxValue = 0.0;
-					// rms starts at -1 on fresh output, and StoreTrace adds squared rms values to
+					// rms starts at 0 on fresh output, and StoreTrace adds squared rms values to
 					// it.
-					m_rmsValue = -1.0;
+					m_rmsValue = 0.0;
 					m_numTracesOutput = 0;
 				}
 			}
@@ -361,6 +389,7 @@ namespace callerel.datatypes.seismic3D
 				m_column.Flush();
 			m_column = null;
 			m_movingTraces = false;
+			m_gettingTraces = false;
 		}
 		// This method if key for performance when writing tiles.  When you
 		// have a bunch of NULL traces and one non-live trace it

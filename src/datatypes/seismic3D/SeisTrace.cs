@@ -171,7 +171,7 @@ namespace callerel.datatypes.seismic3D {
 			else
 				scale = 0.0;
 
-			for (long j = 0; j < numSamples; j ++)
+			for (long j = startSample; j < startSample + numSamples; j ++)
 				{
 				vector[j] = (float)(vector[j] * scale);
 

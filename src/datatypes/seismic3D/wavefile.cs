@@ -55,6 +55,7 @@ public class wavefile {
   }
   public void Close() {
     m_wave.Close();
+    m_openWrite = false;
   }
   /// <summary>
   /// Opens the move-traces input on every call, unlike WriteWavelet, which opens output only once.
