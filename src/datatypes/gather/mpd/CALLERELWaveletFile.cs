@@ -252,8 +252,6 @@ namespace callerel.datatypes.gather.mpd
                 throw new ArgumentException("GetSectionGather requires a 4-dim index range");
             }
 
-            double volSectionStart = areFreqSections ? (double)Vol4DGeom.GeoWStart : Vol4DGeom.VolGeom.GeoZStart;
-            double volSectionStep = areFreqSections ? Vol4DGeom.WInterval : Vol4DGeom.VolGeom.ZInterval;
             // Every gather is read as samples by frequencies; only the copy into the sections
             // differs.
             int numSamples = range[Wavelet3DFile.kZValue];
