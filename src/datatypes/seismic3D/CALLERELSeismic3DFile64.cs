@@ -360,7 +360,7 @@ namespace callerel.datatypes.seismic3D
             }
             else if (returnStatus ==1)
             { // 1 trace is dead,should be treated as NaN in our lingo
-                return (float)float.NaN;
+                return float.NaN;
             }
             else if (returnStatus == 2)
             { // out of volume geometry range
@@ -402,7 +402,7 @@ namespace callerel.datatypes.seismic3D
             else
             {
                 // For a dead trace, the array is filled with NaN from traceIndexOffset onward.
-                ArrayUtil.SetArray<float>(trace, (float)float.NaN, traceIndexOffset);
+                ArrayUtil.SetArray<float>(trace, float.NaN, traceIndexOffset);
             }
         }
 
@@ -428,24 +428,24 @@ namespace callerel.datatypes.seismic3D
             int ii = 0;
             // Traces are stored in the order the range enumerates them, one array for each grid
             // point.
-            foreach (Index2 injq in range)
+            foreach (Index2 ixj in range)
             {
                 float[] trace = traces[ii++];
                 if (trace.Length < samplesPerTrace)
                 {
                     throw new System.ArgumentOutOfRangeException("Trace", "Too few samples allocated to load trace");
                 }
-                if (m_pFile.LiveTrace(injq.i, injq.j))
+                if (m_pFile.LiveTrace(ixj.i, ixj.j))
                 {
-                    if (m_pFile.RetrieveTrace(injq.i, injq.j, pTrace) != 0)
+                    if (m_pFile.RetrieveTrace(ixj.i, ixj.j, pTrace) != 0)
                     {
-                        throw new Exception(String.Format("TraceReadError: {0}, {1} on volume {2}", injq.i.ToString(), injq.j.ToString(), m_pFile.m_header.m_datasetName));
+                        throw new Exception(String.Format("TraceReadError: {0}, {1} on volume {2}", ixj.i.ToString(), ixj.j.ToString(), m_pFile.m_header.m_datasetName));
                     }
                     pTrace.GetFloatVector(trace);
                 }
                 else
                 {
-                    ArrayUtil.SetArray<float>(trace, (float)float.NaN);
+                    ArrayUtil.SetArray<float>(trace, float.NaN);
                 }
             }
         }
@@ -493,7 +493,7 @@ namespace callerel.datatypes.seismic3D
                     // This is a bit mask of which neighbours are live: bit 1 is (i,j), 2 is
                     // (i+1,j), 4 is (i,j+1) and 8 is (i+1,j+1). It equals 15 only when all four
                     // are live.
-                    int nGotTraces = 0;
+                    int liveMask = 0;
                     float[] trace = traces[i];
                     IndexD2 ixj = gridPts[i];
                     // The corner indices are truncated, then clamped into the survey. At the last
@@ -505,21 +505,21 @@ namespace callerel.datatypes.seismic3D
                     int xlinePlus1Pos = Clamp((int)(ixj.j + 1), xlineMin, xlineMax);
 
 
-                    nGotTraces = (ReadTrace(ilineMinPos, xlineMinPos, kFirst, kLast, pTrace, iLineXlineTrace)) ? nGotTraces | 1 : nGotTraces;
-                    nGotTraces = (ReadTrace(ilinePlus1Pos, xlineMinPos, kFirst, kLast, pTrace, iLinePlus1XlineTrace)) ? nGotTraces | 2 : nGotTraces;
-                    nGotTraces = (ReadTrace(ilineMinPos, xlinePlus1Pos, kFirst, kLast, pTrace, iLineXlinePlus1Trace)) ? nGotTraces | 4 : nGotTraces;
-                    nGotTraces = (ReadTrace(ilinePlus1Pos, xlinePlus1Pos, kFirst, kLast, pTrace, iLinePlus1XlinePlus1Trace)) ? nGotTraces | 8 : nGotTraces;
+                    liveMask = (ReadTrace(ilineMinPos, xlineMinPos, kFirst, kLast, pTrace, iLineXlineTrace)) ? liveMask | 1 : liveMask;
+                    liveMask = (ReadTrace(ilinePlus1Pos, xlineMinPos, kFirst, kLast, pTrace, iLinePlus1XlineTrace)) ? liveMask | 2 : liveMask;
+                    liveMask = (ReadTrace(ilineMinPos, xlinePlus1Pos, kFirst, kLast, pTrace, iLineXlinePlus1Trace)) ? liveMask | 4 : liveMask;
+                    liveMask = (ReadTrace(ilinePlus1Pos, xlinePlus1Pos, kFirst, kLast, pTrace, iLinePlus1XlinePlus1Trace)) ? liveMask | 8 : liveMask;
 
-                    if (nGotTraces != 15)
+                    if (liveMask != 15)
                     { // some of the four were dead, we can't average
                       // choose the closest trace to ixj2d and return far (0,+inf) if its dead
                         int idxClosestPt = this.NearestTrace(ixj);
                         // The index from NearestTrace is used both as a bit number in the mask and
                         // as an index into neighborTraces. Both follow the 0..3 order of the four
                         // reads above.
-                        if ((nGotTraces & (1 << idxClosestPt)) == 0)
+                        if ((liveMask & (1 << idxClosestPt)) == 0)
                         { // closest trace was dead
-                            ArrayUtil.SetArray<float>(trace, (float)float.NaN);
+                            ArrayUtil.SetArray<float>(trace, float.NaN);
                         }
                         else
                         {
@@ -533,13 +533,13 @@ namespace callerel.datatypes.seismic3D
                     {
                         // weights are product of normalized distance of the two coordinates - such that the total weight is 1.0
                         // ie, wt=(1-x)*(1-z) + x*(1-z) + (1-x)*z + x*z where x and z (and thusly 1-x and 1-z) are each between 0 and 1
-                        float xfrac = (float)(ixj.i - System.Math.Floor(ixj.i));
-                        float zfrac = (float)(ixj.j - System.Math.Floor(ixj.j));
+                        float fracI = (float)(ixj.i - System.Math.Floor(ixj.i));
+                        float fracJ = (float)(ixj.j - System.Math.Floor(ixj.j));
 
-                        float w1 = (1 - xfrac) * (1 - zfrac);
-                        float w2 = xfrac * (1 - zfrac);
-                        float w3 = (1 - xfrac) * zfrac;
-                        float w4 = xfrac * zfrac;
+                        float w1 = (1 - fracI) * (1 - fracJ);
+                        float w2 = fracI * (1 - fracJ);
+                        float w3 = (1 - fracI) * fracJ;
+                        float w4 = fracI * fracJ;
 
                         // This loop runs over the kLast-kFirst+1 samples the neighbour traces hold;
                         // a longer output trace keeps the rest as it was.
@@ -621,12 +621,12 @@ namespace callerel.datatypes.seismic3D
                 {
                     if (allZ)
                     {
-                        ArrayUtil.SetArray<float>(cube[i - offsetI][x - offsetX], (float)float.NaN);
+                        ArrayUtil.SetArray<float>(cube[i - offsetI][x - offsetX], float.NaN);
 
                     }
                     else
                     {
-                        cube[i - offsetI][x - offsetX][0] = (float)float.NaN;
+                        cube[i - offsetI][x - offsetX][0] = float.NaN;
                     }
                 }
             }
@@ -730,9 +730,9 @@ namespace callerel.datatypes.seismic3D
             IndexRect rect = new IndexRect(range.Start[0], range.Start[1], range.Start[0] + range[0] - 1, range.Start[1] + range[1] - 1);
             int zTileDex;
             int tileStartI, tileStartJ, tileEndI, tileEndJ;
-            int tileEndJt;
+            int tileEndZ;
             m_pFile.GetTileIndices(rect.StartI, rect.StartJ, 0, out tileStartI, out tileStartJ, out zTileDex);
-            m_pFile.GetTileIndices(rect.EndI, rect.EndJ, 0, out tileEndI, out tileEndJ, out tileEndJt);
+            m_pFile.GetTileIndices(rect.EndI, rect.EndJ, 0, out tileEndI, out tileEndJ, out tileEndZ);
 
             // The indexer reads the surface through the input view's offsets, which can differ
             // from the output slice's offsets.
@@ -813,13 +813,13 @@ namespace callerel.datatypes.seismic3D
             {
                 throw new SeismicFileNotOpenedException();
             }
-            int windowSize, windoX;
+            int windowNumI, windowNumJ;
             if (overlapWindow != null)
             {
                 // The overlap window must be square, so one half-kernel size serves both inline
                 // and crossline padding.
-                overlapWindow.GetSize(out windowSize, out windoX);
-                if (windowSize != windoX)
+                overlapWindow.GetSize(out windowNumI, out windowNumJ);
+                if (windowNumI != windowNumJ)
                 {
                     throw new ArgumentException("The overlap window must be square");
                 }
@@ -832,8 +832,8 @@ namespace callerel.datatypes.seismic3D
             IndexRect rect = new IndexRect(m_geom.GridGeom);
             // The request has to overlap the survey at least partly. It can extend beyond the
             // survey, and that part is padded.
-            IndexRect intect = IndexRect.Intersect(rect, request);
-            if (intect.IsEmpty)
+            IndexRect intersect = IndexRect.Intersect(rect, request);
+            if (intersect.IsEmpty)
             {
                 throw new IndexOutOfRangeException("Requested range not proper subset of survey range");
             }
@@ -848,8 +848,7 @@ namespace callerel.datatypes.seismic3D
             // The trace cache is opened before enumeration begins, so block loads run against an
             // open cache.
             OpenTraceCache();
-            IEnumerator<TraceBlockBase> iter = new CALLERELTraceBlockEnumerator(range, this, blockInfo, overlapWindow);
-            return iter;
+            return new CALLERELTraceBlockEnumerator(range, this, blockInfo, overlapWindow);
         }
 
 
@@ -969,7 +968,7 @@ namespace callerel.datatypes.seismic3D
                                                      // Only the first sample is set to NaN. Callers treat
                                                      // a NaN first sample as the dead-trace flag, and the
                                                      // rest of the array is left as it was.
-                                                     trc[0] = (float)float.NaN;
+                                                     trc[0] = float.NaN;
                                                  }
                                              }
                                          }
@@ -1160,7 +1159,7 @@ namespace callerel.datatypes.seismic3D
             }
             else
             {
-                ArrayUtil.SetArray<float>(trace, (float)float.NaN);
+                ArrayUtil.SetArray<float>(trace, float.NaN);
             }
 
         }
@@ -1191,10 +1190,10 @@ namespace callerel.datatypes.seismic3D
             {
                 throw new IndexOutOfRangeException("Inline/Crossline value out of range");
             }
-            float max1, max2;
-            m_pFile.GetTraceScalars(iline, xline, out max1, out max2);
+            float traceMax, traceRms;
+            m_pFile.GetTraceScalars(iline, xline, out traceMax, out traceRms);
             // Only the first of the two scalars is returned as the maximum.
-            max = max1;
+            max = traceMax;
         }
 
         public bool Create(string fileName, VolumeGeometryInfo volGeom, SeismicHeader mainHeader, SeismicEnums.OptimizationType optType,

@@ -43,9 +43,9 @@ namespace callerel.datatypes.seismic3D
             float maxDiff = DualSurfTraceBlock.MaxSurfDifference(m_inSurfaces);
             if (float.IsNaN(maxDiff) == false)
             {
-                double GeoZsurf = seisFile.VolumeGeom.GeoZStart;
-                int startIdx = seisFile.VolumeGeom.GeoToKIndex(GeoZsurf);
-                int endIdx = seisFile.VolumeGeom.GeoToKIndex(GeoZsurf + maxDiff);
+                double geoZStart = seisFile.VolumeGeom.GeoZStart;
+                int startIdx = seisFile.VolumeGeom.GeoToKIndex(geoZStart);
+                int endIdx = seisFile.VolumeGeom.GeoToKIndex(geoZStart + maxDiff);
                 // The trace length counts K samples inclusively, so a span from index 10 to 14
                 // gives a length of 5.
                 m_dualSurfTraceLen = endIdx - startIdx + 1;

@@ -70,9 +70,9 @@ namespace callerel.datatypes.seismic3D
         {
             // GetTileSize is a count of samples, so it is scaled by m_sampleSize to get bytes. For
             // example, 4096 samples of 4-byte floats give a 16384-byte tile.
-            int scanSize = m_seisFile.GetTileSize(); // one tile slice size in samples
+            int tileSamples = m_seisFile.GetTileSize(); // one tile slice size in samples
 
-            int tileSize = scanSize * m_sampleSize; // one tile slice size
+            int tileSize = tileSamples * m_sampleSize; // one tile slice size
 
             // This sets m_index and refills m_inlineRange and m_crosslineRange in place, so the
             // hit test in CorrectColumnLoaded works against the column that is now loaded.
@@ -88,11 +88,10 @@ namespace callerel.datatypes.seismic3D
             int st = m_localStartTileIndex * tileSize; // how far into the tiles to start
             // The product is done in long so that large volumes do not overflow int. The buffer
             // offset st is still an int.
-            long s2 = ((long)m_index) * tileSpanAmount;
+            long columnStart = ((long)m_index) * tileSpanAmount;
             // The loaded tiles sit at the same byte offset in the buffer as they do in the file
             // column, so st serves as both offsets.
-            long s3 = ((long)st - 0);
-            long fileStart = s2 + s3;
+            long fileStart = columnStart + st;
 
             m_seisFile.GetSampleBytes(m_fileSamples, st, fileStart, tileSizeCountToLoad);
         }
@@ -104,9 +103,9 @@ namespace callerel.datatypes.seismic3D
         */
         private void AppendTiles(int numLowerTiles, int numHigherTiles)
         {
-            int scanSize = m_seisFile.GetTileSize(); // one tile slice size in samples
+            int tileSamples = m_seisFile.GetTileSize(); // one tile slice size in samples
 
-            int tileSize = scanSize * m_sampleSize; // one tile slice size
+            int tileSize = tileSamples * m_sampleSize; // one tile slice size
 
             int tileSpanAmount = tileSize * m_numTiles; // the size of the file col
 
@@ -117,11 +116,11 @@ namespace callerel.datatypes.seismic3D
             // already loaded may hold stored samples that are not flushed yet.
             int st = m_localStartTileIndex * tileSize; // how far to back up into the collumn
 
-            long llongPrt = ((long)m_index) * tileSpanAmount;
+            long columnStart = ((long)m_index) * tileSpanAmount;
 
-            m_seisFile.GetSampleBytes(m_fileSamples, st, llongPrt + st, numLowerTiles * tileSize);
+            m_seisFile.GetSampleBytes(m_fileSamples, st, columnStart + st, numLowerTiles * tileSize);
             int higherSt = (m_localEndTileIndex + 1 - numHigherTiles) * tileSize;
-            m_seisFile.GetSampleBytes(m_fileSamples, higherSt, llongPrt + higherSt, numHigherTiles * tileSize);
+            m_seisFile.GetSampleBytes(m_fileSamples, higherSt, columnStart + higherSt, numHigherTiles * tileSize);
         } // private SeisColumn::AppendTiles
 
         /// <summary>
@@ -227,37 +226,37 @@ namespace callerel.datatypes.seismic3D
         public bool TracePointToGlobal(int iline, int xline, out int index, Interval<int> inlineRange, Interval<int> crosslineRange)
         {
             GridGeometry gridgeom = m_seisFile.VolGeom.GridGeom;
-            int tilgSpanXY;
+            int tileSizeXY;
 
-            tilgSpanXY = m_seisFile.GetTileSizeXY();
+            tileSizeXY = m_seisFile.GetTileSizeXY();
 
             int line_in_origin_i = iline - gridgeom.IStart;
             int line_in_origin_j = xline - gridgeom.JStart;
 
             // Inline and crossline tiles have the same side length. A trace index before the grid
             // start gives a negative offset, and division rounds it toward zero.
-            int line_in_tile_i = line_in_origin_i / tilgSpanXY;
-            int line_in_tile_j = line_in_origin_j / tilgSpanXY;
+            int line_in_tile_i = line_in_origin_i / tileSizeXY;
+            int line_in_tile_j = line_in_origin_j / tileSizeXY;
 
             m_inlineIndex = line_in_tile_i;
             m_crosslineIndex = line_in_tile_j;
 
             // num_total_tile_i isn't used
-            int num_total_tile_i = (gridgeom.NumI - 1 + tilgSpanXY) / tilgSpanXY;
+            int num_total_tile_i = (gridgeom.NumI - 1 + tileSizeXY) / tileSizeXY;
             // Tiles are laid out row-major by inline tile, then crossline tile. For example, with
             // 3 crossline tiles, tile (2,1) has index 7.
-            int num_total_tile_j = (gridgeom.NumJ - 1 + tilgSpanXY) / tilgSpanXY;
+            int num_total_tile_j = (gridgeom.NumJ - 1 + tileSizeXY) / tileSizeXY;
 
             index = line_in_tile_i * num_total_tile_j + line_in_tile_j;
 
             // The tile's line range is snapped to the tile grid and is not clipped to NumI or
             // NumJ. Edge tiles can cover lines beyond the survey.
-            int istart = line_in_tile_i * tilgSpanXY + gridgeom.IStart;
+            int istart = line_in_tile_i * tileSizeXY + gridgeom.IStart;
             inlineRange.Min = istart;
-            inlineRange.Max = istart + tilgSpanXY - 1;
-            int jstart = line_in_tile_j * tilgSpanXY + gridgeom.JStart;
+            inlineRange.Max = istart + tileSizeXY - 1;
+            int jstart = line_in_tile_j * tileSizeXY + gridgeom.JStart;
             crosslineRange.Min = jstart;
-            crosslineRange.Max = jstart + tilgSpanXY - 1;
+            crosslineRange.Max = jstart + tileSizeXY - 1;
 
             return true;
         }
@@ -272,16 +271,16 @@ namespace callerel.datatypes.seismic3D
                 return 0;
             }
 
-            int scanSize = m_seisFile.GetTileSize(); // one tile slice size in samples
+            int tileSamples = m_seisFile.GetTileSize(); // one tile slice size in samples
 
-            int tileSize = scanSize * m_sampleSize; // one tile slice size
+            int tileSize = tileSamples * m_sampleSize; // one tile slice size
 
             // Only the tiles of the load window are written back. The others hold whatever the
             // buffer last had there.
-            int tilgSpan = tileSize * m_numTiles; // tile span
+            int tileSpanAmount = tileSize * m_numTiles; // tile span
             int st = m_localStartTileIndex * tileSize; // how far into the tiles to start
 
-            m_seisFile.PutSampleBytes(m_fileSamples, st, ((long)m_index) * tilgSpan + st, (m_localEndTileIndex - m_localStartTileIndex + 1) * tileSize);
+            m_seisFile.PutSampleBytes(m_fileSamples, st, ((long)m_index) * tileSpanAmount + st, (m_localEndTileIndex - m_localStartTileIndex + 1) * tileSize);
             m_dirty = false;
 
             return 0;
@@ -356,8 +355,7 @@ namespace callerel.datatypes.seismic3D
             // contiguous, so each trace piece in a tile is one run.
             int elementIndex = (tileIndex * tileSize + localInline * scanSize + localCrossline * timeSize);
 
-            int byteOffset = elementIndex * m_sampleSize;
-            return byteOffset;
+            return elementIndex * m_sampleSize;
         }
 
         /// <summary>
@@ -423,14 +421,12 @@ namespace callerel.datatypes.seismic3D
             int localCrossline; // local cross line number
             TracePointToLocal(iline, xline, out localInline, out localCrossline);
             var pSrcTrace = theTrace.GetBufferLock();
-            var pBase2 = pSrcTrace.AddrOfPinnedObject();
-            var srcTrace = (sbyte*)pBase2.ToPointer(); // base of the trace destination pointer
+            var srcTrace = (sbyte*)pSrcTrace.AddrOfPinnedObject().ToPointer(); // base of the trace destination pointer
 
             int baseIndex = CalcDataPtrOffset(0, localInline, localCrossline);
             // The array is pinned while the address taken next is in use.
             var pDataBase = GCHandle.Alloc(m_fileSamples, GCHandleType.Pinned);
-            var pBase1 = Marshal.UnsafeAddrOfPinnedArrayElement(m_fileSamples, baseIndex);
-            var colTrace = (sbyte*)pBase1.ToPointer(); // base of the column sample pointer
+            var colTrace = (sbyte*)Marshal.UnsafeAddrOfPinnedArrayElement(m_fileSamples, baseIndex).ToPointer(); // base of the column sample pointer
 
             int tileSize = m_seisFile.GetTileSizeTime();
             int fullColTileSize = m_seisFile.GetTileSize();
@@ -452,7 +448,7 @@ namespace callerel.datatypes.seismic3D
 
             int stop = start + numSamples - 1;
             int startTileNum = (start) / tileSize;
-            int startTileEnd = (start) - startTileNum * tileSize;
+            int startInTile = (start) - startTileNum * tileSize;
             int stopTileNum = (stop) / tileSize;
 
             // The range check is against the full column height, not the loaded window. A trace
@@ -468,30 +464,30 @@ namespace callerel.datatypes.seismic3D
 
             for (int i = startTileNum; i <= stopTileNum; i++)
             {
-                int tileStart = tileSize;
+                int runLength = tileSize;
                 int tileStartOffset = 0;
 
                 // When the trace fits in one tile, the whole trace is one run starting at the
                 // in-tile offset.
                 if (startTileNum == stopTileNum)
                 {
-                    tileStartOffset = startTileEnd;
-                    tileStart = numSamples;
+                    tileStartOffset = startInTile;
+                    runLength = numSamples;
                 }
                 else if (i == startTileNum)
                 {
-                    tileStartOffset = startTileEnd;
-                    tileStart = tileSize - startTileEnd;
+                    tileStartOffset = startInTile;
+                    runLength = tileSize - startInTile;
                 }
                 else if (i == stopTileNum)
                 {
                     // Only the last tile gets a partial run, up to the stop sample. Middle tiles
                     // copy a full tile height.
-                    tileStart = stop - stopTileNum * tileSize + 1;
+                    runLength = stop - stopTileNum * tileSize + 1;
                 }
                 // This is the trace sample index where the run for tile i starts. For example,
                 // with tile 64 and start offset 10, tile i+1 starts at trace sample 54.
-                int moveSourceStart = (i - startTileNum) * tileSize - startTileEnd + tileStartOffset;
+                int moveSourceStart = (i - startTileNum) * tileSize - startInTile + tileStartOffset;
                 int moveSourceOffset = moveSourceStart * m_sampleSize;
                 var pMoveSourceBase = srcTrace + moveSourceOffset;
 
@@ -502,14 +498,14 @@ namespace callerel.datatypes.seismic3D
                 long moveInspanOffset = i * tileSpanAmount + tileOffset;
                 var pMoveInspanBase = colTrace + moveInspanOffset;
 
-                int moveDataSize = tileStart * m_sampleSize;
+                int moveDataSize = runLength * m_sampleSize;
                 // Bytes are copied one at a time, so any sample size works.
                 if (isStoring)
                     for (int j = 0; j < moveDataSize; j++)
-                        ((sbyte*)pMoveInspanBase)[j] = ((sbyte*)pMoveSourceBase)[j];
+                        pMoveInspanBase[j] = pMoveSourceBase[j];
                 else
                     for (int j = 0; j < moveDataSize; j++)
-                        ((sbyte*)pMoveSourceBase)[j] = ((sbyte*)pMoveInspanBase)[j];
+                        pMoveSourceBase[j] = pMoveInspanBase[j];
             }
             pSrcTrace.Free();
             pDataBase.Free();

@@ -312,9 +312,9 @@ namespace callerel.datatypes.seismic3D
 					// counting fixes the error of trying to write to another 
 					// indexrange object
 					int count = 0;
-					for ( int xline = startI; xline <= endI; xline++ )
-						for ( int iline = startJ; iline <= endJ; iline++ )
-							if ( LiveTrace(xline, iline))
+					for ( int iline = startI; iline <= endI; iline++ )
+						for ( int xline = startJ; xline <= endJ; xline++ )
+							if ( LiveTrace(iline, xline))
 								count++;
 					m_numTracesOutput = count;
 				}
@@ -343,12 +343,12 @@ namespace callerel.datatypes.seismic3D
 			// Return codes: 0 success or dead trace, 2 out of bounds; any other value is the
 			// column error code.
 			if ( !TracePointInBounds( iline, xline ) )
-				return 2;
+				return (int)SeisColumn.MoveTraceResult.mtOutOfRange;
 			bool isLive = LiveTrace( iline, xline );
 			// A dead trace is returned with m_live false and its samples are not read.
 			theTrace.m_live = isLive;
 			if ( !isLive )
-				return 0;
+				return (int)SeisColumn.MoveTraceResult.mtOK;
 			// set the gain values after the trace is moved
 			// do corresponding read
 			SeisColumn.MoveTraceResult result = m_column.MoveTrace( iline, xline, theTrace, false );
@@ -360,7 +360,7 @@ namespace callerel.datatypes.seismic3D
 			theTrace.SetGainValues(traceMax, traceRms);
 			
 			if ( result != SeisColumn.MoveTraceResult.mtColErr )
-				return 0;
+				return (int)SeisColumn.MoveTraceResult.mtOK;
 			else
 				return (int)result;
 		}
@@ -543,7 +543,7 @@ namespace callerel.datatypes.seismic3D
 			int I0, j0;
 			// When the subset stops short of the tile's last J, the remaining entries in each row
 			// are skipped; for example a tile EndJ of 40 and subset EndJ of 37 skips 3 per row.
-			int amaghackery = subsetRect.EndJ<tileRect.EndJ ? tileRect.EndJ - subsetRect.EndJ : 0;
+			int rowSkip = subsetRect.EndJ<tileRect.EndJ ? tileRect.EndJ - subsetRect.EndJ : 0;
 			fixed (float* p0= &value[0] )
 			{
 				float* p = p0;
@@ -556,7 +556,7 @@ namespace callerel.datatypes.seismic3D
 						else
 							*p++ = float.NaN;
 					}
-					p += amaghackery;
+					p += rowSkip;
 				}
 			}
 			return 0;
@@ -979,14 +979,13 @@ namespace callerel.datatypes.seismic3D
 			int dJ = (xline - m_geom.GridGeom.JStart)/xytilesize;
 			// Tiles per row is the ceiling of NumJ over the tile side; for example NumJ 100 with
 			// side 8 gives 13.
-			int countOfKLoops = (m_geom.GridGeom.NumJ - 1 + xytilesize)/xytilesize;
-			return dI * countOfKLoops + dJ;
+			int tilesPerRow = (m_geom.GridGeom.NumJ - 1 + xytilesize)/xytilesize;
+			return dI * tilesPerRow + dJ;
 		}
 		public int GetNumTiles()
 		{
 			// The tile count is the index of the last grid point's tile plus one.
-			int ntile = GetTileDex(m_geom.GridGeom.IStart + m_geom.GridGeom.NumI - 1, m_geom.GridGeom.JStart + m_geom.GridGeom.NumJ - 1) + 1;
-			return ntile;
+			return GetTileDex(m_geom.GridGeom.IStart + m_geom.GridGeom.NumI - 1, m_geom.GridGeom.JStart + m_geom.GridGeom.NumJ - 1) + 1;
 		}
 		public bool SampleInBounds(int sampleNumber )
 		{
@@ -1030,11 +1029,11 @@ namespace callerel.datatypes.seismic3D
 			GetTileIndices(ikSliceEnd, ijSliceEnd, kSliceEnd, out inlineIndex, out crosslineIndex, out sampleIndex );
 			
 			int	tileBlocks = (inlineIndex+1)*(crosslineIndex+1)*(sampleIndex+1);
-			long bytesFullTracesInPage	             = (long)tileSize * tileBlocks;
-			long bytesPerFullTraceRawData = GetSampleSize();
+			long numTileSamples = (long)tileSize * tileBlocks;
+			long bytesPerSample = GetSampleSize();
 			// All tiles are full size, so the data area is the tile count times samples per tile
 			// times bytes per sample.
-			dataSize = bytesFullTracesInPage * bytesPerFullTraceRawData;
+			dataSize = numTileSamples * bytesPerSample;
 	
 			
 			// about the headerSize.  can't just size this to the number of tiles.
@@ -1087,9 +1086,8 @@ namespace callerel.datatypes.seismic3D
 			// one based indexes
 			if ( !m_gettingTraces )
 				return 1;
-			bool liveTP = TracePointInBounds( iline, xline );
-			if ( !liveTP ) 
-				return 2;	// dead headers
+			if ( !TracePointInBounds( iline, xline ) ) 
+				return (int)SeisColumn.MoveTraceResult.mtOutOfRange;	// dead headers
 			
 			// need to grab the "new" scalars
 			float maxValue, rmsValue;
@@ -1113,8 +1111,8 @@ namespace callerel.datatypes.seismic3D
 			// do corresponding write
 			SeisColumn.MoveTraceResult mtr = m_column.MoveTrace( iline, xline, theTrace, true );
 			if ( mtr == SeisColumn.MoveTraceResult.mtColErr )
-				return 3;	// except somebody already wrote somewhere
-			return 0;
+				return (int)SeisColumn.MoveTraceResult.mtColErr;	// except somebody already wrote somewhere
+			return (int)SeisColumn.MoveTraceResult.mtOK;
 		}
 
 		
@@ -1199,8 +1197,8 @@ namespace callerel.datatypes.seismic3D
 				if ( val1==null) val1 = "";
 				if ( val2==null) val2 = "";
 				if ( val3==null) val3 = "";
-				SeismicZUnit seisZunit= geom.zUnit as SeismicZUnit;
-				SeismicTimeUnit seisTimeUnit = geom.zUnit.TimeUnit as SeismicTimeUnit;
+				SeismicZUnit seisZunit= geom.zUnit;
+				SeismicTimeUnit seisTimeUnit = geom.zUnit.TimeUnit;
 				StockLengthUnit stockLengthUnit = geom.zUnit.DepthUnit as StockLengthUnit;
 				StockLengthUnit stockLengthUnitXY = geom.GridGeom.CurXYUnit as StockLengthUnit;
 								

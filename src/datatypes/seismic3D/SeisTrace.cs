@@ -154,7 +154,7 @@ namespace callerel.datatypes.seismic3D {
 			// array.
 			numSamples = Math.Min(numSamples, m_numSamples);
 
-			float	floatMax = (float)Math.Abs(maxValAllowed);
+			float	floatMax = Math.Abs(maxValAllowed);
 			float	floatMin = -1.0f * floatMax;
 
 			double	scale = 1.0;
@@ -361,8 +361,7 @@ namespace callerel.datatypes.seismic3D {
 
 		public override GCHandle GetBufferLock()
 		{
-			GCHandle pin = GCHandle.Alloc(this.m_byteData, GCHandleType.Pinned);
-			return pin;
+			return GCHandle.Alloc(this.m_byteData, GCHandleType.Pinned);
 		}
 		public sbyte[]	GetByteDataPtr() {
 			return m_byteData;
@@ -376,14 +375,14 @@ namespace callerel.datatypes.seismic3D {
 			int	numSamples = m_numSamples;
 			sbyte[] byteData = m_byteData;
 			for (int k = 0; k < numSamples; k ++) {
-				vector[k] = (float)(m_maxValue * byteData[k] * kftTraceDiv);
+				vector[k] = m_maxValue * byteData[k] * kftTraceDiv;
 			}
 		}
 
 		public override void GetFloatVector(float[] vector, int vectorOffset, int numSamplesToRead) {
 			sbyte[] byteData = m_byteData;
 			for (int k = 0; k < numSamplesToRead; k ++) {
-				vector[k+vectorOffset] = (float)(m_maxValue * byteData[k] * kftTraceDiv);
+				vector[k+vectorOffset] = m_maxValue * byteData[k] * kftTraceDiv;
 			}
 		}
 
@@ -396,10 +395,10 @@ namespace callerel.datatypes.seismic3D {
 			ScaleFloatVector(vector, 127.0f, 0, m_numSamples);
 			for (int k = 0; k < m_numSamples; k ++) {
 				if (vector[k] >= 0.0 ) {
-					m_byteData[k] = (sbyte)(double)(vector[k] + 0.5);
+					m_byteData[k] = (sbyte)(vector[k] + 0.5);
 				}
 				else {
-					m_byteData[k] = (sbyte)(double)(vector[k] - 0.5);
+					m_byteData[k] = (sbyte)(vector[k] - 0.5);
 				}
 			}
 		}
@@ -442,8 +441,7 @@ namespace callerel.datatypes.seismic3D {
 
 		public override GCHandle GetBufferLock()
 		{
-			GCHandle pin = GCHandle.Alloc(this.m_intData, GCHandleType.Pinned);
-			return pin;
+			return GCHandle.Alloc(this.m_intData, GCHandleType.Pinned);
 		}
 		public short[]	GetIntDataPtr() {
 			return m_intData;
@@ -471,10 +469,10 @@ namespace callerel.datatypes.seismic3D {
 			ScaleFloatVector(vector, 0x7F00, 0, m_numSamples);
 			for (int k = 0; k < m_numSamples; k ++) {
 				if (vector[k] >= 0.0 ) {
-					m_intData[k] = (short)(double)(vector[k] + 0.5);
+					m_intData[k] = (short)(vector[k] + 0.5);
 				}
 				else {
-					m_intData[k] = (short)(double)(vector[k] - 0.5);
+					m_intData[k] = (short)(vector[k] - 0.5);
 				}
 			}
 		}
@@ -518,8 +516,7 @@ namespace callerel.datatypes.seismic3D {
 
 		public override GCHandle GetBufferLock()
 		{
-			GCHandle pin = GCHandle.Alloc(this.m_floatData, GCHandleType.Pinned);
-			return pin;
+			return GCHandle.Alloc(this.m_floatData, GCHandleType.Pinned);
 		}
 		public float[]	GetFloatDataPtr() {
 			return m_floatData;

@@ -217,18 +217,18 @@ namespace callerel.datatypes.seismic3D
             int overlapLen = m_overlapLen - 1;
 
             //determine which border we are on in the j direction
-            int blocksPerRow = id / m_blockMath.XLineNumBlocks;
+            int blockRow = id / m_blockMath.XLineNumBlocks;
 
             IndexRange copyRange = null;
             // The first and last rows of blocks drop the overlap trim on their outer side, since
             // no neighbouring block shares that edge.
-            if (blocksPerRow == 0)  //top border
+            if (blockRow == 0)  //top border
             {
                 callerel.datatypes.geometry.Index startIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.Start[0], blkExpIxRect.End[1] - overlapLen + 1 });
                 callerel.datatypes.geometry.Index endIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0] - overlapLen, blkExpIxRect.End[1] });
                 copyRange = new IndexRange(startIdx, endIdx, new callerel.datatypes.geometry.Index(new int[] { 1, 1 }));
             }
-            else if (blocksPerRow == m_blockMath.ILineNumBlocks - 1)  //bottom border
+            else if (blockRow == m_blockMath.ILineNumBlocks - 1)  //bottom border
             {
                 callerel.datatypes.geometry.Index startIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.Start[0] + overlapLen, blkExpIxRect.End[1] - overlapLen + 1 });
                 callerel.datatypes.geometry.Index endIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0], blkExpIxRect.End[1] });
@@ -247,11 +247,11 @@ namespace callerel.datatypes.seismic3D
 
         private void WriteNextOuterBlock(TraceBlockBase block, SharedTraceBlock elem, int id)
         {
-            int blocksPerRow = id / m_blockMath.XLineNumBlocks;
-            int xLine = id % m_blockMath.XLineNumBlocks;
+            int blockRow = id / m_blockMath.XLineNumBlocks;
+            int blockCol = id % m_blockMath.XLineNumBlocks;
 
-            // Perform nothing when blocksPerRow == m_blockMath.ILineNumBlocks - dont write
-            if (blocksPerRow == m_blockMath.ILineNumBlocks)
+            // Perform nothing when blockRow == m_blockMath.ILineNumBlocks - dont write
+            if (blockRow == m_blockMath.ILineNumBlocks)
             {
                 elem.InUse = false;
                 return;
@@ -264,13 +264,13 @@ namespace callerel.datatypes.seismic3D
             IndexRange copyRange = null;
             // The left and right columns of blocks keep their outer edge instead of trimming the
             // overlap.
-            if (xLine == 0)  //left  border
+            if (blockCol == 0)  //left  border
             {
                 callerel.datatypes.geometry.Index startIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0] - overlapLen + 1, blkExpIxRect.Start[1] });
                 callerel.datatypes.geometry.Index endIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0], blkExpIxRect.End[1] - overlapLen });
                 copyRange = new IndexRange(startIdx, endIdx, new callerel.datatypes.geometry.Index(new int[] { 1, 1 }));
             }
-            else if (xLine == m_blockMath.XLineNumBlocks - 1)    //right border
+            else if (blockCol == m_blockMath.XLineNumBlocks - 1)    //right border
             {
                 callerel.datatypes.geometry.Index startIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0] - overlapLen + 1, blkExpIxRect.Start[1] + overlapLen });
                 callerel.datatypes.geometry.Index endIdx = new callerel.datatypes.geometry.Index(new int[] { blkExpIxRect.End[0], blkExpIxRect.End[1] });
@@ -289,11 +289,11 @@ namespace callerel.datatypes.seismic3D
 
         private void WriteNextSqureBlock(TraceBlockBase block, SharedTraceBlock elem, int id)
         {
-            int blocksPerRow = id / m_blockMath.XLineNumBlocks;
-            int xLine = id % m_blockMath.XLineNumBlocks;
+            int blockRow = id / m_blockMath.XLineNumBlocks;
+            int blockCol = id % m_blockMath.XLineNumBlocks;
 
             //determine if there is no traces for this setup
-            if (xLine == m_blockMath.XLineNumBlocks - 1 || blocksPerRow == m_blockMath.ILineNumBlocks - 1)   //last in the xline or ilines!
+            if (blockCol == m_blockMath.XLineNumBlocks - 1 || blockRow == m_blockMath.ILineNumBlocks - 1)   //last in the xline or ilines!
             {
                 elem.InUse = false;
                 return;
