@@ -402,7 +402,7 @@ namespace callerel.datatypes.seismic3D
 		{
 			infoSize = (int)GetSamplesStartOffset();
 
-			int tranceMetaSize = GetTileSize();
+			int tileSize = GetTileSize();
 			GridGeometry grid = m_geom.GridGeom;
 			int endIline = grid.IStart + grid.NumI - 1;
 			int endXline = grid.JStart + grid.NumJ - 1;
@@ -414,7 +414,7 @@ namespace callerel.datatypes.seismic3D
 			// edge tile still gets full space.
 			int numTiles = (iTile+1)*(jTile+1)*(kTile+1);
 			
-			long tileDataSize = (long)tranceMetaSize * numTiles ;
+			long tileDataSize = (long)tileSize * numTiles ;
 			long dataSampleSize = GetSampleSize();
 			dataSize = tileDataSize * dataSampleSize;
 			
@@ -511,7 +511,7 @@ namespace callerel.datatypes.seismic3D
 			SeisColumn.MoveTraceResult result = m_column.MoveTrace(iline, xline, theTrace, true);
 			if(result == SeisColumn.MoveTraceResult.mtColErr) 
 			{
-				return 3;
+				return (int)SeisColumn.MoveTraceResult.mtColErr;
 			}
 
 
@@ -588,8 +588,8 @@ namespace callerel.datatypes.seismic3D
 					ellipseStr = "";
 				}
 
-				SeismicZUnit szUnit = volGeom.zUnit as SeismicZUnit;
-				SeismicTimeUnit sTimeUnit = volGeom.zUnit.TimeUnit as SeismicTimeUnit;
+				SeismicZUnit szUnit = volGeom.zUnit;
+				SeismicTimeUnit sTimeUnit = volGeom.zUnit.TimeUnit;
 				StockLengthUnit sDepthUnit = volGeom.zUnit.DepthUnit as StockLengthUnit;
 
 				StockLengthUnit sXYUnit = volGeom.GridGeom.CurXYUnit as StockLengthUnit;
@@ -618,12 +618,12 @@ namespace callerel.datatypes.seismic3D
 				bw.Write(vol4DGeom.NumM);
 				bw.Write(vol4DGeom.GeoWStart);
 				bw.Write(vol4DGeom.WInterval);
-				SeismicZUnit m_szUnit = vol4DGeom.wUnit as SeismicZUnit;
-				SeismicTimeUnit m_sTimeUnit = vol4DGeom.wUnit.TimeUnit as SeismicTimeUnit;
-				StockLengthUnit m_sDepthUnit = vol4DGeom.wUnit.DepthUnit as StockLengthUnit;
-				bw.Write(m_szUnit == null ? -1 : (int)m_szUnit.Unit);
-				bw.Write(m_sTimeUnit == null ? -1 : (int)m_sTimeUnit.Unit);
-				bw.Write(m_sDepthUnit == null ? -1 : (int)m_sDepthUnit.LenUnit);
+				SeismicZUnit wZUnit = vol4DGeom.wUnit;
+				SeismicTimeUnit wTimeUnit = vol4DGeom.wUnit.TimeUnit;
+				StockLengthUnit wDepthUnit = vol4DGeom.wUnit.DepthUnit as StockLengthUnit;
+				bw.Write(wZUnit == null ? -1 : (int)wZUnit.Unit);
+				bw.Write(wTimeUnit == null ? -1 : (int)wTimeUnit.Unit);
+				bw.Write(wDepthUnit == null ? -1 : (int)wDepthUnit.LenUnit);
 			
 			}
 			else
@@ -693,13 +693,13 @@ namespace callerel.datatypes.seismic3D
 			theTrace.m_live = nowLive;
 
 			if (!nowLive) 
-				return 0;
+				return (int)SeisColumn.MoveTraceResult.mtOK;
 
 			SeisColumn.MoveTraceResult result = m_column.MoveTrace(iline, xline, theTrace, false);
 			// Any result other than mtColErr, including out of range, is reported as 0.
 			if(result != SeisColumn.MoveTraceResult.mtColErr) 
 			{
-				return 0;
+				return (int)SeisColumn.MoveTraceResult.mtOK;
 			}
 			return (int)result;
 		}
@@ -793,9 +793,8 @@ namespace callerel.datatypes.seismic3D
 			// Each stored trace holds EncodeLength bytes, using unit sampling from 0, labelled
 			// milliseconds only to satisfy VolumeGeometry.
 			int numZ = MPD.AtomBook.EncodeLength(mpInfo.m_numAtoms, mpInfo.m_storePhase);
-			VolumeGeometry volGeom = new VolumeGeometry(gridGeom, numZ, 
+			return new VolumeGeometry(gridGeom, numZ, 
 				0, 1, new SeismicZUnit(SeismicZUnit.ZUnit.tWay, new SeismicTimeUnit(SeismicTimeUnit.TimeUnit.milliseconds)));
-			return volGeom;
 		}
 	}
 }

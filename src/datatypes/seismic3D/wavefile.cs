@@ -35,13 +35,13 @@ public class wavefile {
 
   #region Write
 
-  public void WriteWavelet(int iline, int xline, sbyte[] len) {
+  public void WriteWavelet(int iline, int xline, sbyte[] wavelets) {
     // Output trace movement is opened on the first write only; later writes reuse it.
     if (!m_openWrite) {
       m_wave.OpenMoveTraces(SeisFile.MovetracesType.movetracesOutput);
       m_openWrite = true;
     }
-    m_wave.StoreWavelets(iline, xline, len);
+    m_wave.StoreWavelets(iline, xline, wavelets);
   }
   #endregion
 
@@ -59,16 +59,16 @@ public class wavefile {
   }
   /// <summary>
   /// Opens the move-traces input on every call, unlike WriteWavelet, which opens output only once.
-  /// The buffer is sized to the encoded length from the decomposition settings, so len must hold at
-  /// least that many bytes or Array.Copy throws.
+  /// The buffer is sized to the encoded length from the decomposition settings, so wavelets must
+  /// hold at least that many bytes or Array.Copy throws.
   /// </summary>
-  public void ReadWavelet(int iline, int xline, sbyte[] len) {
+  public void ReadWavelet(int iline, int xline, sbyte[] wavelets) {
     m_wave.OpenMoveTraces(SeisFile.MovetracesType.movetracesInput);
-    var len_s = new ByteSeisTrace();
-    len_s.SetLength(AtomBook.EncodeLength(m_wave.MPParams.m_numAtoms, m_wave.MPParams.m_storePhase), 0);
-    m_wave.RetrieveTrace(iline, xline, len_s);
-    sbyte[] ln = len_s.GetByteDataPtr();
-    Array.Copy(ln, len, ln.Length);
+    var waveTrace = new ByteSeisTrace();
+    waveTrace.SetLength(AtomBook.EncodeLength(m_wave.MPParams.m_numAtoms, m_wave.MPParams.m_storePhase), 0);
+    m_wave.RetrieveTrace(iline, xline, waveTrace);
+    sbyte[] encoded = waveTrace.GetByteDataPtr();
+    Array.Copy(encoded, wavelets, encoded.Length);
   }
   #endregion
 }

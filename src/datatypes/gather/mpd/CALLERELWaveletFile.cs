@@ -104,7 +104,7 @@ namespace callerel.datatypes.gather.mpd
             // Angular step for the sample interval: 2π × ZInterval. For ZInterval 0.004 this is
             // about 0.02513.
             float tstep = (float)(2.0 * Math.PI / (1.0f / Vol4DGeom.VolGeom.ZInterval));
-            float baseT = (float)(Vol4DGeom.GeoWStart);
+            float baseFreq = (float)(Vol4DGeom.GeoWStart);
             float freqD = (float)(Vol4DGeom.WInterval);
 
             float[] freq = new float[nF];
@@ -112,7 +112,7 @@ namespace callerel.datatypes.gather.mpd
             {
                 // Each grid frequency is turned into the angular value the file expects: (start +
                 // i × interval) × step.
-                freq[i] = (baseT + i * freqD) * tstep;
+                freq[i] = (baseFreq + i * freqD) * tstep;
             }
 
             m_file.GetGather(iline, xline, 0, nZ, freq, gather);
@@ -154,12 +154,12 @@ namespace callerel.datatypes.gather.mpd
             float freqD = (float)(Vol4DGeom.WInterval);
             // The first frequency is moved to mStart, so freq[0] matches grid index mStart and the
             // list matches the requested window.
-            float baseT = (float)(Vol4DGeom.GeoWStart + mStart * freqD);
+            float baseFreq = (float)(Vol4DGeom.GeoWStart + mStart * freqD);
 
             float[] freq = new float[nF];
             for (int i = 0; i < nF; i++)
             {
-                freq[i] = (baseT + i * freqD) * tstep;
+                freq[i] = (baseFreq + i * freqD) * tstep;
             }
 
             m_file.GetGather(iline, xline, kStart, nZ, freq, gather);
@@ -310,7 +310,7 @@ namespace callerel.datatypes.gather.mpd
                 throw new ArgumentException("GetSliceGather requires a 4-dim index range");
             }
 
-            int towrite = range[Wavelet3DFile.kIline];
+            int iwrite = range[Wavelet3DFile.kIline];
             int xwrite = range[Wavelet3DFile.kXline];
             int zwrite = range[Wavelet3DFile.kZValue];
             int fwrite = range[Wavelet3DFile.kFreq];
@@ -329,7 +329,7 @@ namespace callerel.datatypes.gather.mpd
             {
                 throw new ArgumentNullException("sliceGather cannot be null");
             }
-            else if (!JaggedArray.DimsEqualTo(sliceGather, slowdim, towrite, xwrite))
+            else if (!JaggedArray.DimsEqualTo(sliceGather, slowdim, iwrite, xwrite))
             {
                 throw new ArgumentException("Insufficient memory allocated for slice gather");
             }
@@ -348,7 +348,7 @@ namespace callerel.datatypes.gather.mpd
                 m_file.SetFixedDim(Wavelet3DFile.kZValue, value);
                 m_file.SetFreeRange(range.Start[Wavelet3DFile.kFreq], range.End[Wavelet3DFile.kFreq], range.Incr[Wavelet3DFile.kFreq], Wavelet3DFile.kFreq);
                 // Keeps inline, crossline and frequency as the three dimensions passed on.
-                range = IndexRange.ReorderDimensions(range,new int[]{0,1,3});            
+                range = IndexRange.ReorderDimensions(range,new int[]{Wavelet3DFile.kIline,Wavelet3DFile.kXline,Wavelet3DFile.kFreq});            
             }
             else
             {
@@ -362,7 +362,7 @@ namespace callerel.datatypes.gather.mpd
                 m_file.SetFixedDim(Wavelet3DFile.kFreq, value);
                 m_file.SetFreeRange(range.Start[Wavelet3DFile.kZValue], range.End[Wavelet3DFile.kZValue], range.Incr[Wavelet3DFile.kZValue], Wavelet3DFile.kZValue);
                 // Keeps inline, crossline and depth or time as the three dimensions passed on.
-                range = IndexRange.ReorderDimensions(range, new int[] { 0, 1, 2 });  
+                range = IndexRange.ReorderDimensions(range, new int[] { Wavelet3DFile.kIline, Wavelet3DFile.kXline, Wavelet3DFile.kZValue });  
             }
 
             TempGetSliceGather(range, sliceGather, null);
@@ -371,8 +371,8 @@ namespace callerel.datatypes.gather.mpd
         public void GetSurfaceGather(IndexRange range, float[][] surface, float shift, float[][][] surfGather)
         {
             // An empty frequency range returns at once and leaves the output untouched.
-            int freqRange = range[Wavelet3DFile.kFreq];
-            if (freqRange == 0)
+            int numFreqs = range[Wavelet3DFile.kFreq];
+            if (numFreqs == 0)
             {
                 return;
             }
@@ -380,7 +380,7 @@ namespace callerel.datatypes.gather.mpd
             {
                 throw new ArgumentNullException("surfGather cannot be null");
             }
-            else if (!JaggedArray.DimsEqualTo(surfGather, freqRange, range[Wavelet3DFile.kIline], range[Wavelet3DFile.kXline]))
+            else if (!JaggedArray.DimsEqualTo(surfGather, numFreqs, range[Wavelet3DFile.kIline], range[Wavelet3DFile.kXline]))
             {
                 throw new ArgumentException("Insufficient memory allocated for slice gather");
             }
@@ -389,7 +389,7 @@ namespace callerel.datatypes.gather.mpd
             grs.ZShift = shift;
 
             // The surface array must match a known view type for offsets to be worked out.
-            if (grs.ViewType == 0)
+            if (grs.ViewType == GridSurfView.View_NONE)
             {
                 throw new ArgumentException("The surface doesn't match one of the pre-determined surface view types");
             }
@@ -401,7 +401,7 @@ namespace callerel.datatypes.gather.mpd
 
             // Drops depth or time so the third dimension is frequency, as for a slice at fixed
             // depth or time.
-            range = IndexRange.ReorderDimensions(range,new int[]{0,1,3});   
+            range = IndexRange.ReorderDimensions(range,new int[]{Wavelet3DFile.kIline,Wavelet3DFile.kXline,Wavelet3DFile.kFreq});   
 
             TempGetSliceGather(range, surfGather, grs);
         }
@@ -514,7 +514,7 @@ namespace callerel.datatypes.gather.mpd
             {
                 throw new ArgumentException("Not enough memory allocated to load slices");
             }
-            else if (grsw.ViewType == 0)
+            else if (grsw.ViewType == GridSurfView.View_NONE)
             {
                 throw new ArgumentException("The slices array memory allocation doesn't match one of the predetermined view types");
             }
