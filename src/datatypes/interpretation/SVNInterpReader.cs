@@ -49,9 +49,9 @@ namespace callerel.datatypes.interpretation
             using (FileStream fs = new FileStream(fileNames[0], FileMode.Open, FileAccess.Read))
             {
                 // The whole file is loaded into memory (ReadBytes reads until it has it all), and
-                // metaStrings.Length later serves as the upper bound for item counts.
-                byte[] metaStrings = new BinaryReader(fs).ReadBytes((int)fs.Length);
-                MemoryStream memStream = new MemoryStream(metaStrings);
+                // metaBytes.Length later serves as the upper bound for item counts.
+                byte[] metaBytes = new BinaryReader(fs).ReadBytes((int)fs.Length);
+                MemoryStream memStream = new MemoryStream(metaBytes);
 
                 IGeoObjStorage storages = interpInfo.Storages;
 
@@ -66,7 +66,7 @@ namespace callerel.datatypes.interpretation
 
 
                 svnInterpInfo.ProjectName = metaReader.ReadString();
-                svnInterpInfo.IsDOW = (bool)metaReader.ReadBoolean();
+                svnInterpInfo.IsDOW = metaReader.ReadBoolean();
 
                 // A zero byte means feet and any other value means meters. The same zero test
                 // picks TIME, otherwise DEPTH, for the main domain.
@@ -82,13 +82,13 @@ namespace callerel.datatypes.interpretation
                 // value is always read, even when the flag is false, to keep the stream aligned,
                 // and is then replaced by NaN.
                 opValid = metaReader.ReadBoolean();
-                svnInterpInfo.Datum = (float)metaReader.ReadSingle();
+                svnInterpInfo.Datum = metaReader.ReadSingle();
                 // if datum is invalid, assign missing value to it.
                 if (!opValid)
                     svnInterpInfo.Datum = float.NaN;
 
                 opValid = metaReader.ReadBoolean();
-                svnInterpInfo.ReplacementVelocity = (float)metaReader.ReadSingle();
+                svnInterpInfo.ReplacementVelocity = metaReader.ReadSingle();
                 // if replacement vel is invalid, assign missing value to it.
                 if (!opValid)
                     svnInterpInfo.ReplacementVelocity = float.NaN;
@@ -123,19 +123,19 @@ namespace callerel.datatypes.interpretation
                 for (int i = 0; i < numSurveys3D; i++)
                 {
                     SeismicSurvey3D surv3D = new SeismicSurvey3D();
-                    surv3D.ID = (int)metaReader.ReadInt32();
+                    surv3D.ID = metaReader.ReadInt32();
                     surv3D.Name = metaReader.ReadString();
 
                     opValid = metaReader.ReadBoolean();
-                    surv3D.Datum = (float)metaReader.ReadSingle();
+                    surv3D.Datum = metaReader.ReadSingle();
                     // if datum is invalid, assign missing value to it.
                     if (!opValid)
                         surv3D.Datum = float.NaN;
 
                     WaveletMatch survMatch = new WaveletMatch();
-                    survMatch.StaticShift = (float)metaReader.ReadSingle();
-                    survMatch.Phase = (float)metaReader.ReadSingle();
-                    survMatch.Gain = (float)metaReader.ReadSingle();
+                    survMatch.StaticShift = metaReader.ReadSingle();
+                    survMatch.Phase = metaReader.ReadSingle();
+                    survMatch.Gain = metaReader.ReadSingle();
                     surv3D.MatchParams = survMatch;
 
                     // The survey geometry is four ints and five doubles read in argument order.
@@ -148,7 +148,7 @@ namespace callerel.datatypes.interpretation
                                                            null, null);
 
                     // read the main versions list
-                    int numMain3DVersions = ReadCount(metaReader, metaStrings.Length);
+                    int numMain3DVersions = ReadCount(metaReader, metaBytes.Length);
                     surv3D.MainVersions = new List<VersionRecord>(numMain3DVersions);
                     surv3D.TimesliceVersions = new List<VersionRecord>(numMain3DVersions);
                     for (int itemIndex = 0; itemIndex < numMain3DVersions; itemIndex++)
@@ -194,22 +194,22 @@ namespace callerel.datatypes.interpretation
                     vintag.m_symbol = metaReader.ReadString();
 
                     opValid = metaReader.ReadBoolean();
-                    vintag.Datum = (float)metaReader.ReadSingle();
+                    vintag.Datum = metaReader.ReadSingle();
                     // if datum is invalid, assign missing value to it.
                     if (!opValid)
                         vintag.Datum = float.NaN;
 
                     WaveletMatch vintMatch = new WaveletMatch();
-                    vintMatch.StaticShift = (float)metaReader.ReadSingle();
-                    vintMatch.Phase = (float)metaReader.ReadSingle();
-                    vintMatch.Gain = (float)metaReader.ReadSingle();
+                    vintMatch.StaticShift = metaReader.ReadSingle();
+                    vintMatch.Phase = metaReader.ReadSingle();
+                    vintMatch.Gain = metaReader.ReadSingle();
                     vintag.WaveMatch = vintMatch;
-                    vintag.Color = (uint)metaReader.ReadUInt32();
+                    vintag.Color = metaReader.ReadUInt32();
                     storages.AddVintage(vintag);
                 }
 
                 // 2D stuff
-                int numSurveys2D = ReadCount(metaReader, metaStrings.Length);
+                int numSurveys2D = ReadCount(metaReader, metaBytes.Length);
                 List<ISeismicSurvey2D> surveys2D = new List<ISeismicSurvey2D>(numSurveys2D);
 
                 for (int i = 0; i < numSurveys2D; i++)
@@ -223,18 +223,18 @@ namespace callerel.datatypes.interpretation
                     surv2D.Name = metaReader.ReadString();
 
                     opValid = metaReader.ReadBoolean();
-                    surv2D.Datum = (float)metaReader.ReadSingle();
+                    surv2D.Datum = metaReader.ReadSingle();
                     // if datum is invalid, assign missing value to it.
                     if (!opValid)
                         surv2D.Datum = float.NaN;
 
                     WaveletMatch survMatch = new WaveletMatch();
-                    survMatch.StaticShift = (float)metaReader.ReadSingle();
-                    survMatch.Phase = (float)metaReader.ReadSingle();
-                    survMatch.Gain = (float)metaReader.ReadSingle();
+                    survMatch.StaticShift = metaReader.ReadSingle();
+                    survMatch.Phase = metaReader.ReadSingle();
+                    survMatch.Gain = metaReader.ReadSingle();
                     surv2D.MatchParams = survMatch;
 
-                    int numVersions = ReadCount(metaReader, metaStrings.Length);
+                    int numVersions = ReadCount(metaReader, metaBytes.Length);
 
                     // 2D surveys keep only main versions and have no timeslice list.
                     List<VersionRecord> mainVersionRecs = new List<VersionRecord>(numVersions);
@@ -254,7 +254,7 @@ namespace callerel.datatypes.interpretation
                     }
 
                     surv2D.MainVersions = mainVersionRecs;
-                    surv2D.ActiveVersion = (int)metaReader.ReadInt32();
+                    surv2D.ActiveVersion = metaReader.ReadInt32();
                     surveys2D.Add(surv2D);
                 }
 
@@ -262,7 +262,7 @@ namespace callerel.datatypes.interpretation
                 storages.AddSeismic2D(surveys2D);
                 
                 // mapping grids
-                int numGrids = ReadCount(metaReader, metaStrings.Length);
+                int numGrids = ReadCount(metaReader, metaBytes.Length);
                 List<IMappingGrid> mapGrids = new List<IMappingGrid>(numGrids);
                 for (int i = 0; i < numGrids; i++)
                 {
@@ -283,16 +283,16 @@ namespace callerel.datatypes.interpretation
                                                         metaReader.ReadDouble(), metaReader.ReadDouble(),
                                                         metaReader.ReadDouble(), double.NaN,
                                                         null, null);
-                    int numSeedPnts = ReadCount(metaReader, metaStrings.Length);
-                    // Seed points are read only to move past them in the stream. They are not
-                    // attached to mapGrid, and mgParams is not attached either.
-                    GeoPoint[] seedPts = new GeoPoint[numSeedPnts];
-                    for (int itemIndex = 0; itemIndex < numSeedPnts; itemIndex++)
+                    int numPolygonPoints = ReadCount(metaReader, metaBytes.Length);
+                    // Wrapping polygon points are read only to move past them in the stream. They
+                    // are not attached to mapGrid, and mgParams is not attached either.
+                    GeoPoint[] wrappingPolygon = new GeoPoint[numPolygonPoints];
+                    for (int itemIndex = 0; itemIndex < numPolygonPoints; itemIndex++)
                     {
                         // Writing fields through the array index changes the stored elements in
                         // place; this only works if GeoPoint is a value type.
-                        seedPts[itemIndex].X = metaReader.ReadDouble();
-                        seedPts[itemIndex].Y = metaReader.ReadDouble();
+                        wrappingPolygon[itemIndex].X = metaReader.ReadDouble();
+                        wrappingPolygon[itemIndex].Y = metaReader.ReadDouble();
                     }
 
                     mapGrids.Add(mapGrid);
@@ -302,7 +302,7 @@ namespace callerel.datatypes.interpretation
                 storages.AddMappingGrids(mapGrids);
 
                 // get any horizon groups
-                int numGroups = ReadCount(metaReader, metaStrings.Length);
+                int numGroups = ReadCount(metaReader, metaBytes.Length);
                 List<HorizonGroup> hrzGroups = new List<HorizonGroup>(numGroups);
                 for (int groupIndex = 0; groupIndex < numGroups; groupIndex++)
                 {
@@ -319,7 +319,7 @@ namespace callerel.datatypes.interpretation
                 }
 
                 // get horizon
-                int numHorizons = ReadCount(metaReader, metaStrings.Length);
+                int numHorizons = ReadCount(metaReader, metaBytes.Length);
                 List<IHorizon> horizons = new List<IHorizon>(numHorizons);
                 for (int i = 0; i < numHorizons; i++)
                 {
@@ -364,15 +364,15 @@ namespace callerel.datatypes.interpretation
 
                     EventDectectParams eventDetectParms = new EventDectectParams();
                     eventDetectParms.AmplitudeTest = metaReader.ReadBoolean();
-                    eventDetectParms.AmpThreshholdMax = (float)metaReader.ReadSingle();
-                    eventDetectParms.AmpThreshholdMin = (float)metaReader.ReadSingle();
+                    eventDetectParms.AmpThreshholdMax = metaReader.ReadSingle();
+                    eventDetectParms.AmpThreshholdMin = metaReader.ReadSingle();
                     eventDetectParms.CorrelationTest = metaReader.ReadBoolean();
-                    eventDetectParms.CorrThreshhold = (float)metaReader.ReadSingle();
+                    eventDetectParms.CorrThreshhold = metaReader.ReadSingle();
                     eventDetectParms.CorrWndLen = metaReader.ReadInt32();
                     eventDetectParms.PickType = (EventDectectParams.EventDetectType)metaReader.ReadInt32();
                     eventDetectParms.FineGrain = metaReader.ReadBoolean();
                     eventDetectParms.GuideWndLen = metaReader.ReadInt32();
-                    eventDetectParms.InvAmplitude = (float)metaReader.ReadSingle();
+                    eventDetectParms.InvAmplitude = metaReader.ReadSingle();
                     eventDetectParms.Mode = (EventDectectParams.PickMode)metaReader.ReadInt32();
                     hrz.DetectInfo = eventDetectParms;
 
@@ -383,8 +383,8 @@ namespace callerel.datatypes.interpretation
                     zapParms.UpdateDisplay = metaReader.ReadBoolean();
                     zapParms.UseSubSampleFaultPlane = metaReader.ReadBoolean();
                     zapParms.FaultMode = (ZapParams.ZapFaultMode)metaReader.ReadInt32();
-                    zapParms.CorrWnd = (double)metaReader.ReadDouble();
-                    zapParms.SearchWnd = (double)metaReader.ReadDouble();
+                    zapParms.CorrWnd = metaReader.ReadDouble();
+                    zapParms.SearchWnd = metaReader.ReadDouble();
                     zapParms.FaultBlurFactor = metaReader.ReadInt32();
                     zapParms.Score = metaReader.ReadInt32();
                     hrz.ZapInfo = zapParms;
@@ -396,7 +396,7 @@ namespace callerel.datatypes.interpretation
 
                 if (fileVersion >= 2)
                 {
-                    int numFaults = ReadCount(metaReader, metaStrings.Length);
+                    int numFaults = ReadCount(metaReader, metaBytes.Length);
                     List<callerel.datatypes.faults.IFault> fltL = new List<callerel.datatypes.faults.IFault>(numFaults);
                     for (int idx = 0; idx < numFaults; idx++)
                     {

@@ -102,7 +102,7 @@ namespace callerel.datatypes.interpretation
 
                     // read 3D surveys
 
-                    int numSurveys = (int)mtdata.ReadInt32();
+                    int numSurveys = mtdata.ReadInt32();
 
                     List<ISeismicSurvey3D> surveys = new List<ISeismicSurvey3D>();
 
@@ -110,7 +110,7 @@ namespace callerel.datatypes.interpretation
                     {
                         SeismicSurvey3D survey = new SeismicSurvey3D();
 
-                        survey.ID = (int)mtdata.ReadInt32();
+                        survey.ID = mtdata.ReadInt32();
                         survey.Name = mtdata.ReadString();
 
                         anythingValid = mtdata.ReadBoolean();
@@ -129,10 +129,10 @@ namespace callerel.datatypes.interpretation
                         // Only nine numbers are stored per geometry; northing01 is always NaN and
                         // the last two arguments are always null. Assigning MainGeometry also
                         // rebuilds the survey's oriented box.
-                        survey.MainGeometry = new GridGeometry((int)mtdata.ReadInt32(),  // istart
-                                                                (int)mtdata.ReadInt32(), // jstart 
-                                                                (int)mtdata.ReadInt32(), // insteplines
-                                                                (int)mtdata.ReadInt32(), // xsteptraces
+                        survey.MainGeometry = new GridGeometry(mtdata.ReadInt32(),  // istart
+                                                                mtdata.ReadInt32(), // jstart 
+                                                                mtdata.ReadInt32(), // insteplines
+                                                                mtdata.ReadInt32(), // xsteptraces
                                                                 mtdata.ReadDouble(), // easting0
                                                                 mtdata.ReadDouble(), // easting10
                                                                 mtdata.ReadDouble(), // easting01
@@ -145,13 +145,13 @@ namespace callerel.datatypes.interpretation
                         // CheckCount bounds list counts by the file length, so a corrupt count
                         // fails fast instead of reserving a huge list. For example, a 4000-byte
                         // file rejects a count of 5000 or -1.
-                        int lenmatrix = CheckCount((int)mtdata.ReadInt32(), metaBytes.Length);
-                        survey.MainVersions = new List<VersionRecord>(lenmatrix);
-                        survey.TimesliceVersions = new List<VersionRecord>(lenmatrix);
+                        int numVersions = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
+                        survey.MainVersions = new List<VersionRecord>(numVersions);
+                        survey.TimesliceVersions = new List<VersionRecord>(numVersions);
 
                         // Main and timeslice records are interleaved per entry, so both lists
                         // always end up with the same length.
-                        for (int v = 0; v < lenmatrix; v++)
+                        for (int v = 0; v < numVersions; v++)
                         {
                             if (versionNumber < 2)
                             {
@@ -171,7 +171,7 @@ namespace callerel.datatypes.interpretation
 
                         // ActiveVersion is stored as read and is not checked against the list
                         // length.
-                        survey.ActiveVersion = (int)mtdata.ReadInt32();
+                        survey.ActiveVersion = mtdata.ReadInt32();
 
                         surveys.Add(survey);
                     }
@@ -179,7 +179,7 @@ namespace callerel.datatypes.interpretation
                     storages.AddSeismic3D(surveys);
 
                     // read Vintages
-                    int numVintages = (int)mtdata.ReadInt32();
+                    int numVintages = mtdata.ReadInt32();
 
                     for (int i = 0; i < numVintages; i++)
                     {
@@ -206,7 +206,7 @@ namespace callerel.datatypes.interpretation
 
                     // read 2D surveys
 
-                    int num2dsurveys = CheckCount((int)mtdata.ReadInt32(), metaBytes.Length);
+                    int num2dsurveys = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
                     List<ISeismicSurvey2D> surveys2d = new List<ISeismicSurvey2D>(num2dsurveys);
 
                     for (int i = 0; i < num2dsurveys; i++)
@@ -230,10 +230,10 @@ namespace callerel.datatypes.interpretation
                         match.Gain = mtdata.ReadSingle();
 
                         survey.MatchParams = match;
-                        int lenMat = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
-                        List<VersionRecord> mversions = new List<VersionRecord>(lenMat);
+                        int numVersions = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
+                        List<VersionRecord> mversions = new List<VersionRecord>(numVersions);
 
-                        for (int x = 0; x < lenMat; x++)
+                        for (int x = 0; x < numVersions; x++)
                         {
                             if (versionNumber < 2)
                             {
@@ -250,7 +250,7 @@ namespace callerel.datatypes.interpretation
                         }
                         survey.MainVersions = mversions;
 
-                        survey.ActiveVersion = (int)mtdata.ReadInt32();
+                        survey.ActiveVersion = mtdata.ReadInt32();
 
                         surveys2d.Add(survey);
                     }
@@ -259,7 +259,7 @@ namespace callerel.datatypes.interpretation
 
 
                     // read mapping grids
-                    int nummg = CheckCount((int)mtdata.ReadInt32(), metaBytes.Length);
+                    int nummg = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
                     List<IMappingGrid> grids = new List<IMappingGrid>(nummg);
 
                     for (int i = 0; i < nummg; i++)
@@ -283,10 +283,10 @@ namespace callerel.datatypes.interpretation
 
                         grid.Params = mg_params;
 
-                        grid.Geometry = new GridGeometry((int)mtdata.ReadInt32(),  // istart
-                                                            (int)mtdata.ReadInt32(), // jstart 
-                                                            (int)mtdata.ReadInt32(), // insteplines
-                                                            (int)mtdata.ReadInt32(), // xsteptraces
+                        grid.Geometry = new GridGeometry(mtdata.ReadInt32(),  // istart
+                                                            mtdata.ReadInt32(), // jstart 
+                                                            mtdata.ReadInt32(), // insteplines
+                                                            mtdata.ReadInt32(), // xsteptraces
                                                             mtdata.ReadDouble(), // easting0
                                                             mtdata.ReadDouble(), // easting10
                                                             mtdata.ReadDouble(), // easting01
@@ -296,7 +296,7 @@ namespace callerel.datatypes.interpretation
                                                             null,                // csi
                                                             null);               // ulu
 
-                        int len = CheckCount((int)mtdata.ReadInt32(), metaBytes.Length);
+                        int len = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
                         // GeoPoint is filled element by element in place, which relies on array
                         // elements being writable storage rather than copies. A zero count gives
                         // an empty polygon.
@@ -315,7 +315,7 @@ namespace callerel.datatypes.interpretation
                     storages.AddMappingGrids(grids);
 
                     //read horizon groups
-                    int numGroups = (int)mtdata.ReadInt32();
+                    int numGroups = mtdata.ReadInt32();
 
                     for (int i = 0; i < numGroups; i++)
                     {
@@ -330,7 +330,7 @@ namespace callerel.datatypes.interpretation
 
 
                     // read horizons
-                    int numHorizons = CheckCount((int)mtdata.ReadInt32(), metaBytes.Length);
+                    int numHorizons = CheckCount(mtdata.ReadInt32(), metaBytes.Length);
                     List<IHorizon> hors = new List<IHorizon>(numHorizons);
 
                     for (int i = 0; i < numHorizons; i++)
@@ -361,14 +361,11 @@ namespace callerel.datatypes.interpretation
                         hrz.K = (float)mtdata.ReadDouble();
                         if (!anythingValid) hrz.K = Single.NaN;
 
-                        int iid;
-                        iid = mtdata.ReadInt32();
-
-                        hrz.ID = iid;
+                        hrz.ID = mtdata.ReadInt32();
 
                         // The group ID count is not bounds-checked. IDs with no matching group are
                         // kept on the horizon but left out of every group.
-                        int numGroupIDs = (int)mtdata.ReadInt32();
+                        int numGroupIDs = mtdata.ReadInt32();
 
                         for (int j = 0; j < numGroupIDs; j++)
                         {

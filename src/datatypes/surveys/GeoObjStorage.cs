@@ -34,15 +34,15 @@ namespace callerel.datatypes.surveys
         }
         public callerel.datatypes.surveys.Seismic3DLayer GetSeismic3DLayer()
         {
-            return (Seismic3DLayer) m_layers[0];
+            return (Seismic3DLayer) m_layers[(int)GeoObjEnum.Seismic3D];
         }
         public callerel.datatypes.surveys.Seismic2DLayer GetSeismic2DLayer()
         {
-            return (Seismic2DLayer) m_layers[1]; 
+            return (Seismic2DLayer) m_layers[(int)GeoObjEnum.SeismicSurvey2D]; 
         }
         public callerel.datatypes.surveys.MappingGridLayer GetMappingGridLayer()
         {
-            return (MappingGridLayer) m_layers[2];
+            return (MappingGridLayer) m_layers[(int)GeoObjEnum.MappingGrid];
         }
         public void AddMappingGrids(IList<IMappingGrid> grids)
         {
