@@ -295,8 +295,8 @@ namespace callerel.datatypes.horizons
 						if (pickSaveMask == null || pickSaveMask[I, J]) {
 							// Removes the shift that LoadFromTile adds, so a load followed by a
 							// save round-trips.
-							float swfval = picks[I - iOffset][J - jOffset] - shiftValue;
-							PickFileUtil.SetValue(ref pickVal, swfval, m_multiplier, isAutoPicked != null && isAutoPicked[I - iOffset, J - jOffset]);
+							float storedPick = picks[I - iOffset][J - jOffset] - shiftValue;
+							PickFileUtil.SetValue(ref pickVal, storedPick, m_multiplier, isAutoPicked != null && isAutoPicked[I - iOffset, J - jOffset]);
 							pTile[tileIn] = pickVal;
 						}
 						tileIn++;
@@ -394,7 +394,7 @@ namespace callerel.datatypes.horizons
 				// Fallback when none is set: unit spacing sized from the file's range, built fresh
 				// on each call and never stored.
 				if (m_geometry == null && IsOpen) {
-					return new GridGeometry(m_pickFile.m_range.NumI, m_pickFile.m_range.NumJ, 0.0, 0.0, 1.0, 1.0, 0.0, 0.0, (ICoordSysInfo)null, (ILengthUnit)null);
+					return new GridGeometry(m_pickFile.m_range.NumI, m_pickFile.m_range.NumJ, 0.0, 0.0, 1.0, 1.0, 0.0, 0.0, null, null);
 				}
 				return m_geometry;
 			}
@@ -501,8 +501,7 @@ namespace callerel.datatypes.horizons
 			if (range.PtList != null) {
 				throw new ArgumentException("Wrong function. Use GetPicks(IList<Index> ixList, float[] picks) for a 1-D slice of picks");
 			}
-			GridGeometry geom = Geometry;
-			GeoRefSurfaceView view = new GeoRefSurfaceView(geom, new IndexRect(range), picks);
+			GeoRefSurfaceView view = new GeoRefSurfaceView(Geometry, new IndexRect(range), picks);
 			if (view.ViewType == GridSurfView.None) {
 				throw new ArgumentException("The slice doesn't match one of the pre-determined surface view types");
 			}
@@ -553,7 +552,7 @@ namespace callerel.datatypes.horizons
 			// call from breaking the call.
 			PropertyChangedEventHandler handler = PropertyChanged;
 			if (handler != null) {
-				handler(this, new Horizon3DPickChangedEventArgs(eraseOnlyAutopicks ? "EraseAutoPicks" : "ErasePicks", range, (Interval<float>)null));
+				handler(this, new Horizon3DPickChangedEventArgs(eraseOnlyAutopicks ? "EraseAutoPicks" : "ErasePicks", range, null));
 			}
 		}
 
@@ -598,7 +597,7 @@ namespace callerel.datatypes.horizons
 			PropertyChangedEventHandler handler = PropertyChanged;
 			if (handler != null) {
 				// The range is null because the points need not form a rectangle.
-				handler(this, new Horizon3DPickChangedEventArgs("SetPicks", (IndexRange)null, new Interval<float>(picks)));
+				handler(this, new Horizon3DPickChangedEventArgs("SetPicks", null, new Interval<float>(picks)));
 			}
 		}
 
@@ -615,8 +614,7 @@ namespace callerel.datatypes.horizons
 					throw new ArgumentException("Pick array and autopick bit mask must have same dimensions");
 				}
 			}
-			GridGeometry geom = Geometry;
-			GeoRefSurfaceView view = new GeoRefSurfaceView(geom, new IndexRect(range), picks);
+			GeoRefSurfaceView view = new GeoRefSurfaceView(Geometry, new IndexRect(range), picks);
 			if (view.ViewType == GridSurfView.None) {
 				throw new ArgumentException("The slice doesn't match one of the pre-determined surface view types");
 			}

@@ -99,14 +99,14 @@ namespace callerel.datatypes.horizons
         public void GetPicks3D(ISeismicSurvey3D survey, List<IHorizon> hrzs, int[] ilines, int[] xlines, float[][] picks, PickSurfaceType surfaceType)
         {
             int i = 0;
-            int npicks = hrzs.Count;
+            int numHorizons = hrzs.Count;
             int j = 0;
             int ninlines = ilines.Length;
             bool loggedException = false;
 
             // picks[i] pairs with hrzs[i]. The rows of horizons without a pick file are left
             // unchanged.
-            for (i = 0; i < npicks; i++)
+            for (i = 0; i < numHorizons; i++)
             {
                 IHorizon hrz = hrzs[i];
                 IHorizonPicks3D hPickFile = GetPicks3D(survey, hrz, surfaceType);
@@ -175,15 +175,13 @@ namespace callerel.datatypes.horizons
         public IList<String> EnumPickFiles(IHorizon horz)
         {
             string pattern = CreateHorizonPicksPattern(horz);
-            string[] paths = Directory.GetFiles(m_interpDirectory, pattern, SearchOption.TopDirectoryOnly);
-            return paths;
+            return Directory.GetFiles(m_interpDirectory, pattern, SearchOption.TopDirectoryOnly);
         }
         public IList<String> EnumPickFiles(ISurvey survey)
         {
             string pattern = CreateSurveyPicksPattern(survey);
 
-            string[] paths = Directory.GetFiles(m_interpDirectory, pattern, SearchOption.TopDirectoryOnly);
-            return paths;
+            return Directory.GetFiles(m_interpDirectory, pattern, SearchOption.TopDirectoryOnly);
         }
 
         /// <summary>
