@@ -14,8 +14,7 @@ namespace callerel.CALLERELSeismicApi
             
             if (Is64BitProcess)
             {
-                CALLERELSeismicApiFor64 for64 = new callerel.CALLERELSeismicApi.CALLERELSeismicApiFor64();
-                return for64.SeismicApiProxy;
+                return new CALLERELSeismicApiFor64().SeismicApiProxy;
             }
 
             // Reached only if the pointer size is neither 4 nor 8; callers then receive null.

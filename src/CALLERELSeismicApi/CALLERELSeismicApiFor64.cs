@@ -46,34 +46,34 @@ namespace callerel.CALLERELSeismicApi
 		private static void LoadServiceIfNeeded()
 		{
 
-			Process pexeExe = null;
+			Process serviceProcess = null;
 			// The check and the start are made under one lock, so two threads cannot both find
 			// the service absent and start it twice.
 			lock (m_lock)
 			{
 				// Is the service running on this machine?
-				Process[] pname = Process.GetProcessesByName(callerel.datatypes.seismicApi.ServiceConfig._serviceExeName);
+				Process[] serviceProcesses = Process.GetProcessesByName(callerel.datatypes.seismicApi.ServiceConfig._serviceExeName);
 				// The service is detected only by process name.
-				if (pname == null || pname.Length == 0)
+				if (serviceProcesses == null || serviceProcesses.Length == 0)
 				{
-					pexeExe = new Process();
+					serviceProcess = new Process();
 					string servicename = callerel.datatypes.seismicApi.ServiceConfig._serviceExeName + ".exe";
 					string systemDir = CALLERELStrings.CALLERELSystemPath();
 					string servicePath = Path.Combine(systemDir, servicename);
-					pexeExe.StartInfo.FileName = servicePath;
-					pexeExe.StartInfo.UseShellExecute = false;  // Required to allow the window to not display
-					pexeExe.StartInfo.CreateNoWindow = true;    // Just to be sure...
+					serviceProcess.StartInfo.FileName = servicePath;
+					serviceProcess.StartInfo.UseShellExecute = false;  // Required to allow the window to not display
+					serviceProcess.StartInfo.CreateNoWindow = true;    // Just to be sure...
 
-					pexeExe.Start();
+					serviceProcess.Start();
 					// A fixed 3 s wait gives the service time to open its endpoint before a proxy
 					// calls it.
 					System.Threading.Thread.Sleep(3000);
 					// Releases the handle only; the service keeps running.
-					pexeExe.Dispose();
+					serviceProcess.Dispose();
 				}
 				else
 				{
-					foreach (Process p in pname)
+					foreach (Process p in serviceProcesses)
 						p.Dispose();
 				}
 			}

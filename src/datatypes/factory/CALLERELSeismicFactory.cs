@@ -56,14 +56,12 @@ namespace callerel.datatypes.factory
         /// </summary>
         public ISeismic3DRead GetVolumeReader()
         {
-            CALLERELSeismic3DFile64 file = new CALLERELSeismic3DFile64();
-            return file;
+            return new CALLERELSeismic3DFile64();
         }
 
         public ISeismic3D GetVolumeReadWriter()
         {
-            CALLERELSeismic3DFile64 file = new CALLERELSeismic3DFile64();
-            return file;
+            return new CALLERELSeismic3DFile64();
         }
 
         public ISeismic3D CreateVolume(VolumeCreateInfoBase info)

@@ -113,7 +113,7 @@ namespace callerel.datatypes.seismic2D
                 throw new SeismicFileNotOpenedException();
             if (traces == null)
 			    throw new ArgumentNullException("trace");
-            Path2DGeometry path = m_geom.PathGeom as Path2DGeometry;
+            Path2DGeometry path = m_geom.PathGeom;
             if (path == null)
                 throw new Exception("A 2D line must have a Path2DGeometry instance");
             Interval<int> linePathRange = path.IndexRange();

@@ -104,8 +104,7 @@ namespace callerel.datatypes.seismic2D
             // figure out how many samples to read from the current block
             int endOfBlockSample = ((lCurSample / SamplesPerBand()) + 1) * SamplesPerBand();
             endOfBlockSample = Math.Min(endOfBlockSample, lLastSample);
-            int lToRead = (endOfBlockSample - lCurSample);
-            return lToRead;
+            return (endOfBlockSample - lCurSample);
         }
 
         private long CalcFilePosition(int nIndex, int lSample)
@@ -120,8 +119,7 @@ namespace callerel.datatypes.seismic2D
             int skipBytes = (((lSample % SamplesPerBand()) + (nIndex * SamplesPerBand())) * GetSampleSize());
 
             // total bytes to look at from the beginning of the data
-            long pos = (numBytesPerBand * whichBand) + skipBytes + GetSamplesStartOffset();
-            return pos;
+            return (numBytesPerBand * whichBand) + skipBytes + GetSamplesStartOffset();
         }
 
         /// <summary>
@@ -237,8 +235,8 @@ namespace callerel.datatypes.seismic2D
                 }
 
                 // write 2D geometry
-                SeismicZUnit zUnit = geom.zUnit as SeismicZUnit;
-                SeismicTimeUnit timeUnit = geom.zUnit.TimeUnit as SeismicTimeUnit;
+                SeismicZUnit zUnit = geom.zUnit;
+                SeismicTimeUnit timeUnit = geom.zUnit.TimeUnit;
                 StockLengthUnit depthUnit = geom.zUnit.DepthUnit as StockLengthUnit;
                 StockLengthUnit xyUnit = geom.PathGeom.CurXYUnit as StockLengthUnit;
 

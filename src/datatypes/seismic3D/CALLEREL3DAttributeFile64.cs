@@ -238,14 +238,14 @@ namespace callerel.datatypes.seismic3D
                     binRead2.ReadDouble();  // Zmin
                     binRead2.ReadDouble();  // Zmax
                     int numI = binRead2.ReadInt32();
-                    int numX = binRead2.ReadInt32();
+                    int numJ = binRead2.ReadInt32();
                     int startI = binRead2.ReadInt32();
-                    int startX = binRead2.ReadInt32();
+                    int startJ = binRead2.ReadInt32();
                     Double xMin = binRead2.ReadDouble();
                     Double yMin = binRead2.ReadDouble();
                     Double angle = binRead2.ReadDouble();
 
-                    m_geometry = new GridGeometry(numI, numX, (double)startI, (double)startX, xMin, yMin, angle);
+                    m_geometry = new GridGeometry(numI, numJ, startI, startJ, xMin, yMin, angle);
                 }
                 // Revision 3 and later add the analysis fields. MinValue and MaxValue read here
                 // are later overwritten by ReadNodeStream when LoadAll is used.

@@ -179,7 +179,7 @@ namespace callerel.gpbase.contouring
 
                     if (ser >= 2)
                     {
-                        byte[] buf = new byte[26]; // CSVContourProperties.ArchiveBuf
+                        byte[] buf = new byte[m_archiveBuf.Length]; // CSVContourProperties.ArchiveBuf
                         archive.Read(buf, 0, buf.Length);
                         m_contourProps.GriddingAlgorithm = (GriddingMethod)archive.ReadInt32();
                         m_contourProps.AutoContourIntervals = archive.ReadBoolean();
@@ -221,29 +221,29 @@ namespace callerel.gpbase.contouring
                     // Read the contour line geometry
                     int numPoints = archive.ReadCArchiveArrayLen();
                     byte[] ptBuf = archive.ReadBytes(numPoints * 8 * 2);
-                    int numContourEndIndexes = archive.ReadCArchiveArrayLen();
-                    int[] endIndexes = new int[numContourEndIndexes];
+                    int numContourLines = archive.ReadCArchiveArrayLen();
+                    int[] linePointCounts = new int[numContourLines];
                     long totalContourPoints = 0;
-                    for (int i = 0; i < endIndexes.Length; i++)
+                    for (int i = 0; i < linePointCounts.Length; i++)
                     {
-                        endIndexes[i] = archive.ReadInt32();
-                        if (endIndexes[i] < 0)
+                        linePointCounts[i] = archive.ReadInt32();
+                        if (linePointCounts[i] < 0)
                             throw new InvalidDataException("Contour line point count is negative.");
-                        totalContourPoints += endIndexes[i];
+                        totalContourPoints += linePointCounts[i];
                     }
                     if (totalContourPoints > ptBuf.Length / (8 * 2))
                         throw new InvalidDataException("Contour line point counts exceed the stored point data.");
-                    List<GeoPoint[]> contLns = new List<GeoPoint[]>(numContourEndIndexes);
+                    List<GeoPoint[]> contLns = new List<GeoPoint[]>(numContourLines);
                     GCHandle hdl = GCHandle.Alloc(ptBuf, GCHandleType.Pinned);
                     IntPtr ptBufPtr = hdl.AddrOfPinnedObject();
                     GeoPoint* gPtr = (GeoPoint*)(ptBufPtr.ToPointer());
-                    for (int i = 0; i < endIndexes.Length; i++)
+                    for (int i = 0; i < linePointCounts.Length; i++)
                     {
-                        GeoPoint[] pts = new GeoPoint[endIndexes[i]];
+                        GeoPoint[] pts = new GeoPoint[linePointCounts[i]];
                         GCHandle ptsHdl = GCHandle.Alloc(pts, GCHandleType.Pinned);
-                        CopyMemory(ptsHdl.AddrOfPinnedObject(), new IntPtr(gPtr), endIndexes[i] * 2 * 8);
+                        CopyMemory(ptsHdl.AddrOfPinnedObject(), new IntPtr(gPtr), linePointCounts[i] * 2 * 8);
                         ptsHdl.Free();
-                        gPtr += endIndexes[i];
+                        gPtr += linePointCounts[i];
                         contLns.Add(pts);
                     }
                     hdl.Free();
