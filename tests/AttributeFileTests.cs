@@ -8,13 +8,13 @@ using callerel.datatypes.seismic3D;
 namespace callerel.tests
 {
     /// <summary>
-    /// J14: 3D attribute surfaces in compound files (Header, SVHeader and Nodes streams), both
+    /// 3D attribute surfaces in compound files (Header, SVHeader and Nodes streams), both
     /// SVHeader layouts.
     /// </summary>
     public class AttributeFileTests : IDisposable
     {
         private const int NumI = 3, NumJ = 2;
-        private readonly string m_path = Path.Combine(Path.GetTempPath(), "s2_" + Guid.NewGuid().ToString("N") + ".sv3a");
+        private readonly string m_path = Path.Combine(Path.GetTempPath(), "attrfile_" + Guid.NewGuid().ToString("N") + ".sv3a");
 
         // Node n lies at i = n % NumI, j = n / NumI; nodes 1 and 4 hold no value.
         private static readonly double[] Nodes = { 1.5, 99.0, -2.25, 7.0, 99.0, 3.0 };
@@ -54,8 +54,8 @@ namespace callerel.tests
 
         private void Write(byte[] svHeader, bool[] flagged = null, string path = null)
         {
-            byte[] header = S2FileWriters.AttributeHeaderStream(100.0, 300.0, 200.0, 250.0, 15.0, NumI, NumJ, 1, 2);
-            S2FileWriters.WriteAttributeFile(path ?? m_path, header, svHeader, Nodes, flagged ?? Flagged);
+            byte[] header = SeismicFileBytes.AttributeHeaderStream(100.0, 300.0, 200.0, 250.0, 15.0, NumI, NumJ, 1, 2);
+            SeismicFileBytes.WriteAttributeFile(path ?? m_path, header, svHeader, Nodes, flagged ?? Flagged);
         }
 
         [Fact]

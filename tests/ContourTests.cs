@@ -17,7 +17,7 @@ namespace callerel.tests
 
         public ContourTests()
         {
-            m_dir = Path.Combine(Path.GetTempPath(), "i2contours_" + Guid.NewGuid().ToString("N"));
+            m_dir = Path.Combine(Path.GetTempPath(), "contours_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
         }
 
@@ -53,7 +53,7 @@ namespace callerel.tests
             w.Write(7);
             Count(w, s_ids.Length);
             foreach (string s in s_ids) CString(w, s);
-            w.Write(4);
+            w.Write((int)FileVersion.eVersion_2_13);
             w.Write(new byte[] { 0xFF, 0xFF, 2, 0, 20, 0 });
             w.Write(Encoding.ASCII.GetBytes("CSVContourProperties"));
             w.Write(2); w.Write(true); w.Write(12.5); w.Write(-100.25); w.Write(880.0);

@@ -11,7 +11,7 @@ using callerel.datatypes.surveys;
 namespace callerel.tests
 {
     /// <summary>
-    /// Rules of the index, rectangle and grid types that the volume, gather and pick jobs rest on:
+    /// Rules of the index, rectangle and grid types that the volume, gather and pick files rest on:
     /// range counts and enumeration order, dimension reordering, masks, rectangle intersection
     /// and aprons, surface views and the grid-to-world map.
     /// </summary>

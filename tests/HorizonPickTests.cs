@@ -21,7 +21,7 @@ namespace callerel.tests
 
         public HorizonPickTests()
         {
-            m_dir = Path.Combine(Path.GetTempPath(), "i2picks_" + Guid.NewGuid().ToString("N"));
+            m_dir = Path.Combine(Path.GetTempPath(), "picks_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
         }
 

@@ -14,7 +14,7 @@ using Xunit;
 namespace callerel.tests
 {
     /// <summary>
-    /// Jobs J1-J4: the two .meta readers, GeoObjStorage, HorizonMgr/FaultMgr/Horizon.
+    /// The two .meta readers, GeoObjStorage, HorizonMgr/FaultMgr/Horizon.
     /// </summary>
     public class InterpretationTests : IDisposable
     {
@@ -23,7 +23,7 @@ namespace callerel.tests
 
         public InterpretationTests()
         {
-            m_dir = Path.Combine(Path.GetTempPath(), "i1_" + Guid.NewGuid().ToString("N"));
+            m_dir = Path.Combine(Path.GetTempPath(), "interp_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
         }
 

@@ -12,14 +12,14 @@ using callerel.datatypes.seismic2D;
 namespace callerel.tests
 {
     /// <summary>
-    /// J10 (2D line files: band-interleaved samples plus appended 64-bit metadata) and J11
-    /// (.svx and .2dg geometry files).
+    /// 2D line files (band-interleaved samples plus appended 64-bit metadata) and the .svx and
+    /// .2dg geometry files.
     /// </summary>
     public class Seismic2DTests : IDisposable
     {
         private const int NumTraces = 4;
         private const int NumK = 120;
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "s2_" + Guid.NewGuid().ToString("N"));
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "lines2d_" + Guid.NewGuid().ToString("N"));
 
         public Seismic2DTests()
         {
@@ -58,7 +58,7 @@ namespace callerel.tests
                 for (int k = 0; k < NumK; k++)
                     raw[t][k] = Raw(t, k) * rawScale;
             }
-            S2FileWriters.WriteLineData(path, raw, bytes);
+            SeismicFileBytes.WriteLineData(path, raw, bytes);
 
             var pts = new GeoPoint[NumTraces];
             for (int i = 0; i < NumTraces; i++)
@@ -117,11 +117,11 @@ namespace callerel.tests
 
                 Section2DGeometry g = line.Line2DGeom;
                 Assert.Equal(new object[] { NumK, 100.0, 4.0 }, new object[] { g.NumK, g.GeoZStart, g.ZInterval });
-                var zUnit = (SeismicZUnit)g.zUnit;
+                var zUnit = g.zUnit;
                 Assert.Equal(SeismicZUnit.ZUnit.TWT, zUnit.Unit);
-                Assert.Equal(SeismicTimeUnit.TimeUnit.milliseconds, ((SeismicTimeUnit)zUnit.TimeUnit).Unit);
+                Assert.Equal(SeismicTimeUnit.TimeUnit.milliseconds, zUnit.TimeUnit.Unit);
                 Assert.Equal(StockLengthUnit.StockLenUnits.Feet, ((StockLengthUnit)zUnit.DepthUnit).LenUnit);
-                var path = (Path2DGeometry)g.PathGeom;
+                var path = g.PathGeom;
                 Assert.Equal(StockLengthUnit.StockLenUnits.Meters, ((StockLengthUnit)path.CurXYUnit).LenUnit);
                 Assert.Equal(12.5, path.Datum);
                 string s1 = null, s2 = null, s3 = null;
@@ -196,7 +196,7 @@ namespace callerel.tests
         public void OpenLine_WithoutFooter_AsksTheApiToConvertAndKeepsTheLineUnread()
         {
             string path = Path.Combine(m_dir, "legacy.2ds");
-            S2FileWriters.WriteLineData(path, new[] { new double[60], new double[60] }, 2);
+            SeismicFileBytes.WriteLineData(path, new[] { new double[60], new double[60] }, 2);
             long length = new FileInfo(path).Length;
             var line = new CALLEREL2DSeismicFile64();
             // The API cannot convert a legacy line, so the second read fails too and OpenLine throws.
@@ -210,18 +210,18 @@ namespace callerel.tests
         public void ReadSVXFor2DLines_CountsNamesWith2dsAfterTheFirstCharacter()
         {
             string svx = Path.Combine(m_dir, "p.svx");
-            S2FileWriters.WriteSvx(svx, "L1.2ds", "vol.3dv", "L2.2DS", ".2ds", "notes.txt");
+            SeismicFileBytes.WriteSvx(svx, "L1.2ds", "vol.3dv", "L2.2DS", ".2ds", "notes.txt");
             Assert.Equal(2, SVN_2dgFile.ReadSVXFor2DLines(svx));
         }
 
         private string Write2dg(int line2Traces = -1, double[] line2Ys = null)
         {
             string path = Path.Combine(m_dir, "g.2dg");
-            using (BinaryWriter bw = S2FileWriters.Start2dg(path))
+            using (BinaryWriter bw = SeismicFileBytes.Start2dg(path))
             {
-                S2FileWriters.Write2dgLine(bw, new[] { 1.0, 2.0 }, new[] { 10.0, 20.0 }, new[] { 0.0, 4.6 },
+                SeismicFileBytes.Write2dgLine(bw, new[] { 1.0, 2.0 }, new[] { 10.0, 20.0 }, new[] { 0.0, 4.6 },
                     new[] { 0f, 12.5f }, new uint[] { 1, 2 }, new[] { 101, 102 }, new[] { 0.5f, 0.25f, -1f });
-                S2FileWriters.Write2dgLine(bw, new[] { 5.0, 6.0, 7.0 }, line2Ys ?? new[] { 50.0, 60.0 }, new[] { 1.4, 2.0, 3.0 },
+                SeismicFileBytes.Write2dgLine(bw, new[] { 5.0, 6.0, 7.0 }, line2Ys ?? new[] { 50.0, 60.0 }, new[] { 1.4, 2.0, 3.0 },
                     new[] { 3f, 4f, 5f }, new uint[] { 7, 8, 9 }, new[] { -1, 0, 1 }, new float[0], line2Traces);
             }
             return path;
@@ -267,10 +267,10 @@ namespace callerel.tests
             else if (which == "traces")
                 Write2dg(1000);
             else
-                using (BinaryWriter bw = S2FileWriters.Start2dg(path))
+                using (BinaryWriter bw = SeismicFileBytes.Start2dg(path))
                 {
                     bw.Write(1.0); bw.Write(2.0);
-                    S2FileWriters.WriteCount(bw, 0xffffffffL, true);
+                    SeismicFileBytes.WriteCount(bw, 0xffffffffL, true);
                     for (int i = 0; i < 20; i++) bw.Write((double)i);
                 }
             Assert.Throws<InvalidDataException>(() => SVN_2dgFile.ReadFile(path, 2, new List<GeoPoint[]>(), null, null, null));

@@ -13,8 +13,8 @@ using callerel.datatypes.seismicApi;
 namespace callerel.tests
 {
     /// <summary>
-    /// J16 (the seismic API reached through the service program a 64-bit process starts) and J17
-    /// (the GA layer service over the wire).
+    /// The seismic API reached through the service program a 64-bit process starts, and the GA
+    /// layer service over the wire.
     /// </summary>
     public class SeismicApiTests : IDisposable
     {

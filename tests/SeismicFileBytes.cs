@@ -9,7 +9,7 @@ namespace callerel.tests
     /// (8-byte header, then bands of 50 samples holding every trace), .svx and .2dg files, and
     /// the streams of a 3D attribute compound file.
     /// </summary>
-    internal static class S2FileWriters
+    internal static class SeismicFileBytes
     {
         public const int SamplesPerBand = 50;
 

@@ -15,7 +15,7 @@ using Xunit;
 namespace callerel.tests
 {
     /// <summary>
-    /// J7, J8 and J18: 3D volumes written through the code's own writers and read back through
+    /// 3D volumes written through the code's own writers and read back through
     /// every read path. The volume is 20 x 17 traces (inline 100.., crossline 200..) of 40
     /// samples in 8-trace, 16-sample tiles; tile (2, 0) is all dead and a scatter of other traces
     /// too.
@@ -27,7 +27,7 @@ namespace callerel.tests
 
         public SeismicVolumeTests()
         {
-            m_dir = Path.Combine(Path.GetTempPath(), "s1vol_" + Guid.NewGuid().ToString("N"));
+            m_dir = Path.Combine(Path.GetTempPath(), "volumes_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
         }
 
@@ -81,7 +81,7 @@ namespace callerel.tests
         {
             SeismicHeader header = new SeismicHeader();
             header.m_sampleFormat = fmt;
-            header.m_datasetName = "s1";
+            header.m_datasetName = "test volume";
             CALLERELSeismic3DBrickInfo brick = new CALLERELSeismic3DBrickInfo();
             brick.m_brickDims.m_xyTileSize = 8;
             brick.m_brickDims.m_zTileSize = 16;
@@ -134,7 +134,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J8_CreateVolumeThroughFactory_WritesTracesThatReadBack()
+        public void Write_CreateVolumeThroughFactory_WritesTracesThatReadBack()
         {
             CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
             string path = Path.Combine(m_dir, "made.cube");
@@ -167,12 +167,12 @@ namespace callerel.tests
                     }
                 }
             }
-            Assert.Equal("s1", reader.CommonHeader.m_datasetName);
+            Assert.Equal("test volume", reader.CommonHeader.m_datasetName);
             reader.Close();
         }
 
         [Fact]
-        public void J8_VolumeOfAVersionBefore13_KeepsItsTraceMaximaAsBytes()
+        public void Write_VolumeOfAVersionBefore13_KeepsItsTraceMaximaAsBytes()
         {
             CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
             string path = Path.Combine(m_dir, "v12.cube");
@@ -265,7 +265,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J8_SampleWindowsOnANewVolume_KeepTheOtherTiles_AndTracesNeverWrittenReadDead()
+        public void Write_SampleWindowsOnANewVolume_KeepTheOtherTiles_AndTracesNeverWrittenReadDead()
         {
             CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
             string path = Path.Combine(m_dir, "windows.cube");
@@ -283,7 +283,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J8_ReopenedVolume_KeepsTheTracesNotRewritten_WithReadsBetweenWrites()
+        public void Write_ReopenedVolume_KeepsTheTracesNotRewritten_WithReadsBetweenWrites()
         {
             CALLERELSeismicFactory factory = new CALLERELSeismicFactory(Interp(m_dir));
             string path = Path.Combine(m_dir, "rewrite.cube");
@@ -320,7 +320,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J7_FileWithoutFooter_FailsConversion_ThenAppendMakesItReadableOnce()
+        public void Read_FileWithoutFooter_FailsConversion_ThenAppendMakesItReadableOnce()
         {
             string path = WriteVolume(m_dir, SeismicEnums.SampleFormatType.Byte, 0);
             CALLERELSeismic3DFile64 vol = new CALLERELSeismic3DFile64();
@@ -358,7 +358,7 @@ namespace callerel.tests
         [InlineData(SeismicEnums.SampleFormatType.Byte, 0)]
         [InlineData(SeismicEnums.SampleFormatType.Short, 5)]
         [InlineData(SeismicEnums.SampleFormatType.Float, 3)]
-        public void J7_EveryReadPathGivesTheWrittenSamples(SeismicEnums.SampleFormatType fmt, int svStart)
+        public void Read_EveryReadPathGivesTheWrittenSamples(SeismicEnums.SampleFormatType fmt, int svStart)
         {
             string path = WriteVolume(m_dir, fmt, svStart);
             CALLERELSeismic3DFile64 vol = new CALLERELSeismic3DFile64();
@@ -446,7 +446,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J7_SurfaceSliceOffTileBoundaries_FollowsTheSurface()
+        public void Read_SurfaceSliceOffTileBoundaries_FollowsTheSurface()
         {
             string path = WriteVolume(m_dir, SeismicEnums.SampleFormatType.Float, 2);
             CALLERELSeismic3DFile64 vol = new CALLERELSeismic3DFile64();
@@ -478,7 +478,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J7_ArbitraryTraces_InterpolateLiveNeighboursElseTakeTheNearest()
+        public void Read_ArbitraryTraces_InterpolateLiveNeighboursElseTakeTheNearest()
         {
             string path = WriteVolume(m_dir, SeismicEnums.SampleFormatType.Float, 0);
             CALLERELSeismic3DFile64 vol = new CALLERELSeismic3DFile64();
@@ -503,7 +503,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J18_FactoryForAnInterpretation()
+        public void FactoryForAnInterpretation()
         {
             SVNSeismicInterpretation interp = Interp(m_dir);
             CALLERELSeismicFactory factory = new CALLERELSeismicFactory(interp);

@@ -11,7 +11,7 @@ using V = callerel.tests.SeismicVolumeTests;
 namespace callerel.tests
 {
     /// <summary>
-    /// J9: reading a volume (the one of SeismicVolumeTests, float samples, start sample 2) in
+    /// Reading a volume (the one of SeismicVolumeTests, float samples, start sample 2) in
     /// blocks, checked against the written samples.
     /// </summary>
     public class TraceBlockTests : IDisposable
@@ -22,7 +22,7 @@ namespace callerel.tests
 
         public TraceBlockTests()
         {
-            m_dir = Path.Combine(Path.GetTempPath(), "s1blk_" + Guid.NewGuid().ToString("N"));
+            m_dir = Path.Combine(Path.GetTempPath(), "traceblocks_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(m_dir);
             m_vol = new CALLERELSeismic3DFile64();
             m_vol.OpenVolume(V.WriteVolume(m_dir, Fmt, 2));
@@ -66,7 +66,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J9_BlocksWithoutSurfaces_CoverTheRangeInOrder()
+        public void BlocksWithoutSurfaces_CoverTheRangeInOrder()
         {
             IndexRange range = V.Range3(102, 203, 4, 117, 215, 20);
             IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(null, 0f, 0f), null);
@@ -91,7 +91,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J9_OneAndTwoSurfaces_WindowTheTraces()
+        public void OneAndTwoSurfaces_WindowTheTraces()
         {
             double z0 = m_vol.VolumeGeom.GeoZStart;
             // top at sample 5..10, shifted down 2 samples, window 1 sample above: starts at 6..11
@@ -140,7 +140,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J9_OverlapWindow_ApronsFromNeighboursAndNearestSurveyEdge()
+        public void OverlapWindow_ApronsFromNeighboursAndNearestSurveyEdge()
         {
             IndexRange range = V.Range3(V.I0, V.J0, 0, V.I0 + V.NI - 1, V.J0 + V.NJ - 1, V.NK - 1);
             IEnumerator<TraceBlockBase> e = m_vol.GetTraceBlockEnumerator(range, new TraceBlockControl(null, 0f, 0f), new BitKernel(2));
@@ -172,7 +172,7 @@ namespace callerel.tests
         }
 
         [Fact]
-        public void J9_RequestsOutsideTheVolumeAreRefused()
+        public void RequestsOutsideTheVolumeAreRefused()
         {
             Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(150, 250, 0, 160, 260, 5), new TraceBlockControl(null, 0f, 0f), null));
             Assert.Throws<IndexOutOfRangeException>(() => m_vol.GetTraceBlockEnumerator(V.Range3(100, 200, 0, 105, 205, V.NK), new TraceBlockControl(null, 0f, 0f), null));

@@ -12,7 +12,7 @@ using Xunit;
 namespace callerel.tests
 {
     /// <summary>
-    /// Jobs J12 (wavefile) and J13 (CALLERELWaveletFile) on small 4D wavelet files the tests write.
+    /// wavefile and CALLERELWaveletFile on small 4D wavelet files the tests write.
     /// Expected energies come from the atom parameters and the Gabor-Wigner formula, with the byte
     /// layout documented at the top of stubs/MPD.cs.
     /// </summary>
@@ -25,19 +25,19 @@ namespace callerel.tests
         const int NumAtoms = 2;
 
         /// <summary>An atom as stored: position, scale, frequency and phase codes, amplitude.</summary>
-        struct A
+        struct StoredAtom
         {
             public int P, S, F, Ph; public float Amp;
-            public A(int p, int s, int f, float amp, int ph) { P = p; S = s; F = f; Amp = amp; Ph = ph; }
+            public StoredAtom(int p, int s, int f, float amp, int ph) { P = p; S = s; F = f; Amp = amp; Ph = ph; }
         }
 
         // Traces written (i, j) -> atoms; every other trace is never written.
-        static readonly Dictionary<Index2, A[]> Written = new Dictionary<Index2, A[]>
+        static readonly Dictionary<Index2, StoredAtom[]> Written = new Dictionary<Index2, StoredAtom[]>
         {
-            { new Index2(10, 20), new[] { new A(16384, 256, 7864, 3f, 32), new A(40960, 384, 15729, 1.5f, -64) } },
-            { new Index2(11, 21), new[] { new A(8192, 128, 11796, 2f, 0), new A(0, 0, 0, 0f, 0) } },
-            { new Index2(11, 22), new[] { new A(27307, 320, 5243, -2.5f, 100), new A(54613, 200, 20972, 1f, 5) } },
-            { new Index2(12, 21), new[] { new A(32768, 512, 9830, 1.25f, -1), new A(13653, 96, 13107, 0.75f, 77) } },
+            { new Index2(10, 20), new[] { new StoredAtom(16384, 256, 7864, 3f, 32), new StoredAtom(40960, 384, 15729, 1.5f, -64) } },
+            { new Index2(11, 21), new[] { new StoredAtom(8192, 128, 11796, 2f, 0), new StoredAtom(0, 0, 0, 0f, 0) } },
+            { new Index2(11, 22), new[] { new StoredAtom(27307, 320, 5243, -2.5f, 100), new StoredAtom(54613, 200, 20972, 1f, 5) } },
+            { new Index2(12, 21), new[] { new StoredAtom(32768, 512, 9830, 1.25f, -1), new StoredAtom(13653, 96, 13107, 0.75f, 77) } },
         };
 
         readonly string m_dir;
@@ -86,10 +86,10 @@ namespace callerel.tests
         }
 
         /// <summary>Bytes of a trace in the documented layout: per atom u16 p, u16 s, u16 f, f32 amp, i8 phase.</summary>
-        static sbyte[] Encode(A[] atoms)
+        static sbyte[] Encode(StoredAtom[] atoms)
         {
             List<byte> b = new List<byte>();
-            foreach (A a in atoms)
+            foreach (StoredAtom a in atoms)
             {
                 b.Add((byte)a.P); b.Add((byte)(a.P >> 8));
                 b.Add((byte)a.S); b.Add((byte)(a.S >> 8));
@@ -109,7 +109,7 @@ namespace callerel.tests
         static double Energy(Index2 trace, double t, double w)
         {
             double e = 0;
-            foreach (A a in Written[trace])
+            foreach (StoredAtom a in Written[trace])
             {
                 double u = a.P * (double)NumK / 65536.0, s = a.S / 64.0, xi = a.F * Math.PI / 65535.0;
                 if (s == 0) continue;
@@ -137,7 +137,7 @@ namespace callerel.tests
                 w = new wavefile();
                 w.Open(path, false);
             }
-            foreach (KeyValuePair<Index2, A[]> t in Written)
+            foreach (KeyValuePair<Index2, StoredAtom[]> t in Written)
                 w.WriteWavelet(t.Key.i, t.Key.j, Encode(t.Value));
             w.Close();
             return path;
@@ -150,7 +150,7 @@ namespace callerel.tests
             return f;
         }
 
-        // ---- J12 ----
+        // ---- wavefile ----
 
         [Fact]
         public void Wavefile_CreateWriteClose_ReadsBackTracesGeometryAndParams()
@@ -171,10 +171,10 @@ namespace callerel.tests
             GridGeometry grid = g.VolGeom.GridGeom;
             Assert.Equal(NumI, grid.NumI); Assert.Equal(NumJ, grid.NumJ); Assert.Equal(IStart, grid.IStart); Assert.Equal(JStart, grid.JStart);
             Assert.Equal(1000.0, grid.X); Assert.Equal(2000.0, grid.Y); Assert.Equal(25.0, grid.XInterval); Assert.Equal(12.5, grid.YInterval);
-            Assert.Equal(SeismicZUnit.ZUnit.tWay, ((SeismicZUnit)g.wUnit).Unit);
+            Assert.Equal(SeismicZUnit.ZUnit.tWay, g.wUnit.Unit);
 
             sbyte[] buf = new sbyte[w.WaveLen()];
-            foreach (KeyValuePair<Index2, A[]> t in Written)
+            foreach (KeyValuePair<Index2, StoredAtom[]> t in Written)
             {
                 w.ReadWavelet(t.Key.i, t.Key.j, buf);
                 Assert.Equal(Encode(t.Value), buf);
@@ -202,7 +202,7 @@ namespace callerel.tests
             w.Close();
         }
 
-        // ---- J13 ----
+        // ---- CALLERELWaveletFile ----
 
         [Fact]
         public void WaveletFile_GetGather_BothFormsGiveWignerEnergy()
